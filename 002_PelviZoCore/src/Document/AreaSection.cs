@@ -130,7 +130,7 @@ namespace PelviZo.Core.Document
         {
             // The 20-unit left allowance covers the toggle button drawn outside the left border,
             // for example X = 100 accepts px from 80.
-            return px >= X - 20 && px <= X + Width && Math.Abs(py - Y) <= tolerance;
+            return px >= X - 20 && px <= X + Width && System.Math.Abs(py - Y) <= tolerance;
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace PelviZo.Core.Document
         public bool IsOnBottomBorder(double px, double py, double tolerance = 10)
         {
             // Unlike the top border, the bottom border has no left overflow allowance.
-            return px >= X && px <= X + Width && Math.Abs(py - BottomY) <= tolerance;
+            return px >= X && px <= X + Width && System.Math.Abs(py - BottomY) <= tolerance;
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace PelviZo.Core.Document
         /// <summary>
         /// Position where the legend is rendered.
         /// </summary>
-        public ChartLegendPosition LegendPosition { get; set; }
+        public ChartLegendPosition LegendPosition { get; set; } = ChartLegendPosition.TopRight;
 
         /// <summary>
         /// Creates a deep copy of this settings object.

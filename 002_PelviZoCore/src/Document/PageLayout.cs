@@ -62,10 +62,10 @@ namespace PelviZo.Core.Document
         public (double x, double z) SnapToGrid(double x, double z)
         {
             double g = _settings.GridSpacing;
-            // GridSpacing must be non-zero, or division by zero yields NaN or infinity; Math.Round
+            // GridSpacing must be non-zero, or division by zero yields NaN or infinity; System.Math.Round
             // uses banker's rounding, so exact midpoints go to the even grid step.
-            double snappedX = Math.Round(x / g) * g;
-            double snappedZ = Math.Round(z / g) * g;
+            double snappedX = System.Math.Round(x / g) * g;
+            double snappedZ = System.Math.Round(z / g) * g;
             return (snappedX, snappedZ);
         }
 
@@ -80,7 +80,7 @@ namespace PelviZo.Core.Document
             double g = _settings.GridSpacing;
             // Snapping happens before the page lookup, so a Z near a page edge can be counted on
             // the neighbouring page.
-            double snappedZ = Math.Round(z / g) * g;
+            double snappedZ = System.Math.Round(z / g) * g;
 
             // Find which page this Z falls within (or is closest to)
             int pageIndex = GetPageIndex(snappedZ);
@@ -91,7 +91,7 @@ namespace PelviZo.Core.Document
 
                 // Clamp Z to content area of this page
                 if (snappedZ < origin.y)
-                    return Math.Ceiling(origin.y / g) * g;
+                    return System.Math.Ceiling(origin.y / g) * g;
                 // A region that would cross the bottom margin moves to the top of the next page,
                 // and PageCount grows if that page does not exist yet.
                 if (snappedZ + regionHeight > end.y)
@@ -128,7 +128,7 @@ namespace PelviZo.Core.Document
 
             // Snap to start of this page's content area
             var finalOrigin = GetContentOrigin(pageIndex);
-            return Math.Ceiling(finalOrigin.y / g) * g;
+            return System.Math.Ceiling(finalOrigin.y / g) * g;
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace PelviZo.Core.Document
                 // Outside every page Z moves to the nearer page's content top if it is above it,
                 // and otherwise to its content bottom.
                 z = z < noFallbackT ? noFallbackT : noFallbackB;
-                x = Math.Max(noFallbackL, Math.Min(x, noFallbackR));
+                x = System.Math.Max(noFallbackL, System.Math.Min(x, noFallbackR));
                 return (x, z);
             }
 
@@ -182,8 +182,8 @@ namespace PelviZo.Core.Document
             double maxX = end.x;
             double maxZ = end.y;
 
-            x = Math.Max(minX, Math.Min(x, maxX));
-            z = Math.Max(minZ, Math.Min(z, maxZ));
+            x = System.Math.Max(minX, System.Math.Min(x, maxX));
+            z = System.Math.Max(minZ, System.Math.Min(z, maxZ));
             return (x, z);
         }
 
@@ -506,7 +506,7 @@ namespace PelviZo.Core.Document
 
                     // Region is overflowing — determine which page it's on
                     // (page == -1 means before the first visible page, e.g. a fresh document's Y=0)
-                    int overflowPage = page >= 0 ? page : Math.Max(0, (int)(r.Y / pageStride));
+                    int overflowPage = page >= 0 ? page : System.Math.Max(0, (int)(r.Y / pageStride));
                     double insertPoint = GetPageTopY(overflowPage + 1);
 
                     // Check if a forced break exists at this insertion point
@@ -519,7 +519,7 @@ namespace PelviZo.Core.Document
                     {
                         // Breaks within one unit of the next page's top count as being at that
                         // boundary.
-                        if (Math.Abs(sectionBreaks[b] - insertPoint) < 1)
+                        if (System.Math.Abs(sectionBreaks[b] - insertPoint) < 1)
                         {
                             hasBreakAtInsert = true;
                             break;

@@ -327,7 +327,7 @@ public class PythonCodeSettings
     /// <summary>
     /// 실행 모드
     /// </summary>
-    public PythonExecutionMode ExecutionMode { get; set; } = PythonExecutionMode.SaveAndExecute;
+    public PythonExecutionMode ExecutionMode { get; set; } = PythonExecutionMode.PythonCode;
 
     /// <summary>
     /// 파이썬 실행 경로 (비어있으면 시스템 기본)

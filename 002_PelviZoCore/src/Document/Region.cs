@@ -25,7 +25,7 @@ public class Region
     /// <summary>
     /// 영역 유형
     /// </summary>
-    public RegionType Type { get; set; } = RegionType.MathExpression;
+    public RegionType Type { get; set; } = RegionType.Math;
 
     /// <summary>
     /// X 위치 (포인트)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PelviZo.Core.Models;
 using PelviZo.Core.Serialization;
 
 namespace PelviZo.Core.Document
@@ -89,7 +88,7 @@ namespace PelviZo.Core.Document
             {
                 // A 1.0 tolerance absorbs floating-point drift between stored break positions and
                 // the computed page boundary.
-                if (Math.Abs(SectionBreaks[i] - pageBottomY) < 1.0) return i;
+                if (System.Math.Abs(SectionBreaks[i] - pageBottomY) < 1.0) return i;
             }
             return -1;
         }
@@ -120,7 +119,7 @@ namespace PelviZo.Core.Document
             // guard exists here.
             double aspectRatio = (double)pixelWidth / pixelHeight;
             // Default width = 200pt or page width minus margin, whichever is smaller
-            double defaultWidth = Math.Min(200, PageSettings.ContentWidth);
+            double defaultWidth = System.Math.Min(200, PageSettings.ContentWidth);
             // Example: a 1600x800 image gives aspect 2.0, so a 200pt width yields 100pt height.
             double defaultHeight = defaultWidth / aspectRatio;
             // Clamp height if too tall
@@ -157,8 +156,8 @@ namespace PelviZo.Core.Document
                     y >= r.Y - tolerance && y <= r.Y + r.Height + tolerance)
                 {
                     // Prefer the closest region (by distance to its edges)
-                    double dx = Math.Max(0, Math.Max(r.X - x, x - (r.X + r.Width)));
-                    double dy = Math.Max(0, Math.Max(r.Y - y, y - (r.Y + r.Height)));
+                    double dx = System.Math.Max(0, System.Math.Max(r.X - x, x - (r.X + r.Width)));
+                    double dy = System.Math.Max(0, System.Math.Max(r.Y - y, y - (r.Y + r.Height)));
                     // Squared distance is enough for comparison. Points inside a region score 0,
                     // so among overlapping regions the first in list order wins, since ties do not
                     // replace.

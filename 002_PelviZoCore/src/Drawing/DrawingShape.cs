@@ -165,8 +165,8 @@ public class LineShape : DrawingShape
     /// </summary>
     public override (double MinX, double MinY, double MaxX, double MaxY) GetBounds()
     {
-        double minX = Math.Min(X1, X2) + OffsetX, minY = Math.Min(Y1, Y2) + OffsetY;
-        double maxX = Math.Max(X1, X2) + OffsetX, maxY = Math.Max(Y1, Y2) + OffsetY;
+        double minX = System.Math.Min(X1, X2) + OffsetX, minY = System.Math.Min(Y1, Y2) + OffsetY;
+        double maxX = System.Math.Max(X1, X2) + OffsetX, maxY = System.Math.Max(Y1, Y2) + OffsetY;
         return (minX, minY, maxX, maxY);
     }
 }
@@ -188,10 +188,10 @@ public class ArcShape : DrawingShape
     protected override (double X, double Y) GetLocalAnchor(string anchorName) => anchorName switch
     {
         "Center" => (CX, CY),
-        "Start" => (CX + Radius * Math.Cos(StartAngle * Math.PI / 180),
-                    CY + Radius * Math.Sin(StartAngle * Math.PI / 180)),
-        "End" => (CX + Radius * Math.Cos(EndAngle * Math.PI / 180),
-                  CY + Radius * Math.Sin(EndAngle * Math.PI / 180)),
+        "Start" => (CX + Radius * System.Math.Cos(StartAngle * System.Math.PI / 180),
+                    CY + Radius * System.Math.Sin(StartAngle * System.Math.PI / 180)),
+        "End" => (CX + Radius * System.Math.Cos(EndAngle * System.Math.PI / 180),
+                  CY + Radius * System.Math.Sin(EndAngle * System.Math.PI / 180)),
         _ => throw new ArgumentException($"Unknown anchor '{anchorName}' for Arc. Available: {string.Join(", ", GetAnchorNames())}")
     };
 
@@ -239,8 +239,8 @@ public class ArrowShape : DrawingShape
 
     public override (double MinX, double MinY, double MaxX, double MaxY) GetBounds()
     {
-        double minX = Math.Min(X1, X2) + OffsetX, minY = Math.Min(Y1, Y2) + OffsetY;
-        double maxX = Math.Max(X1, X2) + OffsetX, maxY = Math.Max(Y1, Y2) + OffsetY;
+        double minX = System.Math.Min(X1, X2) + OffsetX, minY = System.Math.Min(Y1, Y2) + OffsetY;
+        double maxX = System.Math.Max(X1, X2) + OffsetX, maxY = System.Math.Max(Y1, Y2) + OffsetY;
         return (minX, minY, maxX, maxY);
     }
 }
@@ -296,8 +296,8 @@ public class PolygonShape : DrawingShape
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         foreach (var (x, y) in Points)
         {
-            minX = Math.Min(minX, x); minY = Math.Min(minY, y);
-            maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y);
+            minX = System.Math.Min(minX, x); minY = System.Math.Min(minY, y);
+            maxX = System.Math.Max(maxX, x); maxY = System.Math.Max(maxY, y);
         }
         return (minX + OffsetX, minY + OffsetY, maxX + OffsetX, maxY + OffsetY);
     }
@@ -348,8 +348,8 @@ public class PolylineShape : DrawingShape
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         foreach (var (x, y) in Points)
         {
-            minX = Math.Min(minX, x); minY = Math.Min(minY, y);
-            maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y);
+            minX = System.Math.Min(minX, x); minY = System.Math.Min(minY, y);
+            maxX = System.Math.Max(maxX, x); maxY = System.Math.Max(maxY, y);
         }
         return (minX + OffsetX, minY + OffsetY, maxX + OffsetX, maxY + OffsetY);
     }
@@ -387,7 +387,7 @@ public class TextShape : DrawingShape
     public override (double MinX, double MinY, double MaxX, double MaxY) GetBounds()
     {
         // At least FontSize wide, so empty text still has a non-zero box.
-        double textWidth = Math.Max(Content.Length * FontSize * 0.6, FontSize);
+        double textWidth = System.Math.Max(Content.Length * FontSize * 0.6, FontSize);
         return (X + OffsetX, Y + OffsetY, X + textWidth + OffsetX, Y + FontSize + OffsetY);
     }
 }
@@ -414,13 +414,13 @@ public class DimShape : DrawingShape
     public DimShape() : base(ShapeType.Dim) { }
 
     /// <summary>Length of the measured segment.</summary>
-    public double Length => Math.Sqrt(Math.Pow(X2 - X1, 2) + Math.Pow(Y2 - Y1, 2));
+    public double Length => System.Math.Sqrt(System.Math.Pow(X2 - X1, 2) + System.Math.Pow(Y2 - Y1, 2));
 
     /// <summary>Unit normal vector (perpendicular to X1,Y1→X2,Y2).</summary>
     public (double NX, double NY) GetNormal()
     {
         double dx = X2 - X1, dy = Y2 - Y1;
-        double len = Math.Sqrt(dx * dx + dy * dy);
+        double len = System.Math.Sqrt(dx * dx + dy * dy);
         // Near-zero length has no direction; returning (0,1) avoids dividing by zero and offsets
         // straight up.
         if (len < 0.001) return (0, 1);
@@ -488,12 +488,12 @@ public class AngleDimShape : DrawingShape
         return anchorName switch
         {
             "Center" => (CX, CY),
-            "Start" => (CX + Radius * Math.Cos(StartAngle * Math.PI / 180),
-                        CY + Radius * Math.Sin(StartAngle * Math.PI / 180)),
-            "End" => (CX + Radius * Math.Cos(EndAngle * Math.PI / 180),
-                      CY + Radius * Math.Sin(EndAngle * Math.PI / 180)),
-            "TextCenter" => (CX + Radius * Math.Cos(midAngle * Math.PI / 180),
-                             CY + Radius * Math.Sin(midAngle * Math.PI / 180)),
+            "Start" => (CX + Radius * System.Math.Cos(StartAngle * System.Math.PI / 180),
+                        CY + Radius * System.Math.Sin(StartAngle * System.Math.PI / 180)),
+            "End" => (CX + Radius * System.Math.Cos(EndAngle * System.Math.PI / 180),
+                      CY + Radius * System.Math.Sin(EndAngle * System.Math.PI / 180)),
+            "TextCenter" => (CX + Radius * System.Math.Cos(midAngle * System.Math.PI / 180),
+                             CY + Radius * System.Math.Sin(midAngle * System.Math.PI / 180)),
             _ => throw new ArgumentException($"Unknown anchor '{anchorName}' for AngleDim. Available: {string.Join(", ", GetAnchorNames())}")
         };
     }

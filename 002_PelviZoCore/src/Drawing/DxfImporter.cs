@@ -199,11 +199,11 @@ public static class DxfImporter
             {
                 var ll = entity.Layer.Lineweight;
                 if (ll != netDxf.Lineweight.ByLayer && ll != netDxf.Lineweight.ByBlock && ll != netDxf.Lineweight.Default)
-                    return Math.Max((int)ll / 100.0, 0.5);
+                    return System.Math.Max((int)ll / 100.0, 0.5);
             }
             return 1.0;
         }
-        return Math.Max((int)lw / 100.0, 0.5);
+        return System.Math.Max((int)lw / 100.0, 0.5);
     }
 
     private static void NormalizeToOrigin(List<DrawingShape> shapes)
@@ -223,7 +223,7 @@ public static class DxfImporter
         }
 
         // Skip normalization if already near origin (within 0.01)
-        if (Math.Abs(minX) < 0.01 && Math.Abs(minY) < 0.01) return;
+        if (System.Math.Abs(minX) < 0.01 && System.Math.Abs(minY) < 0.01) return;
 
         // Offset all shape coordinates by -minX/-minY
         foreach (var shape in shapes)

@@ -30,7 +30,7 @@ namespace PelviZo.Core.Drawing
         public LineLoadShape() : base(ShapeType.LineLoad) { }
 
         /// <summary>Length of the base line segment.</summary>
-        public double Length => Math.Sqrt(Math.Pow(X2 - X1, 2) + Math.Pow(Y2 - Y1, 2));
+        public double Length => System.Math.Sqrt(System.Math.Pow(X2 - X1, 2) + System.Math.Pow(Y2 - Y1, 2));
 
         /// <summary>Unit normal vector (perpendicular to line, points outward from structure).</summary>
         public (double nx, double ny) GetNormal()
@@ -45,7 +45,7 @@ namespace PelviZo.Core.Drawing
             return (-ddy / len, ddx / len);
         }
 
-        protected override (double x, double y) GetLocalAnchor(string anchorName)
+        protected override (double X, double Y) GetLocalAnchor(string anchorName)
         {
             var (nx, ny) = GetNormal();
             return anchorName switch
@@ -79,13 +79,13 @@ namespace PelviZo.Core.Drawing
             };
         }
 
-        public override (double minX, double minY, double maxX, double maxY) GetBounds()
+        public override (double MinX, double MinY, double MaxX, double MaxY) GetBounds()
         {
             var (nx, ny) = GetNormal();
             // The largest absolute magnitude is pushed along the normal from both ends. The box
             // therefore covers either sign of W1 and W2 and can be wider than the drawn load
             // profile.
-            double maxForce = Math.Max(Math.Abs(W1), Math.Abs(W2)) * ArrowScale;
+            double maxForce = System.Math.Max(System.Math.Abs(W1), System.Math.Abs(W2)) * ArrowScale;
             var xs = new[] { X1, X2, X1 + nx * maxForce, X2 + nx * maxForce };
             var ys = new[] { Y1, Y2, Y1 + ny * maxForce, Y2 + ny * maxForce };
             // The offset is added only after the min/max, so it shifts the whole box without

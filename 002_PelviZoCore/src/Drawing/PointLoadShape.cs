@@ -35,8 +35,8 @@ namespace PelviZo.Core.Drawing
             // Adding 180° turns the arrow's pointing direction into the tip-to-tail direction. For
             // example, Angle 270 gives 450°, so the vector is (0, 1) and the tail sits above a
             // downward-pointing tip.
-            double badAngle = (Angle + 180.0) * Math.PI / 180.0; // +180° to point toward tail
-            return (Math.Cos(badAngle), Math.Sin(badAngle));
+            double badAngle = (Angle + 180.0) * System.Math.PI / 180.0; // +180° to point toward tail
+            return (System.Math.Cos(badAngle), System.Math.Sin(badAngle));
         }
 
         /// <summary>Gets the tail endpoint (where the shaft starts).</summary>
@@ -52,7 +52,7 @@ namespace PelviZo.Core.Drawing
         /// Anchors are in local coordinates without OffsetX/OffsetY. Label and Center both resolve
         /// to the shaft midpoint.
         /// </summary>
-        protected override (double x, double y) GetLocalAnchor(string anchorName)
+        protected override (double X, double Y) GetLocalAnchor(string anchorName)
         {
             var (tailX, tailY) = GetTail();
             return anchorName switch
@@ -87,14 +87,14 @@ namespace PelviZo.Core.Drawing
             };
         }
 
-        public override (double minX, double minY, double maxX, double maxY) GetBounds()
+        public override (double MinX, double MinY, double MaxX, double MaxY) GetBounds()
         {
             var (tailX, tailY) = GetTail();
             // Bounds are the box around tip and tail with the offset applied. The arrowhead's
             // width is not included.
             double p1x = X + OffsetX, p1y = Y + OffsetY;
             double p2x = tailX + OffsetX, p2y = tailY + OffsetY;
-            return (Math.Min(p1x, p2x), Math.Min(p1y, p2y), Math.Max(p1x, p2x), Math.Max(p1y, p2y));
+            return (System.Math.Min(p1x, p2x), System.Math.Min(p1y, p2y), System.Math.Max(p1x, p2x), System.Math.Max(p1y, p2y));
         }
     }
 }

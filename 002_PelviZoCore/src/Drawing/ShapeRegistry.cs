@@ -431,9 +431,9 @@ namespace PelviZo.Core.Drawing
         /// </summary>
         private static DrawingShape RotateShape(DrawingShape shape, double angleDeg, double cx, double cy)
         {
-            double rad = angleDeg * Math.PI / 180.0;
-            double cosA = Math.Cos(rad);
-            double sinA = Math.Sin(rad);
+            double rad = angleDeg * System.Math.PI / 180.0;
+            double cosA = System.Math.Cos(rad);
+            double sinA = System.Math.Sin(rad);
 
             // The offsets are captured first because each case zeroes them on the shape while
             // still needing their values.

@@ -243,9 +243,9 @@ namespace PelviZo.Core.Drawing
         {
             // Values within 0.005 of a whole number are written as integers. Example: 2.004 gives
             // 2, while 2.006 gives 2.01. The invariant culture keeps '.' as the decimal separator.
-            if (Math.Abs(v - Math.Round(v)) < 0.005)
-                return ((int)Math.Round(v)).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            return Math.Round(v, 2).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+            if (System.Math.Abs(v - System.Math.Round(v)) < 0.005)
+                return ((int)System.Math.Round(v)).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            return System.Math.Round(v, 2).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>转义文字中的单引号和反斜杠</summary>

@@ -152,7 +152,7 @@ namespace PelviZo.Core.Formula
                     }
                 }
             }
-            else if (region.Type == RegionType.Formula)
+            else if (region.Type == RegionType.Math)
             {
                 referencedVars = region.ExtractReferencedVariables();
                 region.ReferencedVariables = referencedVars;

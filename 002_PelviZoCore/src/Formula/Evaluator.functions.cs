@@ -17,6 +17,9 @@ public partial class Evaluator
     private readonly Dictionary<string, Func<double[], double>> _functions = new()
     {
         ["sqrt"] = args => System.Math.Sqrt(args[0]),
+        // root(n, x): the n-th root of x, real for a negative x and an odd n.
+        ["root"] = args => args[1] < 0 && System.Math.Abs(args[0] % 2) == 1
+            ? -System.Math.Pow(-args[1], 1.0 / args[0]) : System.Math.Pow(args[1], 1.0 / args[0]),
         ["sin"] = args => System.Math.Sin(args[0] * System.Math.PI / 180.0),
         ["cos"] = args => System.Math.Cos(args[0] * System.Math.PI / 180.0),
         ["tan"] = args => System.Math.Tan(args[0] * System.Math.PI / 180.0),

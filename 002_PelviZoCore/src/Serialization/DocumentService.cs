@@ -2,8 +2,6 @@ using System.Text.Json;
 using PelviZo.Core.Document;
 using PelviZo.Core.Math.Elements;
 using PelviZo.Core.Math.Editor;
-using PelviZo.Core.Serialization.Excel;
-using PelviZo.Core.Math.Serialization;
 
 namespace PelviZo.Core.Serialization;
 

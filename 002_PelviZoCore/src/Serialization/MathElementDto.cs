@@ -166,7 +166,7 @@ public class MathElementDto
                 dto.PiecewiseConditions = [];
                 // The default Cases kind is left out to keep the JSON small; CreatePiecewise keeps
                 // the constructor's kind when PwKind is absent.
-                if (piece.Kind != PiecewiseKind.Cases)
+                if (piece.Kind != PiecewiseKind.If)
                     dto.PwKind = piece.Kind.ToString();
                 // Values and conditions are written in parallel, so index i of both lists
                 // describes the same case.
@@ -249,7 +249,7 @@ public class MathElementDto
     {
         // An unknown or missing bracket name falls back to ordinary parentheses rather than
         // failing the load.
-        if (!Enum.TryParse<BracketType>(BracketType, out var bt)) bt = PelviZo.Core.Math.Elements.BracketType.Parenthesis;
+        if (!Enum.TryParse<BracketType>(BracketType, out var bt)) bt = PelviZo.Core.Math.Elements.BracketType.Round;
         return new MathParentheses(Content?.ToElement() ?? new MathPlaceholder(), bt);
     }
 

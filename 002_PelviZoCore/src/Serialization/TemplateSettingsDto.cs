@@ -126,7 +126,7 @@ public class ChartSettingsDto
             ManualXMax = cs.ManualXMax,
             ManualYMin = cs.ManualYMin,
             ManualYMax = cs.ManualYMax,
-            LegendPosition = cs.LegendPosition != ChartLegendPosition.UpperRight
+            LegendPosition = cs.LegendPosition != ChartLegendPosition.TopRight
                 ? cs.LegendPosition.ToString() : null,
             Series = cs.Series.Select(s => new ChartSeriesDto
             {
@@ -165,8 +165,8 @@ public class ChartSettingsDto
         cs.ManualXMax = ManualXMax;
         cs.ManualYMin = ManualYMin;
         cs.ManualYMax = ManualYMax;
-        // An empty or unknown name leaves the ChartSettings default. Save omits UpperRight, so
-        // UpperRight must stay that default or charts saved with it will load differently.
+        // An empty or unknown name leaves the ChartSettings default. Save omits TopRight, so
+        // TopRight must stay that default or charts saved with it will load differently.
         if (!string.IsNullOrEmpty(LegendPosition) &&
             Enum.TryParse<ChartLegendPosition>(LegendPosition, out var lp))
         {

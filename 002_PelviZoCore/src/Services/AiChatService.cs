@@ -95,7 +95,7 @@ public class AiChatService : IChatService, IDisposable
     /// <summary>
     /// Send tool results back to the API. Returns the next response (which may contain more tool calls or text).
     /// </summary>
-    public async Task<ChatResponse> SendToolResultsAsync(List<(string toolUseId, string result)> toolResults, string worksheetContext, CancellationToken ct = default)
+    public async Task<ChatResponse> SendToolResultsAsync(List<(string toolUseId, string resultJson)> toolResults, string worksheetContext, CancellationToken ct = default)
     {
         var resultBlocks = toolResults.Select(tr => (object)new
         {
@@ -103,7 +103,7 @@ public class AiChatService : IChatService, IDisposable
             // one assistant turn go back together in a single user message.
             type = "tool_result",
             tool_use_id = tr.toolUseId,
-            content = tr.result
+            content = tr.resultJson
         }).ToArray();
 
         // The results are added to history before the call, so if the call fails they stay there

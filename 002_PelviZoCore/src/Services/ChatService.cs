@@ -110,7 +110,7 @@ public class GeminiChatService : IChatService, IDisposable
 
     /// <summary>도구 실행 결과 전송</summary>
     public async Task<ChatResponse> SendToolResultsAsync(
-        List<(string toolCallId, string result)> toolResults,
+        List<(string toolUseId, string resultJson)> toolResults,
         string worksheetContext, CancellationToken ct = default)
     {
         // Each tool result becomes a functionResponse part keyed by name, because the call id
@@ -118,7 +118,7 @@ public class GeminiChatService : IChatService, IDisposable
         // one turn therefore share an id.
         var parts = toolResults.Select(tr => (object)new
         {
-            functionResponse = new { name = tr.toolCallId, response = new { result = tr.result } }
+            functionResponse = new { name = tr.toolUseId, response = new { result = tr.resultJson } }
         }).ToArray();
 
         // Tool results go back under the user role, right after the model turn that held the

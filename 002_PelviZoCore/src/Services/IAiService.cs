@@ -1,4 +1,3 @@
-using PelviZo.Core.Models;
 
 namespace PelviZo.Core.Services;
 

@@ -82,17 +82,17 @@ public class OllamaChatService : IChatService, IDisposable
     }
 
     public async Task<ChatResponse> SendToolResultsAsync(
-        List<(string ToolCallId, string ResultJson)> toolResults,
+        List<(string toolUseId, string resultJson)> toolResults,
         string? worksheetContext, CancellationToken ct = default)
     {
         foreach (var tr in toolResults)
         {
-            // Tool results are matched to calls by their order in the history, not by ToolCallId,
+            // Tool results are matched to calls by their order in the history, not by toolUseId,
             // so results must be passed in the same order the calls were returned.
             _messageHistory.Add(new
             {
                 role = "tool",
-                content = tr.ResultJson
+                content = tr.resultJson
             });
         }
 

@@ -146,7 +146,7 @@ namespace PelviZo.Core.Math.Elements
             var horizontalPadding = context.CurrentFontSize * HorizontalPaddingRatio;
             
             // 设置元素边界
-            Bounds = new PelviZo.Core.Math.RectF(position.X, position.Y, totalSize.X, totalSize.Y);
+            Bounds = new RectF(position.X, position.Y, totalSize.X, totalSize.Y);
             
             // 计算分子位置（水平居中）
             var numX = position.X + (totalSize.X - numSize.X) / 2;

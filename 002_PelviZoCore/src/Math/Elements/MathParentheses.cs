@@ -5,17 +5,6 @@ using System.Numerics;
 namespace PelviZo.Core.Math.Elements
 {
     /// <summary>
-    /// 最常见括号类型（圆括号、方括号、花括号、绝对值竖线）
-    /// </summary>
-    public enum BracketType
-    {
-        Round,      // ( )
-        Square,     // [ ]
-        Curly,      // { }
-        Absolute    // | | (绝对值，竖线)
-    }
-
-    /// <summary>
     /// 括号元素，支持圆括号、方括号、花括号、绝对值竖线
     /// </summary>
     public class MathParentheses : MathContainer
@@ -132,7 +121,7 @@ namespace PelviZo.Core.Math.Elements
             var horizontalPadding = context.CurrentFontSize * HorizontalPaddingRatio;
             
             // 设置元素边界
-            Bounds = new PelviZo.Core.Math.RectF(position.X, position.Y, totalSize.X, totalSize.Y);
+            Bounds = new RectF(position.X, position.Y, totalSize.X, totalSize.Y);
             
             // 渲染左括号
             RenderBracket(context, position, totalSize.Y, bracketWidth, lineThickness, true);

@@ -1,5 +1,4 @@
 using System.Numerics;
-using PelviZo.Core.Math.Renderer;
 
 namespace PelviZo.Core.Math.Elements;
 
