@@ -197,7 +197,7 @@ namespace PelviZo.Core.Drawing
 
         private static string TextFormula(TextShape s, string sv, string vn)
         {
-            return $"{vn} := DrawText({F(s.X)},{F(s.Y)},'{EscapeText(s.Content)}',{F(s.FontSize)},{sv})";
+            return $"{vn} := DrawText({F(s.X)},{F(s.Y)},{QuoteText(s.Content)},{F(s.FontSize)},{sv})";
         }
 
         private static List<string> PolygonFormulas(PolygonShape s, string sv, string vn)
@@ -248,12 +248,13 @@ namespace PelviZo.Core.Drawing
             return System.Math.Round(v, 2).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        /// <summary>转义文字中的单引号和反斜杠</summary>
-        private static string EscapeText(string text)
+        /// <summary>
+        /// Quotes the text. The tokenizer knows no escape sequences, so a text holding a single
+        /// quote is written in double quotes.
+        /// </summary>
+        private static string QuoteText(string text)
         {
-            // Backslashes are escaped first so the backslashes added for quotes are not doubled
-            // again.
-            return text.Replace("\\", "\\\\").Replace("'", "\\'");
+            return text.Contains('\'') ? "\"" + text + "\"" : "'" + text + "'";
         }
     }
 }

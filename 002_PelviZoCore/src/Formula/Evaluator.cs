@@ -300,6 +300,7 @@ public partial class Evaluator
         _objectArrays.Clear();
         _userFunctions.Clear();
         _functionUnits.Clear();
+        _variableUnits.Clear();
         _tokenCache.Clear();
         ShapeRegistry.Clear();
     }
@@ -1102,6 +1103,9 @@ public partial class Evaluator
         if (lowerName == "int")
             return ParseIntegralFunction();
 
+        if (lowerName == "lim")
+            return ParseLimitFunction();
+
         // Scalar functions only
         if (lowerName == "solve")
             return ParseSolveFunction();
@@ -1567,6 +1571,11 @@ public partial class Evaluator
         if (lowerName == "int")
         {
             return ParseIntegralFunction();
+        }
+
+        if (lowerName == "lim")
+        {
+            return ParseLimitFunction();
         }
 
         if (lowerName == "solve")
@@ -2052,6 +2061,122 @@ public partial class Evaluator
             if (hadVarValMatrix) _matrixVariables[varName] = prevIntMatrix!;
             // Then restore (clear) the scalar variable
             if (hadVarValScalar) _variables[varName] = prevIntScalar;
+            else _variables.Remove(varName);
+            _position = endPos;
+        }
+    }
+
+    /// <summary>
+    /// Takes a limit numerically: the body is evaluated ever closer to the approach value, from the
+    /// side a trailing + or - names, else from both sides, which must agree.
+    /// Syntax: lim(variable, approach[+|-], body)
+    /// </summary>
+    private double ParseLimitFunction()
+    {
+        Advance(); // consume (
+
+        if (Current.Type != TokenType.Identifier)
+            throw new FormulaException("lim: Expected variable name");
+        var varName = Advance().Value;
+
+        if (Current.Type != TokenType.Comma)
+            throw new FormulaException("lim: Expected ',' after variable name");
+        Advance(); // consume ,
+
+        // The approach runs to the next comma at depth 1. A + or - right before that comma names
+        // the side (x→a⁺, x→a⁻) and is left out when the approach value is parsed.
+        var approachStartPos = _position;
+        var depth = 1;
+        while (Current.Type != TokenType.EndOfInput)
+        {
+            if (Current.Type == TokenType.LParen || Current.Type == TokenType.LBracket) depth++;
+            else if (Current.Type == TokenType.RParen || Current.Type == TokenType.RBracket) depth--;
+            if (depth == 0 || (Current.Type == TokenType.Comma && depth == 1)) break;
+            Advance();
+        }
+        if (Current.Type != TokenType.Comma)
+            throw new FormulaException("lim: Expected ',' after approach value");
+        var commaPos = _position;
+        var sideType = _tokens[commaPos - 1].Type;
+        var side = commaPos - 1 <= approachStartPos ? 0
+            : sideType == TokenType.Plus ? 1 : sideType == TokenType.Minus ? -1 : 0;
+
+        // The approach is parsed from its own tokens, so the side sign is not read as an operator.
+        var outerTokens = _tokens;
+        _tokens = outerTokens.GetRange(approachStartPos, commaPos - approachStartPos - System.Math.Abs(side));
+        _tokens.Add(new Token(TokenType.EndOfInput, "", 0));
+        _position = 0;
+        double approach;
+        try
+        {
+            approach = ParseExpression();
+            if (Current.Type != TokenType.EndOfInput)
+                throw new FormulaException("lim: Unexpected token: " + Current.Value);
+        }
+        finally
+        {
+            _tokens = outerTokens;
+            _position = commaPos;
+        }
+        Advance(); // consume ,
+
+        // Skip body to find closing paren
+        var bodyStartPos = _position;
+        depth = 1;
+        while (depth > 0 && Current.Type != TokenType.EndOfInput)
+        {
+            if (Current.Type == TokenType.LParen) depth++;
+            else if (Current.Type == TokenType.RParen) depth--;
+            if (depth > 0) Advance();
+        }
+        if (Current.Type != TokenType.RParen)
+            throw new FormulaException("lim: Expected ')' at end");
+        Advance(); // consume )
+        var endPos = _position;
+
+        bool hadScalar = _variables.TryGetValue(varName, out var prevScalar);
+        bool hadMatrix = _matrixVariables.TryGetValue(varName, out var prevMatrix);
+        if (hadMatrix) _matrixVariables.Remove(varName);
+
+        // x steps to a ± 0.1, a ± 0.01, ... (scaled by |a| above 1), or out to ±10, ±100, ... for
+        // an infinite a. The estimate is the value where two steps agree best (further in, rounding
+        // takes over); values that only grow in size diverge to ±∞.
+        double OneSide(int s)
+        {
+            var infinite = double.IsInfinity(approach);
+            var values = new List<double>();
+            for (var k = 1; k <= (infinite ? 15 : 12); k++)
+            {
+                _variables[varName] = infinite
+                    ? System.Math.Sign(approach) * System.Math.Pow(10, k)
+                    : approach + s * System.Math.Pow(10, -k) * System.Math.Max(1, System.Math.Abs(approach));
+                _position = bodyStartPos;
+                values.Add(ParseExpression());
+            }
+            var best = 1;
+            for (var i = 2; i < values.Count; i++)
+                if (System.Math.Abs(values[i] - values[i - 1]) < System.Math.Abs(values[best] - values[best - 1])) best = i;
+            if (System.Math.Abs(values[best] - values[best - 1]) <= 1e-6 * System.Math.Max(1, System.Math.Abs(values[best])))
+                return values[best];
+            if (values.Zip(values.Skip(1)).All(p => System.Math.Abs(p.Second) > System.Math.Abs(p.First)))
+                return System.Math.Sign(values[^1]) * double.PositiveInfinity;
+            throw new FormulaException("lim: The limit does not converge");
+        }
+
+        try
+        {
+            if (side != 0 || double.IsInfinity(approach))
+                return OneSide(side);
+            var left = OneSide(-1);
+            var right = OneSide(1);
+            if (left == right || System.Math.Abs(left - right) <= 1e-6 * System.Math.Max(1, System.Math.Abs(left)))
+                return (left + right) / 2;
+            throw new FormulaException("lim: The left and right limits differ");
+        }
+        finally
+        {
+            if (hadMatrix) _matrixVariables[varName] = prevMatrix!;
+            if (hadScalar) _variables[varName] = prevScalar;
             else _variables.Remove(varName);
             _position = endPos;
         }

@@ -12,7 +12,7 @@ namespace PelviZo.Core.Services;
 public class AiChatService : IChatService, IDisposable
 {
     private readonly HttpClient _httpClient;
-    private const string ApiUrl = "https://api.anthropic.com/v1/messages";
+    private static string ApiUrl => Environment.GetEnvironmentVariable("PELVIZO_CLAUDE_API_URL") ?? "https://api.anthropic.com/v1/messages";
     private const string AnthropicVersion = "2023-06-01";
     private string _apiKey = "";
     private string _model = "claude-haiku-4-5-20251001";

@@ -58,7 +58,7 @@ internal class GeminiCandidate
 public class GeminiChatService : IChatService, IDisposable
 {
     private readonly HttpClient _httpClient;
-    private const string ApiBaseUrl = "https://generativelanguage.googleapis.com/v1beta/models";
+    private static string ApiBaseUrl => Environment.GetEnvironmentVariable("PELVIZO_GEMINI_API_URL") ?? "https://generativelanguage.googleapis.com/v1beta/models";
 
     private string _apiKey = "";
     private string _model = "gemini-2.5-flash"; // 무료 등급, 빠른 응답

@@ -12,7 +12,7 @@ namespace PelviZo.Core.Services;
 public class ClaudeAiService : IAiService, IAiCodeGenerationService, IDisposable
 {
     private readonly HttpClient _httpClient;
-    private const string ClaudeApiUrl = "https://api.anthropic.com/v1/messages";
+    private static string ClaudeApiUrl => Environment.GetEnvironmentVariable("PELVIZO_CLAUDE_API_URL") ?? "https://api.anthropic.com/v1/messages";
     private const string AnthropicVersion = "2023-06-01";
 
     public string ServiceName => "Claude";

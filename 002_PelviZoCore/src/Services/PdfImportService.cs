@@ -346,6 +346,7 @@ public class PdfImportService
             var mathElement = _latexParser.Parse(latex);
             if (region.MathEditor != null)
             {
+                region.MathEditor.Root.Clear();
                 if (mathElement is MathRow latexRow)
                 {
                     foreach (var child in latexRow.Children)

@@ -294,6 +294,9 @@ except Exception as _e:
             var doc = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(lastLine);
             if (doc == null)
                 return new PythonExecutionResult { Success = false, ErrorMessage = "JSON 파싱 실패" };
+            // The wrapper reports an exception in the user code as {"__error__": message}.
+            if (doc.TryGetValue("__error__", out var error))
+                return new PythonExecutionResult { Success = false, ErrorMessage = error.GetString() };
 
             var result = new PythonExecutionResult { Success = true };
             foreach (var kvp in doc)

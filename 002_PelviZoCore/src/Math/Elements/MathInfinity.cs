@@ -44,8 +44,8 @@ public class MathInfinity : MathAtom
 
     public override string ToExpression()
     {
-        // The plain expression uses the word "inf" rather than the symbol.
-        return IsNegative ? "-inf" : "inf";
+        // The plain expression uses the Evaluator's constant INF rather than the symbol.
+        return IsNegative ? "-INF" : "INF";
     }
 
     public override string ToDisplayText()

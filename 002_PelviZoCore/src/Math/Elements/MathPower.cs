@@ -201,6 +201,9 @@ public class MathPower : MathContainer
     {
         var baseExp = _base.ToLatex();
         var expExp = _exponent.ToLatex();
+        // Bracketed as in ToExpression, so a row base a-1 gives \left(a - 1\right)^{2}, not a - 1^{2}.
+        if (_base is MathRow || _base is MathFraction)
+            baseExp = $@"\left({baseExp}\right)";
         
         if (_subscript != null)
         {

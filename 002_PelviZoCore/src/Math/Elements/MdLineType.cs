@@ -64,4 +64,9 @@ public enum MdStyle
     Small40,        // S40(text) — 4pt mini font
     Subscript,      // ₍text₎ or V({text})
     Superscript,    // ^(text) or C^({text})
+    Heading,        // heading text, drawn bold in tables
+    LatexInline,    // inline LaTeX, drawn bold in tables
+    SuperSuperLevel3, // third-level superscript, drawn at 0.4 size in tables
+    InlineMathSub,  // subscript split off by TableRenderer
+    InlineMathSuper, // superscript split off by TableRenderer
 }

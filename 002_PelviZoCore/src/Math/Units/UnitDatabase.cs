@@ -33,7 +33,7 @@ public static class UnitDatabase
         EnsureInitialized();
         if (string.IsNullOrEmpty(prefix)) return new List<UnitDefinition>();
         return _units.Where(u => u.Symbol.StartsWith(prefix, StringComparison.Ordinal))
-                     .OrderBy(u => u.Symbol.Length).ThenBy(u => u.Symbol)
+                     .OrderBy(u => u.Symbol.Length).ThenBy(u => u.Symbol, StringComparer.Ordinal)
                      .ToList();
     }
 
