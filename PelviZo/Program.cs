@@ -14,15 +14,15 @@ using PelviZo.Core.Serialization;
 namespace PelviZo;
 
 /// <summary>
-/// The program's start: `PelviZo [file]` opens one window that loads the worksheet, calculates it
-/// and renders its pages and regions.
+/// The program's start: `PelviZo [file] [case name]` opens one window that loads the worksheet (or
+/// the named control-sheet case of it), calculates it and renders its pages and regions.
 /// </summary>
 public static class Program
 {
     [STAThread]
     public static void Main(string[] args)
     {
-        new Application().Run(new MainWindow(args.FirstOrDefault()));
+        new Application().Run(new MainWindow(args.FirstOrDefault(), args.ElementAtOrDefault(1)));
     }
 }
 
@@ -32,11 +32,14 @@ public class MainWindow : Window
     private readonly CanvasEngine _canvas;
     private readonly WorksheetCalculator _calculator = new();
     private readonly string? _filePath;
+    private readonly string? _caseName;
     private Worksheet _worksheet = new();
+    private ProjectData? _project;
 
-    public MainWindow(string? filePath)
+    public MainWindow(string? filePath, string? caseName)
     {
         _filePath = filePath;
+        _caseName = caseName;
         Title = "PelviZo" + (filePath != null ? " - " + Path.GetFileName(filePath) : "");
         Width = 1200;
         Height = 900;
@@ -53,37 +56,55 @@ public class MainWindow : Window
         {
             var extension = Path.GetExtension(_filePath).ToLowerInvariant();
             if (extension == ".dhproj")
-                _worksheet = (await ProjectService.LoadAsync(_filePath)).BaseWorksheet;
+                _worksheet = (_project = await ProjectService.LoadAsync(_filePath)).BaseWorksheet;
             else if (extension == ".css")
                 _worksheet = (await DocumentService.LoadWithVerificationAsync(_filePath)).Worksheet;
             else
                 _worksheet = DocumentService.Load(_filePath);
         }
-        await _calculator.CalculateAsync(_worksheet);
-        RenderWorksheet();
+        // A case is the case worksheet a project stores under that name, or the case calculated
+        // from the worksheet's control sheet.
+        var shown = _worksheet;
+        var projectCase = _project?.Metadata.Cases.FindIndex(c => c.Name == _caseName) ?? -1;
+        var controlSheet = _worksheet.ControlSheetSettings;
+        if (_caseName != null && _project == null && controlSheet?.Cases.Find(c => c.Name == _caseName) is { } controlCase)
+            shown = await _calculator.CalculateCaseAsync(controlSheet, controlCase);
+        else
+        {
+            if (projectCase >= 0)
+                shown = _project!.CaseWorksheets[projectCase];
+            else if (_caseName != null)
+                MessageBox.Show(this, $"No case is named '{_caseName}'; the worksheet itself is shown.", "PelviZo");
+            await _calculator.CalculateAsync(shown);
+        }
+        RenderWorksheet(shown);
     }
 
-    private void RenderWorksheet()
+    private void RenderWorksheet(Worksheet worksheet)
     {
         var mathRenderer = _canvas.MathRenderer!;
         var evaluator = _calculator.Evaluator;
 
-        var pageRenderer = new PageRenderer(_sceneView, new PageLayout(_worksheet.PageSettings)) { WorksheetName = _worksheet.Name };
+        var layout = new PageLayout(worksheet.PageSettings);
+        layout.RecalculatePageCount(worksheet.Regions);
+        var pageRenderer = new PageRenderer(_sceneView, layout) { WorksheetName = worksheet.Name };
         pageRenderer.SetMathRenderer(mathRenderer);
         pageRenderer.RenderPages();
         pageRenderer.RenderHeaderFooter();
-        pageRenderer.RenderSectionBreaks(_worksheet.SectionBreaks, _worksheet.SectionNames);
+        pageRenderer.RenderSectionBreaks(worksheet.SectionBreaks, worksheet.SectionNames);
 
         var tableRenderer = new TableRenderer(mathRenderer, evaluator);
-        var fontSize = (float)_worksheet.PageSettings.FontSize;
+        var fontSize = (float)worksheet.PageSettings.FontSize;
+        var collapsed = worksheet.GetCollapsedRegionIds();
+        var regions = worksheet.Regions.Where(r => !collapsed.Contains(r.Id)).ToList();
         mathRenderer.BeginRender();
-        foreach (var region in _worksheet.Regions)
+        foreach (var region in regions)
         {
             switch (region.Type)
             {
                 case RegionType.Math:
                 case RegionType.Text:
-                    RenderFormulaRegion(mathRenderer, region, fontSize);
+                    RenderFormulaRegion(mathRenderer, region, fontSize, worksheet.PageSettings);
                     break;
                 case RegionType.Image when region.ImageData != null:
                     mathRenderer.RenderImageRegion(region.Id, (float)region.X, (float)region.Y, (float)region.Width,
@@ -94,29 +115,34 @@ public class MainWindow : Window
                     break;
             }
         }
-        foreach (var section in _worksheet.AreaSections)
+        foreach (var section in worksheet.AreaSections)
             mathRenderer.RenderAreaSection(section);
         mathRenderer.EndRender();
 
-        new ChartRenderer(_sceneView).RenderAll(_worksheet.Regions.Where(r => r.Type == RegionType.Chart).ToList());
-        new GraphRenderer(_sceneView).RenderMultiple(_worksheet.Regions.Where(r => r.Type == RegionType.Graph).ToList(),
+        new ChartRenderer(_sceneView).RenderAll(regions.Where(r => r.Type == RegionType.Chart).ToList());
+        new GraphRenderer(_sceneView).RenderMultiple(regions.Where(r => r.Type == RegionType.Graph).ToList(),
             region => evaluator.GetShapesForGraph(region.GraphSettings?.GraphName));
 
-        _canvas.ResetViewForPage(_worksheet.PageSettings);
+        _canvas.ResetViewForPage(worksheet.PageSettings);
         _canvas.Render();
     }
 
     /// <summary>
-    /// A region's formula tree, or the tree of its text when it has none, followed by its result.
+    /// A region's formula tree, or without one its text (a text region) or the tree of its
+    /// formula, on its background and followed by its result, in its colour or the page's.
     /// </summary>
-    private static void RenderFormulaRegion(MathRenderer mathRenderer, Region region, float fontSize)
+    private static void RenderFormulaRegion(MathRenderer mathRenderer, Region region, float fontSize, PageSettings page)
     {
-        var color = region.TextColor ?? MathColor.Black;
+        var color = region.TextColor ?? (region.Type == RegionType.Text ? page.DefaultTextColor : page.DefaultFormulaColor);
         var position = new Vector2((float)region.X, (float)region.Y);
         mathRenderer.BeginRegion(region.Id);
-        var element = region.MathEditor?.Root ?? new ExpressionToMathConverter().Convert(region.Content);
+        if (region.BackgroundColor is { } bg)
+            mathRenderer.RenderBackground((float)region.X, (float)region.Y, (float)region.Width, (float)region.Height, bg.R, bg.G, bg.B, bg.A);
+        var element = region.MathEditor?.Root
+            ?? (region.Type == RegionType.Text ? new MathString(region.Content) : new ExpressionToMathConverter().Convert(region.Content));
         mathRenderer.RenderMathElement(element, position, fontSize, color);
-        var formulaWidth = element.Measure(new MathRenderContext { Renderer = mathRenderer, BaseFontSize = fontSize, CurrentFontSize = fontSize }).X;
+        // Measured with the settings MathRenderer.RenderMathElement draws with.
+        var formulaWidth = element.Measure(new MathRenderContext { Renderer = mathRenderer, BaseFontSize = fontSize, CurrentFontSize = fontSize, NestedFontRatio = 0.8f }).X;
         // The result is the tail of the display text: the value after an evaluation's last " = ",
         // or the error note.
         var display = region.GetDisplayText();
@@ -127,9 +153,15 @@ public class MainWindow : Window
         mathRenderer.EndRegion();
     }
 
-    private void OnKeyDown(object sender, KeyEventArgs e)
+    private async void OnKeyDown(object sender, KeyEventArgs e)
     {
+        // A project is saved whole, with its control and case worksheets.
         if (e.Key == Key.S && Keyboard.Modifiers == ModifierKeys.Control && _filePath != null)
-            DocumentService.Save(_worksheet, _filePath);
+        {
+            if (_project != null)
+                await ProjectService.SaveAsync(_project, _filePath);
+            else
+                DocumentService.Save(_worksheet, _filePath);
+        }
     }
 }

@@ -289,7 +289,7 @@ public class CanvasEngine
     /// <summary>
     /// Renders a preview by moving the camera and resizing the view, then puts both back in the
     /// finally block, so the caller's view is restored even if rendering throws. The size is 20% of
-    /// the page at the given dpi, with page sizes taken as millimetres: a 210 x 297 page at 150 dpi
+    /// the page at the given dpi, with page sizes converted from points to millimetres: a 210 x 297 mm page at 150 dpi
     /// gives 42 x 59.4 mm, which is 248 x 350 px.
     /// </summary>
     public WriteableBitmap RenderPageToBitmap(PageLayout pageLayout, int pageIndex, int dpi = 150)
@@ -306,8 +306,9 @@ public class CanvasEngine
         
         try
         {
-            var thumbnailWidthMm = pageWidth * 0.2;
-            var thumbnailHeightMm = pageHeight * 0.2;
+            // Page sizes are in points, 5 to the millimetre.
+            var thumbnailWidthMm = pageWidth / 5 * 0.2;
+            var thumbnailHeightMm = pageHeight / 5 * 0.2;
             
             var thumbnailWidthPx = (int)(thumbnailWidthMm / 25.4 * dpi);
             var thumbnailHeightPx = (int)(thumbnailHeightMm / 25.4 * dpi);

@@ -193,4 +193,27 @@ public class WorksheetCalculatorTests
         Assert.Contains("f(x) = x^2 + 1", text);
         Assert.Contains("Math: 2", text);
     }
+
+    [Fact]
+    public async Task ACaseOfAControlSheetIsItsBaseWorksheetWithTheCaseValues()
+    {
+        var ws = new Worksheet();
+        Add(ws, "b := 2", "m");
+        Add(ws, "c := b*3 =", tree: true);
+        var sheet = new ControlSheetSettings
+        {
+            BaseWorksheetJson = Serialization.DocumentService.Serialize(ws),
+            ControlledVariables = [new() { VariableName = "b", Unit = "mm" }],
+            Cases = [new() { Name = "A", Values = { ["b"] = "5000" } }, new() { Name = "B", Values = { ["b"] = "" } }],
+        };
+        var calc = new WorksheetCalculator();
+
+        var a = await calc.CalculateCaseAsync(sheet, sheet.Cases[0]);
+        Assert.Equal((5.0, 15.0), (calc.Evaluator.GetVariable("b"), (double)a.Regions[1].Value!));
+        Assert.Equal("b := 5000×mm", a.Regions[0].GetDisplayText());
+        var b = await calc.CalculateCaseAsync(sheet, sheet.Cases[1]);
+        Assert.Equal(6.0, (double)b.Regions[1].Value!);
+        await calc.CalculateAsync(sheet.CloneBaseWorksheet());
+        Assert.Equal(6.0, calc.Evaluator.GetVariable("c"));
+    }
 }

@@ -4,6 +4,7 @@ using PelviZo.Core.Drawing;
 using PelviZo.Core.Formula;
 using PelviZo.Core.Math.Elements;
 using PelviZo.Core.Math.Units;
+using PelviZo.Core.Parsing;
 using PelviZo.Core.Services;
 
 namespace PelviZo.Core.Math.Engine;
@@ -55,6 +56,40 @@ public class WorksheetCalculator
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Calculates one case of a control sheet: its base worksheet, where the region that defines
+    /// each controlled variable takes the case's value, written in the variable's unit as the
+    /// editor writes it. An empty value keeps the base definition. Returns that worksheet.
+    /// </summary>
+    public async Task<Worksheet> CalculateCaseAsync(ControlSheetSettings controlSheet, CaseDefinition @case)
+    {
+        var worksheet = controlSheet.CloneBaseWorksheet();
+        foreach (var variable in controlSheet.ControlledVariables)
+        {
+            if (!@case.Values.TryGetValue(variable.VariableName, out var value) || string.IsNullOrWhiteSpace(value))
+                continue;
+            var region = worksheet.Regions.Where(r => r.Type == RegionType.Math).OrderBy(r => r.Y).ThenBy(r => r.X)
+                .FirstOrDefault(r => { r.ParseContent(); return r.IsDefinition && r.VariableName == variable.VariableName; });
+            if (region == null)
+                continue;
+            region.MathEditor = null;
+            region.Content = "";
+            region.InitializeMathEditor();
+            var root = region.MathEditor!.Root;
+            root.Clear();
+            foreach (var child in ((MathRow)new ExpressionToMathConverter().Convert($"{variable.VariableName} := {value}")).Children)
+                root.Add(child.Clone());
+            if (!string.IsNullOrEmpty(variable.Unit))
+            {
+                root.Add(new MathOperator("*"));
+                root.Add(new MathUnit(variable.Unit));
+            }
+            region.Content = region.MathEditor.ToExpression();
+        }
+        await CalculateAsync(worksheet);
+        return worksheet;
     }
 
     private void CalculateMath(Region region)
