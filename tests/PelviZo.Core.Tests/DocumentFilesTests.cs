@@ -1,5 +1,7 @@
 using System.IO.Compression;
+using System.Text.Json;
 using PelviZo.Core.Document;
+using PelviZo.Core.Math.Elements;
 using PelviZo.Core.Serialization;
 
 namespace PelviZo.Core.Tests;
@@ -44,6 +46,41 @@ public sealed class DocumentFilesTests : IDisposable
         // An ordinary save carries no signature.
         await DocumentService.SaveAsync(ws, path);
         Assert.False((await DocumentService.LoadWithVerificationAsync(path)).IsVerifiedSample);
+    }
+
+    [Fact]
+    public async Task SignedSampleKeepsPageFormulaKindsSeriesTypeAndExpandedPythonRegion()
+    {
+        var ws = new Worksheet { Name = "Kept" };
+        ws.PageSettings.PaperSize = PaperSize.Custom;
+        (ws.PageSettings.CustomWidthMm, ws.PageSettings.CustomHeightMm) = (500, 350);
+        (ws.PageSettings.Header, ws.PageSettings.Footer) = (new(), new());
+        var math = ws.AddRegion(50, 100);
+        math.InitializeMathEditor();
+        math.MathEditor!.Root.Clear();
+        math.MathEditor.Root.Add(new MathLimit { Direction = LimitDirection.Right });
+        math.MathEditor.Root.Add(new MathIntegral { Type = IntegralType.Double });
+        math.MathEditor.Root.Add(new MathMatrix { BracketType = MatrixBracketType.Round });
+        ws.AddRegion(50, 200, RegionType.Chart).ChartSettings = new ChartSettings { Series = { new ChartSeries { SeriesType = ChartSeriesType.Scatter } } };
+        ws.AddRegion(50, 300, RegionType.PythonCode).PythonCodeSettings = new PythonCodeSettings { IsCollapsed = false };
+        var path = Path.Combine(_dir, "kept.css");
+        await DocumentService.SaveAsSampleAsync(ws, path);
+
+        // Modified is written in universal time, so re-serialising it to verify gives the same
+        // text in any time zone.
+        using (var json = JsonDocument.Parse(await File.ReadAllTextAsync(path)))
+            Assert.Equal(DateTimeKind.Utc, json.RootElement.GetProperty("modified").GetDateTime().Kind);
+        var loaded = await DocumentService.LoadWithVerificationAsync(path);
+        Assert.True(loaded.IsVerifiedSample);
+        var page = loaded.Worksheet.PageSettings;
+        Assert.Equal((500, 350), (page.CustomWidthMm, page.CustomHeightMm));
+        Assert.True(page.Header.IsEmpty && page.Footer.IsEmpty);
+        var formula = loaded.Worksheet.Regions[0].MathEditor!.Root.Children;
+        Assert.Equal(LimitDirection.Right, Assert.IsType<MathLimit>(formula[0]).Direction);
+        Assert.Equal(IntegralType.Double, Assert.IsType<MathIntegral>(formula[1]).Type);
+        Assert.Equal(MatrixBracketType.Round, Assert.IsType<MathMatrix>(formula[2]).BracketType);
+        Assert.Equal(ChartSeriesType.Scatter, loaded.Worksheet.Regions[1].ChartSettings!.Series.Single().SeriesType);
+        Assert.False(loaded.Worksheet.Regions[2].PythonCodeSettings!.IsCollapsed);
     }
 
     [Fact]

@@ -156,7 +156,7 @@ public class WorksheetDto
         var dto = new WorksheetDto
         {
             Name = worksheet.Name,
-            Modified = DateTime.Now,
+            Modified = DateTime.UtcNow,
             PageSettings = PageSettingsDto.FromPageSettings(worksheet.PageSettings),
             Regions = worksheet.Regions.Select(RegionDto.FromRegion).ToList()
         };
@@ -315,6 +315,8 @@ public class PageSettingsDto
     public float[]? DefaultFormulaColor { get; set; }
     public HeaderFooterContentDto? Header { get; set; }
     public HeaderFooterContentDto? Footer { get; set; }
+    public double? CustomWidthMm { get; set; }
+    public double? CustomHeightMm { get; set; }
 
     public static PageSettingsDto FromPageSettings(PageSettings settings)
     {
@@ -331,7 +333,9 @@ public class PageSettingsDto
             FontSize = settings.FontSize,
             PageGap = settings.PageGap,
             NumberFormat = settings.NumberFormat.ToString(),
-            DecimalPlaces = settings.DecimalPlaces
+            DecimalPlaces = settings.DecimalPlaces,
+            CustomWidthMm = settings.CustomWidthMm,
+            CustomHeightMm = settings.CustomHeightMm
         };
         var defaultColor = MathColor.Black;
         // The colour is written only when it differs from black by at least 0.001 in some channel.
@@ -341,11 +345,11 @@ public class PageSettingsDto
             dto.DefaultTextColor = new[] { settings.DefaultTextColor.R, settings.DefaultTextColor.G, settings.DefaultTextColor.B, settings.DefaultTextColor.A };
         if (!ColorsEqual(settings.DefaultFormulaColor, defaultColor))
             dto.DefaultFormulaColor = new[] { settings.DefaultFormulaColor.R, settings.DefaultFormulaColor.G, settings.DefaultFormulaColor.B, settings.DefaultFormulaColor.A };
-        // Header and footer are saved only when they have content. On load, an absent header or
-        // footer leaves the PageSettings default.
-        if (settings.Header != null && !settings.Header.IsEmpty)
+        // Header and footer are saved even when empty, so a cleared one stays cleared. On load, an
+        // absent header or footer leaves the PageSettings default.
+        if (settings.Header != null)
             dto.Header = HeaderFooterContentDto.FromContent(settings.Header);
-        if (settings.Footer != null && !settings.Footer.IsEmpty)
+        if (settings.Footer != null)
             dto.Footer = HeaderFooterContentDto.FromContent(settings.Footer);
         return dto;
     }
@@ -365,7 +369,9 @@ public class PageSettingsDto
             FontSize = FontSize,
             PageGap = PageGap,
             NumberFormat = Enum.TryParse<NumberFormatMode>(NumberFormat, out var nf) ? nf : NumberFormatMode.Auto,
-            DecimalPlaces = DecimalPlaces
+            DecimalPlaces = DecimalPlaces,
+            CustomWidthMm = CustomWidthMm ?? 210,
+            CustomHeightMm = CustomHeightMm ?? 297
         };
         // Arrays that are not exactly four entries (R, G, B, A) are ignored and the default colour
         // is kept.

@@ -42,6 +42,8 @@ public class MathElementDto
     public MathElementDto? Integrand { get; set; }
     public MathElementDto? Variable { get; set; }
     public MathElementDto? Approach { get; set; }
+    public string? Direction { get; set; }
+    public string? IntegralType { get; set; }
     public int? Rows { get; set; }
     public int? Columns { get; set; }
     public List<List<MathElementDto>>? Cells { get; set; }
@@ -141,15 +143,18 @@ public class MathElementDto
                 dto.Variable = FromElement(integ.Variable);
                 if (integ.LowerBound != null) dto.LowerBound = FromElement(integ.LowerBound);
                 if (integ.UpperBound != null) dto.UpperBound = FromElement(integ.UpperBound);
+                if (integ.Type != PelviZo.Core.Math.Elements.IntegralType.Single) dto.IntegralType = integ.Type.ToString();
                 break;
             case MathLimit lim:
                 dto.Variable = FromElement(lim.Variable);
                 dto.Approach = FromElement(lim.Approach);
                 dto.Body = FromElement(lim.Body);
+                if (lim.Direction != LimitDirection.Both) dto.Direction = lim.Direction.ToString();
                 break;
             case MathMatrix mat:
                 dto.Rows = mat.Rows;
                 dto.Columns = mat.Columns;
+                if (mat.BracketType != MatrixBracketType.Square) dto.BracketType = mat.BracketType.ToString();
                 // Cells are stored row-major as Rows lists of Columns entries each, e.g. a 2x3
                 // matrix gives two lists of three cells.
                 dto.Cells = [];
@@ -306,13 +311,15 @@ public class MathElementDto
         if (Variable != null) i.Variable = Variable.ToElement();
         if (LowerBound != null) i.LowerBound = LowerBound.ToElement();
         if (UpperBound != null) i.UpperBound = UpperBound.ToElement();
+        if (Enum.TryParse<IntegralType>(IntegralType, out var kind)) i.Type = kind;
         return i;
     }
 
     private MathLimit CreateLimit() => new(
         Variable?.ToElement() ?? new MathPlaceholder(),
         Approach?.ToElement() ?? new MathPlaceholder(),
-        Body?.ToElement() ?? new MathPlaceholder());
+        Body?.ToElement() ?? new MathPlaceholder())
+    { Direction = Enum.TryParse<LimitDirection>(Direction, out var d) ? d : LimitDirection.Both };
 
     private MathMatrix CreateMatrix()
     {
@@ -320,6 +327,7 @@ public class MathElementDto
         // missing cells keep whatever the new matrix starts with.
         int r = Rows ?? 2, c = Columns ?? 2;
         var mat = new MathMatrix(r, c);
+        if (Enum.TryParse<MatrixBracketType>(BracketType, out var bt)) mat.BracketType = bt;
         if (Cells != null)
             for (int i = 0; i < System.Math.Min(r, Cells.Count); i++)
                 for (int j = 0; j < System.Math.Min(c, Cells[i].Count); j++)
