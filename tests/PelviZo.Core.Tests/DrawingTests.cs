@@ -127,10 +127,12 @@ public class DrawingTests
             new ArrowShape { X1 = 1, X2 = 9, Y2 = 3 },
             new DimShape { X2 = 10 },   // dimensions are left out
         };
+        // Placed shapes are written where they were placed.
+        foreach (var shape in shapes) shape.Translate(5, -5);
 
         var lines = SvgFormulaGenerator.Generate(shapes);
         Assert.Equal(["s1 := Style(black,1)", "s2 := Style(red,2,'#123456',0.5)", ""], lines.Take(3));
-        Assert.Contains("pgon1p := [[0,0],[4,0],[4,3]]", lines);
+        Assert.Contains("pgon1p := [[5,-5],[9,-5],[9,-2]]", lines);
 
         var ev = new Evaluator();
         var back = new List<DrawingShape>();

@@ -139,7 +139,7 @@ public class DxfImporterTests
          40
         3.0
           1
-        {\H2;Span}\PL=5
+        {\H2;Span}\P\LL\l=5 \Omax\o \H2;kN
           0
         ENDSEC
           0
@@ -177,7 +177,7 @@ public class DxfImporterTests
             var text = Assert.IsType<TextShape>(shapes[5]);
             Assert.Equal((1, 2, "Beam A", 2.5, "black"), (text.X, text.Y, text.Content, text.FontSize, text.Style.LineColor));
             var mtext = Assert.IsType<TextShape>(shapes[6]);
-            Assert.Equal((3, 4, "Span L=5", 3.0), (mtext.X, mtext.Y, mtext.Content, mtext.FontSize));
+            Assert.Equal((3, 4, "Span L=5 max kN", 3.0), (mtext.X, mtext.Y, mtext.Content, mtext.FontSize));
         }
         finally { File.Delete(path); }
     }

@@ -33,6 +33,11 @@ public class PythonExecutionTests
         Assert.Equal("ok", ((JsonElement)r.OutputValues["label"]).GetString());
         Assert.Equal(JsonValueKind.Null, ((JsonElement)r.OutputValues["missing"]).ValueKind);
         Assert.StartsWith("log line", r.Stdout);
+
+        // The code's own names are seen inside its generators and functions.
+        var own = await Service().ExecuteAsync("k = 2\ns = sum(x * k for x in v)\ndef f(): return s + k\nt = f()", new() { ["v"] = new[] { 1.5, 2.5 } }, ["s", "t"]);
+        Assert.True(own.Success, own.ErrorMessage);
+        Assert.Equal((8.0, 10.0), (((JsonElement)own.OutputValues["s"]).GetDouble(), ((JsonElement)own.OutputValues["t"]).GetDouble()));
     }
 
     [Fact]

@@ -295,12 +295,13 @@ public static class DxfImporter
             if (i < s.Length - 1 && s[i] == '\\')
             {
                 char next = s[i + 1];
-                if (next == 'H' || next == 'W' || next == 'A' || next == 'T' || next == 'Q' || next == 'O' || next == 'L' || next == 'o' || next == 'l')
+                // Overline and underline on/off switches \O \o \L \l have no ';'.
+                if (next == 'O' || next == 'L' || next == 'o' || next == 'l') { i += 2; continue; }
+                if (next == 'H' || next == 'W' || next == 'A' || next == 'T' || next == 'Q')
                 {
                     // Skip formatting code: \H..; \W..; \A..; \T..; \Q..; etc.
                     int close = s.IndexOf(';', i + 2);
-                    // A code without a terminating ';' is kept as literal text. Lower-case o and l
-                    // are skipped the same way as the codes that end in ';'.
+                    // A code without a terminating ';' is kept as literal text.
                     if (close > 0) { i = close + 1; continue; }
                 }
             }

@@ -172,32 +172,32 @@ namespace PelviZo.Core.Drawing
 
         private static string LineFormula(LineShape s, string sv, string vn)
         {
-            return $"{vn} := DrawLine({F(s.X1)},{F(s.Y1)},{F(s.X2)},{F(s.Y2)},{sv})";
+            return $"{vn} := DrawLine({F(s.X1 + s.OffsetX)},{F(s.Y1 + s.OffsetY)},{F(s.X2 + s.OffsetX)},{F(s.Y2 + s.OffsetY)},{sv})";
         }
 
         private static string RectFormula(RectShape s, string sv, string vn)
         {
-            return $"{vn} := DrawRect({F(s.X)},{F(s.Y)},{F(s.Width)},{F(s.Height)},{sv})";
+            return $"{vn} := DrawRect({F(s.X + s.OffsetX)},{F(s.Y + s.OffsetY)},{F(s.Width)},{F(s.Height)},{sv})";
         }
 
         private static string CircleFormula(CircleShape s, string sv, string vn)
         {
-            return $"{vn} := DrawCircle({F(s.CX)},{F(s.CY)},{F(s.Radius)},{sv})";
+            return $"{vn} := DrawCircle({F(s.CX + s.OffsetX)},{F(s.CY + s.OffsetY)},{F(s.Radius)},{sv})";
         }
 
         private static string ArcFormula(ArcShape s, string sv, string vn)
         {
-            return $"{vn} := DrawArc({F(s.CX)},{F(s.CY)},{F(s.Radius)},{F(s.StartAngle)},{F(s.EndAngle)},{sv})";
+            return $"{vn} := DrawArc({F(s.CX + s.OffsetX)},{F(s.CY + s.OffsetY)},{F(s.Radius)},{F(s.StartAngle)},{F(s.EndAngle)},{sv})";
         }
 
         private static string ArrowFormula(ArrowShape s, string sv, string vn)
         {
-            return $"{vn} := DrawArrow({F(s.X1)},{F(s.Y1)},{F(s.X2)},{F(s.Y2)},{sv})";
+            return $"{vn} := DrawArrow({F(s.X1 + s.OffsetX)},{F(s.Y1 + s.OffsetY)},{F(s.X2 + s.OffsetX)},{F(s.Y2 + s.OffsetY)},{sv})";
         }
 
         private static string TextFormula(TextShape s, string sv, string vn)
         {
-            return $"{vn} := DrawText({F(s.X)},{F(s.Y)},{QuoteText(s.Content)},{F(s.FontSize)},{sv})";
+            return $"{vn} := DrawText({F(s.X + s.OffsetX)},{F(s.Y + s.OffsetY)},{QuoteText(s.Content)},{F(s.FontSize)},{sv})";
         }
 
         private static List<string> PolygonFormulas(PolygonShape s, string sv, string vn)
@@ -206,7 +206,7 @@ namespace PelviZo.Core.Drawing
             // pgon1 := DrawPolygon call that uses it.
             var pVar = vn + "p";
             var lines = new List<string>();
-            lines.Add($"{pVar} := " + MatrixLiteral(s.Points));
+            lines.Add($"{pVar} := " + MatrixLiteral(s.Points, s.OffsetX, s.OffsetY));
             lines.Add($"{vn} := DrawPolygon({pVar},{sv})");
             return lines;
         }
@@ -215,15 +215,15 @@ namespace PelviZo.Core.Drawing
         {
             var pVar = vn + "p";
             var lines = new List<string>();
-            lines.Add($"{pVar} := " + MatrixLiteral(s.Points));
+            lines.Add($"{pVar} := " + MatrixLiteral(s.Points, s.OffsetX, s.OffsetY));
             lines.Add($"{vn} := DrawPolyline({pVar},{sv})");
             return lines;
         }
 
-        private static string MatrixLiteral(List<(double x, double y)> points)
+        private static string MatrixLiteral(List<(double x, double y)> points, double dx, double dy)
         {
             // Output looks like [[0,0],[3,0],[3,4]].
-            var inner = points.Select(p => $"[{F(p.x)},{F(p.y)}]");
+            var inner = points.Select(p => $"[{F(p.x + dx)},{F(p.y + dy)}]");
             return "[" + string.Join(",", inner) + "]";
         }
 

@@ -223,7 +223,7 @@ except ImportError:
 _input_line = sys.stdin.readline()
 _input = json.loads(_input_line) if _input_line.strip() else {{}}
 
-# 입력 변수를 로컬 스코프에 주입
+# Input variables, joined to the globals below
 _locals = {{}}
 for _k, _v in _input.items():
     if isinstance(_v, list) and _has_numpy:
@@ -237,9 +237,11 @@ if _has_numpy:
     _globals['np'] = np
     _globals['numpy'] = np
 _globals['math'] = __import__('math')
+# One namespace, so the code's functions and generators see its own names
+_globals.update(_locals)
 
 try:
-    exec(""""""{userCode}"""""", _globals, _locals)
+    exec(""""""{userCode}"""""", _globals)
 except Exception as _e:
     import traceback
     print(json.dumps({{'__error__': str(_e), '__traceback__': traceback.format_exc()}}))
@@ -248,7 +250,7 @@ except Exception as _e:
 # 출력 변수 수집
 _output = {{}}
 for _name in {outputNamesStr}:
-    _val = _locals.get(_name)
+    _val = _globals.get(_name)
     if _val is None:
         _output[_name] = None
     elif _has_numpy and isinstance(_val, np.ndarray):
@@ -267,7 +269,7 @@ for _name in {outputNamesStr}:
         _output[_name] = str(_val)
 
 try:
-    print(json.dumps(_output))
+    print(json.dumps(_output, default=lambda _o: _o.tolist() if hasattr(_o, 'tolist') else json.JSONEncoder().default(_o)))
 except Exception as _e:
     print(json.dumps({{'__error__': f'JSON serialization failed: {{_e}}'}}))
     sys.exit(0)
