@@ -1,7 +1,9 @@
 // Stands in for the AI HTTP APIs the PelviZo services call (no AI model can be had here):
 // Claude's POST .../v1/messages, Gemini's POST .../models/{model}:generateContent and Ollama's
 // non-streaming POST /api/chat, on 127.0.0.1. It reads each request and answers in that API's own
-// JSON shape, the reply text being the text of the request's last user message (an echo).
+// JSON shape, the reply text being the text of the request's last user message (an echo). When
+// that message is a tool request such as {"tool": "add_regions", "input": {...}}, the reply is that
+// tool call instead, in the API's own shape.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -65,23 +67,31 @@ public class AiServer : IDisposable
         {
             // Claude: content is a string or a list of blocks, of which the text blocks count.
             var text = TextOf(LastWithRole(request["messages"]!, "user")["content"]!, "text");
+            var call = ToolRequest(text);
             return new JsonObject
             {
                 ["id"] = "msg_" + Guid.NewGuid().ToString("N"), ["type"] = "message", ["role"] = "assistant",
                 ["model"] = (string?)request["model"],
-                ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = text }),
-                ["stop_reason"] = "end_turn"
+                ["content"] = new JsonArray(call is (string name, var input)
+                    ? new JsonObject { ["type"] = "tool_use", ["id"] = "toolu_" + Guid.NewGuid().ToString("N"), ["name"] = name, ["input"] = input ?? new JsonObject() }
+                    : new JsonObject { ["type"] = "text", ["text"] = text }),
+                ["stop_reason"] = call == null ? "end_turn" : "tool_use"
             }.ToJsonString();
         }
         if (path.EndsWith(":generateContent"))
         {
             // Gemini: a content has parts, of which the text parts count.
             var text = TextOf(LastWithRole(request["contents"]!, "user")["parts"]!, null);
+            // A functionCall leaves args out when the request has no input, as the API does for
+            // tools that take none.
+            var part = ToolRequest(text) is (string name, var input)
+                ? new JsonObject { ["functionCall"] = input == null ? new JsonObject { ["name"] = name } : new JsonObject { ["name"] = name, ["args"] = input } }
+                : new JsonObject { ["text"] = text };
             return new JsonObject
             {
                 ["candidates"] = new JsonArray(new JsonObject
                 {
-                    ["content"] = new JsonObject { ["role"] = "model", ["parts"] = new JsonArray(new JsonObject { ["text"] = text }) },
+                    ["content"] = new JsonObject { ["role"] = "model", ["parts"] = new JsonArray(part) },
                     ["finishReason"] = "STOP", ["index"] = 0
                 }),
                 ["modelVersion"] = path[(path.LastIndexOf('/') + 1)..^":generateContent".Length]
@@ -89,16 +99,30 @@ public class AiServer : IDisposable
         }
         if (path == "/api/chat")
         {
-            // Ollama: the message content is a string.
+            // Ollama: the message content is a string. Tool results come under their own role, so a
+            // tool request is answered as a call only while it is the last message.
             var text = TextOf(LastWithRole(request["messages"]!, "user")["content"]!, null);
+            var message = new JsonObject { ["role"] = "assistant", ["content"] = text };
+            if ((string?)request["messages"]!.AsArray()[^1]!["role"] == "user" && ToolRequest(text) is (string name, var input))
+                (message["content"], message["tool_calls"]) = ("", new JsonArray(new JsonObject
+                {
+                    ["function"] = new JsonObject { ["name"] = name, ["arguments"] = input ?? new JsonObject() }
+                }));
             return new JsonObject
             {
                 ["model"] = (string?)request["model"], ["created_at"] = DateTime.UtcNow.ToString("o"),
-                ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = text },
+                ["message"] = message,
                 ["done"] = true, ["done_reason"] = "stop"
             }.ToJsonString();
         }
         return null;
+    }
+
+    /// <summary>The tool and input of a tool request such as {"tool": "add_regions", "input": {...}}, or null.</summary>
+    private static (string Name, JsonNode? Input)? ToolRequest(string text)
+    {
+        try { return JsonNode.Parse(text) is JsonObject o && o["tool"] is JsonValue tool ? ((string)tool!, o["input"]?.DeepClone()) : null; }
+        catch (JsonException) { return null; }
     }
 
     private static JsonNode LastWithRole(JsonNode list, string role) =>

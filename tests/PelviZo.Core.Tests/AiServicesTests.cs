@@ -207,4 +207,23 @@ public class AiServicesTests
         if (kind == "gemini") Assert.Equal("delete_region", (string?)answer["parts"]![1]!["functionResponse"]!["name"]);
         if (kind == "ollama") Assert.Equal(("tool", "assistant"), ((string?)answer["role"], (string?)turns[^3]!["role"]));
     }
+
+    [Theory]
+    [InlineData("claude")]
+    [InlineData("gemini")]
+    [InlineData("ollama")]
+    public async Task ToolRequest_OnTheStandIn_MakesAToolCallRoundTrip(string kind)
+    {
+        using var chat = Chat(kind);
+        var reply = await chat.SendMessageAsync("""{"tool": "add_regions", "input": {"regions": [{"type": "formula", "expression": "w := 5"}]}}""", "");
+        var call = Assert.Single(reply.ToolCalls ?? []);
+        Assert.Equal("add_regions", call.Name);
+        Assert.Equal("w := 5", call.Input.GetProperty("regions")[0].GetProperty("expression").GetString());
+        Assert.False((await chat.SendToolResultsAsync([(call.Id, """{"ok":1}""")], "")).HasToolCalls);
+
+        // A tool that takes no input (Gemini leaves its args out) is called with an empty object.
+        var summary = Assert.Single((await chat.SendMessageAsync("""{"tool": "generate_input_summary"}""", "")).ToolCalls ?? []);
+        Assert.Equal(("generate_input_summary", "{}"), (summary.Name, summary.Input.GetRawText()));
+        Assert.False((await chat.SendToolResultsAsync([(summary.Id, """{"ok":1}""")], "")).HasToolCalls);
+    }
 }

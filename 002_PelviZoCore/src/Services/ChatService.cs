@@ -246,9 +246,8 @@ public class GeminiChatService : IChatService, IDisposable
             else if (part.TryGetProperty("functionCall", out var fc))
             {
                 var name = fc.GetProperty("name").GetString() ?? "";
-                // Without args the element stays default (Undefined); it is still passed to
-                // ToolCall and serialized as is.
-                JsonElement args = default;
+                // An absent args (the API leaves it out for tools that take none) is an empty object.
+                JsonElement args = JsonSerializer.SerializeToElement(new { });
                 if (fc.TryGetProperty("args", out var argsElem))
                     args = argsElem.Clone();
 
