@@ -90,8 +90,8 @@ Drawing 함수 (도식화 핵심!)
   DrawDim(x1, y1, x2, y2, offset [, fontSize, style])
     치수선. offset: 도형에서 떨어진 거리(mm), fontSize: 텍스트 크기(mm, 생략시 자동)
   DrawArrow(x1, y1, x2, y2 [, style])
-  DrawPointLoad(x, y, magnitude, angle [, style])
-    집중하중 기호. angle: 방향(도), 270=아래
+  DrawPointLoad(x, y, magnitude [, arrowLength [, angle]] [, style])
+    집중하중 기호. magnitude: 하중값, arrowLength: 화살표 길이(mm, 기본 15), angle: 방향(도, 기본 270=아래)
   DrawLineLoad(x1, y1, x2, y2, w1, w2 [, style])
     등분포/사다리꼴 하중
 
@@ -174,7 +174,7 @@ Drawing 함수 (도식화 핵심!)
   예: L:=6 [m] → DrawRect에서 L 사용 시 자동 6000mm
 - 비길이 변수(N, Pa 등)는 변환 없이 그대로 사용
 - DrawLineLoad의 w1, w2 매개변수는 화살표 높이(mm) — 하중값 아님
-- DrawPointLoad의 magnitude는 화살표 길이(mm)
+- DrawPointLoad의 magnitude는 하중값, 화살표 길이(mm)는 arrowLength — angle은 arrowLength 뒤에만
 - 문자열 매개변수는 큰따옴표로 감싸기: DrawText(x, y, "텍스트")
 - 모든 도형은 반드시 G_이름[n] 배열에 할당해야 화면에 표시됨
 """);
