@@ -1,6 +1,8 @@
 using PelviZo.Core.Document;
+using PelviZo.Core.Drawing;
 using PelviZo.Core.Formula;
 using PelviZo.Core.Math.Elements;
+using PelviZo.Core.Math.Engine;
 using PelviZo.Core.Parsing;
 using PelviZo.Core.Services;
 
@@ -41,6 +43,54 @@ public class PdfImportServiceTests
         Assert.False(evaluation.IsDefinition);
         Assert.Equal("P", evaluation.Expression);
         Assert.Equal(["P", "="], evaluation.MathEditor!.Root.Children.Select(c => c.ToExpression()));
+    }
+
+    [Fact]
+    public async Task ImportedUnitsReachTheCalculatedValues()
+    {
+        var regions = new PdfImportService().CreateRegionsFromFormulas(
+        [
+            new() { Type = "formula", Expression = "w := 15", Operator = ":=", Unit = "kN/m", Color = "red", YPosition = 0.1 },
+            new() { Type = "formula", Expression = "L := 6", Operator = ":=", Unit = "m", Color = "red", YPosition = 0.2 },
+            new() { Type = "formula", Expression = "M_max := w*L^2/8", Operator = ":=", YPosition = 0.3 },
+            new() { Type = "formula", Expression = "M_max", Operator = "=", Unit = "kNm", YPosition = 0.4 },
+            new() { Type = "formula", Latex = "W_p := 12.5", Operator = ":=", Unit = "kN", Color = "red", YPosition = 0.5 },
+        ]);
+        var ws = new Worksheet();
+        ws.Regions.AddRange(regions);
+        await new WorksheetCalculator().CalculateAsync(ws);
+
+        // An evaluation shows its value in its unit; a LaTeX definition's unit scales its value.
+        Assert.DoesNotContain(regions, r => r.HasError);
+        Assert.Equal((67.5, "kNm"), ((double)regions[3].Value!, regions[3].Unit));
+        Assert.Equal((12.5, "kN"), ((double)regions[4].Value!, regions[4].Unit));
+    }
+
+    [Fact]
+    public async Task DiagramListGetsAGraphRegionForEachGArray()
+    {
+        ExtractedFormula F(string expression, double y) =>
+            new() { Type = "formula", Expression = expression, Operator = ":=", YPosition = y };
+        var regions = new PdfImportService().CreateRegionsFromFormulas(
+        [
+            new() { Type = "formula", Expression = "L := 6", Operator = ":=", Unit = "m", Color = "red", YPosition = 0.1 },
+            F("beam := DrawRect(0, 0, L, 20)", 0.2), F("sup := DrawCircle(0, 0, 5)", 0.3),
+            F("G_d[1] := beam", 0.4), F("G_d[2] := sup", 0.5), F("G_load[1] := DrawLine(0, 0, L, 0)", 0.6),
+        ]);
+        var ws = new Worksheet();
+        ws.Regions.AddRange(regions);
+        var calc = new WorksheetCalculator();
+        await calc.CalculateAsync(ws);
+
+        // Below the formulas, at the default graph size, each showing its array's shapes.
+        var graphs = regions.Where(r => r.Type == RegionType.Graph).ToList();
+        Assert.Equal(["G_d", "G_load"], graphs.Select(g => g.GraphSettings!.GraphName));
+        Assert.All(graphs, g => Assert.Equal((400.0, 300.0), (g.Width, g.Height)));
+        Assert.True(graphs.Min(g => g.Y) > regions.Where(r => r.Type == RegionType.Math).Max(r => r.Y));
+        Assert.DoesNotContain(regions, r => r.HasError);
+        Assert.Equal([typeof(RectShape), typeof(CircleShape)],
+            calc.Evaluator.GetShapesForGraph(graphs[0].GraphSettings!.GraphName).Select(s => s.GetType()));
+        Assert.IsType<LineShape>(Assert.Single(calc.Evaluator.GetShapesForGraph(graphs[1].GraphSettings!.GraphName)));
     }
 
     [Fact]

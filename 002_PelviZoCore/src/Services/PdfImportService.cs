@@ -154,6 +154,17 @@ public class PdfImportService
             firstItem = false;
         }
 
+        // One Graph region for each G_ array the formulas assign (G_name[n] := ...), below them
+        var graphNames = regions.Where(r => r.IsDefinition && r.VariableName?.StartsWith("G_") == true && r.VariableName.Contains('['))
+            .Select(r => r.VariableName!.Split('[')[0]).Distinct().ToList();
+        foreach (var graphName in graphNames)
+        {
+            var graph = new GraphSettings { GraphName = graphName };
+            regions.Add(new Region { X = startX + indent, Y = lineHeight, Type = RegionType.Graph,
+                Width = graph.DefaultWidth, Height = graph.DefaultHeight, GraphSettings = graph });
+            lineHeight += (float)graph.DefaultHeight + ySpacing;
+        }
+
         return regions;
     }
 
@@ -241,15 +252,15 @@ public class PdfImportService
             region.MathEditor.Root.Add(mathExpr);
         }
 
-        // For definitions with color=red and unit, add unit display after = for visual only
-        // This unit is purely DISPLAY — stored Content never contains units
+        // For definitions with color=red and unit, add the unit after the value before Content is
+        // built, so its factor reaches Content (values are in base units)
         bool isUnitDisplay = formula.IsDefinition && formula.Color == "red" && !string.IsNullOrEmpty(formula.Unit);
         if (isUnitDisplay)
         {
             AppendUnit(region.MathEditor.Root, formula.Unit!);
         }
 
-        // Build Content from expression tree (units are NOT in Content)
+        // Build Content from expression tree (an input's unit is in it as its factor)
         region.Content = region.MathEditor.ToExpression();
 
         // Sync Content for evaluation results
@@ -258,14 +269,16 @@ public class PdfImportService
             region.Content += "=";
         }
 
-        // Parse content for evaluation/assignment (Content has no units)
+        // Parse content for evaluation/assignment
         region.ParseContent();
 
         // Set dimensional unit
         // This enables Evaluator to verify unit consistency across definitions
+        // An evaluation's result is shown in its unit (UserUnit)
         if (!string.IsNullOrEmpty(formula.Unit))
         {
-            region.Unit = formula.Unit;
+            if (formula.IsEvaluation) region.UserUnit = formula.Unit;
+            else region.Unit = formula.Unit;
         }
 
         // Append evaluation result after parsing (display only)
@@ -296,6 +309,9 @@ public class PdfImportService
 
         if (string.IsNullOrEmpty(latex) || region.MathEditor == null) return;
 
+        // As in the expression path, an input's unit goes in before Content is built
+        bool unitInContent = formula.IsDefinition && formula.Color == "red" && !string.IsNullOrEmpty(formula.Unit);
+
         var mathElement = _latexParser.Parse(latex);
         // Flatten MathRow children to avoid nesting issues
         if (mathElement is MathRow latexRow)
@@ -309,6 +325,10 @@ public class PdfImportService
         {
             region.MathEditor.Root.Add(mathElement);
         }
+        if (unitInContent)
+        {
+            AppendUnit(region.MathEditor.Root, formula.Unit!);
+        }
 
         region.Content = region.MathEditor.ToExpression();
 
@@ -320,8 +340,8 @@ public class PdfImportService
 
         region.ParseContent();
 
-        // Add units (AI tells us the unit, parser doesn't know)
-        if (!string.IsNullOrEmpty(formula.Unit))
+        // Add other units for display (AI tells us the unit, parser doesn't know)
+        if (!unitInContent && !string.IsNullOrEmpty(formula.Unit))
         {
             AppendUnit(region.MathEditor.Root, formula.Unit!);
         }
