@@ -24,4 +24,14 @@ public class EvaluatorTests
         Assert.Equal(3, ev.Evaluate("root(3, 27)"), 12);
         Assert.Equal(-2, ev.Evaluate("root(3, -8)"), 12);
     }
+
+    [Fact]
+    public void UnaryMinusAppliesToThePower()
+    {
+        var ev = new Evaluator(new() { ["x"] = 3 });
+        Assert.Equal(-9, ev.Evaluate("-x^2"));
+        Assert.Equal(0.25, ev.Evaluate("2^-2"));
+        // A sum's body is read by the scalar parser.
+        Assert.Equal(-9, ev.Evaluate("sum(i=3, 3, -i^2)"));
+    }
 }

@@ -793,8 +793,8 @@ public partial class Evaluator
         if (Current.Type == TokenType.Power)
         {
             Advance();
-            // The recursive call makes '^' right-associative: 2^3^2 = 2^9 = 512. Unary minus is
-            // parsed beneath the power, so -2^2 = (-2)^2 = 4.
+            // The recursive call makes '^' right-associative: 2^3^2 = 2^9 = 512. Unary minus takes
+            // the whole power, so -2^2 = -(2^2) = -4, and 2^-2 = 0.25.
             var right = ParsePowerGeneric();
             if (left is double lVal && right is double rVal)
                 return System.Math.Pow(lVal, rVal);
@@ -809,8 +809,8 @@ public partial class Evaluator
         if (Current.Type == TokenType.Minus)
         {
             Advance();
-            // Unary minus applies to a primary only, which is what gives -2^2 its (-2)^2 reading.
-            var primary = ParsePrimaryGeneric();
+            // Unary minus applies to the power after it, which gives -2^2 its -(2^2) reading.
+            var primary = ParsePowerGeneric();
             if (primary is double d)
                 return -d;
             if (primary is MatrixValue m)
@@ -1487,7 +1487,7 @@ public partial class Evaluator
         if (Current.Type == TokenType.Minus)
         {
             Advance();
-            return -ParsePrimary();
+            return -ParsePower();
         }
 
         if (Current.Type == TokenType.Plus)
