@@ -32,6 +32,7 @@ public class FormulaTreeTests
         { new MathIntegral(new MathPower(V("x"), N("2")), V("x"), N("0"), N("3")),
             "int(x^(2), x, 0, 3)", "∫[0,3](x²)dx", @"\int_{0}^{3} x^{2} \, dx" },
         { For(), "for(i=1,3,i*a)", "for i=1 to 3 { i×a }", @"\text{for } i = 1 \text{ to } 3 \begin{cases} i \times a \end{cases}" },
+        { new MathPower(V("x"), N("2"), N("1")), "x_1^(2)", "x₁²", @"x_{1}^{2}" },
     };
 
     private static MathMatrix Matrix()
@@ -75,7 +76,7 @@ public class FormulaTreeTests
     {
         var ev = new Evaluator(new() { ["a"] = -3, ["b"] = 1, ["x_1"] = 7, ["alpha"] = 2 });
         var exprs = Trees.Select(row => ((MathElement)row[0]).ToExpression()).ToList();
-        Assert.Equal([-1, 16, 7, 6, 1, 30, 9],
+        Assert.Equal([-1, 16, 7, 6, 1, 30, 9, 49],
             exprs.Where(e => !e.StartsWith("for") && !e.StartsWith("[")).Select(e => System.Math.Round(ev.Evaluate(e), 9)));
         Assert.Equal(3, Assert.IsType<MatrixValue>(ev.EvaluateGeneric(exprs[4]))[1, 0]);
         var loop = Assert.IsType<MatrixValue>(ev.EvaluateGeneric(For().ToExpression()));

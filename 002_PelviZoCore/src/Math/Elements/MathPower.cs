@@ -157,11 +157,10 @@ public class MathPower : MathContainer
             baseExp = $"({baseExp})";
         }
         
-        // The expression text leaves out the subscript, so this branch gives the same result as
-        // the one below.
+        // The subscript belongs to the base: x_1^(2).
         if (_subscript != null)
         {
-            return $"{baseExp}^({expExp})";
+            return $"{baseExp}_{_subscript.ToExpression()}^({expExp})";
         }
         
         return $"{baseExp}^({expExp})";
@@ -178,7 +177,8 @@ public class MathPower : MathContainer
         }
         
         var expSuper = ToSuperscript(expText);
-        return $"{baseText}{expSuper}";
+        var subText = _subscript == null ? "" : MathSubscript.ToSubscript(_subscript.ToDisplayText());
+        return $"{baseText}{subText}{expSuper}";
     }
     
     /// <summary>

@@ -114,7 +114,7 @@ public class MathSubscript : MathContainer
     /// <summary>
     /// Characters without a Unicode subscript form, such as most letters, are left unchanged.
     /// </summary>
-    private static string ToSubscript(string text)
+    internal static string ToSubscript(string text)
     {
         var subscripts = new Dictionary<char, char>
         {
