@@ -191,6 +191,8 @@ public class FormulaTreeTests
     [InlineData("x_1^2·2×3")]
     [InlineData("max(a, b)+sum(i=1, 4, i^2)")]
     [InlineData("(a<=b)+(x≥2)")]
+    [InlineData("(a+b)/(x-a)^2")]
+    [InlineData("x^-1+a")]
     public void ConvertedTreeEvaluatesLikeItsText(string text)
     {
         var ev = new Evaluator();

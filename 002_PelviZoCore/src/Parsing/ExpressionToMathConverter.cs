@@ -138,8 +138,9 @@ public class ExpressionToMathConverter
     private MathNumber ParseNumber()
     {
         var start = _pos;
-        // Dots are accepted anywhere, so "1.2.3" becomes one number token "1.2.3".
-        while (_pos < _input.Length && (char.IsDigit(_input[_pos]) || _input[_pos] == '.'))
+        // Dots are accepted anywhere, so "1.2.3" becomes one number token "1.2.3"; a leading minus
+        // is the sign of a bare exponent.
+        while (_pos < _input.Length && (char.IsDigit(_input[_pos]) || _input[_pos] == '.' || (_pos == start && _input[_pos] == '-')))
             _pos++;
         return new MathNumber(_input.Substring(start, _pos - start));
     }
@@ -332,7 +333,11 @@ public class ExpressionToMathConverter
             var denom = new MathRow();
             ParseContent(denom, ')');
             if (_pos < _input.Length && _input[_pos] == ')') _pos++;
-            row.Add(new MathFraction(Unwrap(inner), Unwrap(denom)));
+            // A power after the denominator belongs to it: (a+b)/(c+d)^2.
+            var denomRow = new MathRow();
+            denomRow.Add(Unwrap(denom));
+            TryParsePower(denomRow);
+            row.Add(new MathFraction(Unwrap(inner), Unwrap(denomRow)));
         }
         else
         {
@@ -355,10 +360,11 @@ public class ExpressionToMathConverter
                 if (_pos < _input.Length && _input[_pos] == ')') _pos++;
                 exponent = Unwrap(expInner);
             }
-            else if (_pos < _input.Length && char.IsDigit(_input[_pos]))
+            else if (_pos < _input.Length && (char.IsDigit(_input[_pos]) || (_input[_pos] == '-' && PeekChar(1) is { } e && char.IsDigit(e))))
             {
-                // A bare exponent takes the whole following number, so "x^23" raises to 23, while
-                // a bare letter takes just one letter, so "x^ab" raises to a and leaves b.
+                // A bare exponent takes the whole following number with its sign, so "x^23" raises
+                // to 23 and "s^-1" to -1, while a bare letter takes just one letter, so "x^ab"
+                // raises to a and leaves b.
                 exponent = ParseNumber();
             }
             else if (_pos < _input.Length && char.IsLetter(_input[_pos]))
