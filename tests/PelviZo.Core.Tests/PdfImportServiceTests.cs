@@ -65,6 +65,16 @@ public class PdfImportServiceTests
     }
 
     [Fact]
+    public void LatexUnitsProductsFunctionArgumentsAndTextSubscriptsReadAsWritten()
+    {
+        var parser = new LatexParser();
+        var ev = new Evaluator(new() { ["q"] = 3, ["L"] = 2, ["M_max"] = 7, ["P_design"] = 8 });
+        string[] latex = [@"5\,\mathrm{kN}", "2 q", @"\frac{q L^2}{8}", @"\det \begin{bmatrix} 1 & 2 \\ 3 & 4 \end{bmatrix}",
+            @"M_{\mathrm{max}}", @"P_{\text{design}}"];
+        Assert.Equal([5000, 6, 1.5, -2, 7, 8], latex.Select(l => ev.Evaluate(parser.Parse(l).ToExpression())));
+    }
+
+    [Fact]
     public void UnreadableLatexTakesTheErrorPath()
     {
         // An import item becomes a text region that says what failed.

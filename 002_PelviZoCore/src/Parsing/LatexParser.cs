@@ -107,7 +107,7 @@ public class LatexParser
         if (char.IsLetter(c))
         {
             // Letters are read greedily, so "EIk" stays one identifier as in ExpressionToMathConverter.
-            row.Add(new MathPlaceholder { Text = ReadWhile(ch => char.IsLetter(ch) || ch == '\'') });
+            AddOperand(row, new MathPlaceholder { Text = ReadWhile(ch => char.IsLetter(ch) || ch == '\'') });
             return;
         }
 
@@ -130,7 +130,16 @@ public class LatexParser
         }
         if (Greek.TryGetValue(tok, out var letter)) { row.Add(new MathPlaceholder { Text = letter }); return; }
         if (Operators.TryGetValue(tok, out var op)) { row.Add(new MathOperator(op)); return; }
-        if (tok.Length > 1 && Functions.Contains(tok[1..])) { row.Add(new MathPlaceholder { Text = tok[1..] }); return; }
+        if (tok.Length > 1 && Functions.Contains(tok[1..]))
+        {
+            row.Add(new MathPlaceholder { Text = tok[1..] });
+            // An argument written without brackets (\sin x, \det A) gets the brackets the call needs.
+            if (PeekToken() is "(" or "\\left" or "") return;
+            var argument = new MathRow();
+            ParseItem(argument, stops);
+            row.Add(new MathParentheses(Unwrap(argument), BracketType.Round));
+            return;
+        }
         if (Openers.TryGetValue(tok, out var bracket))
         {
             var closer = tok switch { "(" => ")", "[" => "]", "\\{" => "\\}", _ => "|" };
@@ -174,7 +183,7 @@ public class LatexParser
                 row.Add(new MathString(ReadRawGroup()));
                 return;
             case "\\mathrm":
-                row.Add(new MathUnit(ReadRawGroup()));
+                AddOperand(row, new MathUnit(ReadRawGroup()));
                 return;
             case "\\sum":
             case "\\prod":
@@ -245,7 +254,7 @@ public class LatexParser
             row.Add(new MathPower(baseElement, arg));
             return;
         }
-        var name = arg.ToExpression();
+        var name = arg.ToDisplayText();
         row.Add(new MathSubscript(baseElement, Regex.IsMatch(name, @"^[\p{L}\p{N}'_]+$") ? new MathPlaceholder { Text = name } : arg));
     }
 
@@ -318,6 +327,15 @@ public class LatexParser
             for (int c = 0; c < rows[r].Count; c++)
                 matrix[r, c] = rows[r][c];
         return matrix;
+    }
+
+    /// <summary>
+    /// An operand right after another is their product, as in "2 q", "q L" or a number and its unit.
+    /// </summary>
+    private static void AddOperand(MathRow row, MathElement operand)
+    {
+        if (row.Children.Count > 0 && row.Children[^1] is not MathOperator) row.Add(new MathOperator("*"));
+        row.Add(operand);
     }
 
     private static void Fill(MathRow target, MathElement? element)
