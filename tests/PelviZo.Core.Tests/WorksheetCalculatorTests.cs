@@ -174,6 +174,11 @@ public class WorksheetCalculatorTests
         Assert.Contains("differ", Assert.Throws<FormulaException>(() => ev.Evaluate("lim(x, 0, abs(x)/x)")).Message);
         Assert.Equal(2, ev.Evaluate("lim(x, 1, (x^2 - 1)/(x - 1))"), 6);
         Assert.Equal(double.PositiveInfinity, ev.Evaluate("lim(x, 0+, 1/x)"));
+        Assert.Contains("differ", Assert.Throws<FormulaException>(() => ev.Evaluate("lim(x, 0, 1/x)")).Message);
+        // Slow steps, and bodies whose deep steps are rounding noise.
+        Assert.Equal(0, ev.Evaluate("lim(x, 0+, sqrt(x))"), 9);
+        Assert.Equal(System.Math.E, ev.Evaluate("lim(x, INF, (1+1/x)^x)"), 6);
+        Assert.Equal(0.5, ev.Evaluate("lim(x, 0, (1-cos(x*180/pi))/x^2)"), 6);
         Assert.Equal(3, ev.Evaluate("1 + lim(t, 2, t)"), 9);
         Assert.False(ev.HasVariable("x"));
     }

@@ -2139,13 +2139,14 @@ public partial class Evaluator
         if (hadMatrix) _matrixVariables.Remove(varName);
 
         // x steps to a ± 0.1, a ± 0.01, ... (scaled by |a| above 1), or out to ±10, ±100, ... for
-        // an infinite a. The estimate is the value where two steps agree best (further in, rounding
-        // takes over); values that only grow in size diverge to ±∞.
+        // an infinite a. Steps count while each draws closer to the one before (further in, rounding
+        // takes over); the last of them, extrapolated by Aitken's Δ², is the estimate. Values that
+        // only grow in size diverge to ±∞.
         double OneSide(int s)
         {
             var infinite = double.IsInfinity(approach);
             var values = new List<double>();
-            for (var k = 1; k <= (infinite ? 15 : 12); k++)
+            for (var k = 1; k <= 15; k++)
             {
                 _variables[varName] = infinite
                     ? System.Math.Sign(approach) * System.Math.Pow(10, k)
@@ -2153,11 +2154,11 @@ public partial class Evaluator
                 _position = bodyStartPos;
                 values.Add(ParseExpression());
             }
-            var best = 1;
-            for (var i = 2; i < values.Count; i++)
-                if (System.Math.Abs(values[i] - values[i - 1]) < System.Math.Abs(values[best] - values[best - 1])) best = i;
-            if (System.Math.Abs(values[best] - values[best - 1]) <= 1e-6 * System.Math.Max(1, System.Math.Abs(values[best])))
-                return values[best];
+            var n = 2;
+            while (n < values.Count && System.Math.Abs(values[n] - values[n - 1]) < System.Math.Abs(values[n - 1] - values[n - 2])) n++;
+            double last = values[n - 1], d = last - values[n - 2];
+            if (System.Math.Abs(d) <= 1e-6 * System.Math.Max(1, System.Math.Abs(last)))
+                return n > 2 ? last - d * d / (d - (values[n - 2] - values[n - 3])) : last;
             if (values.Zip(values.Skip(1)).All(p => System.Math.Abs(p.Second) > System.Math.Abs(p.First)))
                 return System.Math.Sign(values[^1]) * double.PositiveInfinity;
             throw new FormulaException("lim: The limit does not converge");
@@ -2169,7 +2170,7 @@ public partial class Evaluator
                 return OneSide(side);
             var left = OneSide(-1);
             var right = OneSide(1);
-            if (left == right || System.Math.Abs(left - right) <= 1e-6 * System.Math.Max(1, System.Math.Abs(left)))
+            if (left == right || double.IsFinite(left) && System.Math.Abs(left - right) <= 1e-6 * System.Math.Max(1, System.Math.Abs(left)))
                 return (left + right) / 2;
             throw new FormulaException("lim: The left and right limits differ");
         }
