@@ -58,6 +58,8 @@ public class UnitsAndFormattingTests
     [InlineData(3.14159, NumberFormatMode.Fixed, 3, "3.142")]
     [InlineData(123.45, NumberFormatMode.Scientific, 2, "1.23×10²")]
     [InlineData(0.00123, NumberFormatMode.Scientific, 2, "1.23×10⁻³")]
+    [InlineData(double.PositiveInfinity, NumberFormatMode.Auto, 2, "∞")]
+    [InlineData(double.NegativeInfinity, NumberFormatMode.Fixed, 2, "-∞")]
     public void FormatNumberFollowsTheMode(double d, NumberFormatMode mode, int decimals, string expected)
         => Assert.Equal(expected, PageSettings.FormatNumber(d, mode, decimals));
 

@@ -178,6 +178,9 @@ public class PageSettings
     /// </summary>
     public static string FormatNumber(double d, NumberFormatMode mode = NumberFormatMode.Auto, int decimalPlaces = 2)
     {
+        if (double.IsInfinity(d))
+            return d > 0 ? "∞" : "-∞";
+
         // 정수는 정수로 표시
         if (System.Math.Abs(d - System.Math.Round(d)) < 1e-10 && System.Math.Abs(d) < 1e15)
             return ((long)System.Math.Round(d)).ToString();
