@@ -51,6 +51,8 @@ public class WorksheetCalculatorTests
         var fEval = Add(ws, "F =");
         var m = Add(ws, "M := F*L=", tree: true);
         m.UserUnit = "kNm";
+        var m2 = Add(ws, "M2 := F*2", "m");
+        var noTree = Add(ws, "b := F/4 =");
         Add(ws, "f(x) := x^2 + 1");
         var call = Add(ws, "f(3) =");
         Add(ws, "A := [[1,2],[3,4]]");
@@ -80,6 +82,10 @@ public class WorksheetCalculatorTests
         Assert.Equal("F = 5 kN", fEval.GetDisplayText());
         Assert.Equal("M := F×L = 12.50 kNm", m.GetDisplayText());
         Assert.Equal("Nm", calc.Evaluator.GetVariableUnit("M")!.ToString());
+        // A unit written after a variable with a unit is not the result's unit: a calculation has none.
+        Assert.Equal((10000.0, null), ((double)m2.Value!, m2.Unit));
+        // A region without a formula tree shows its value too.
+        Assert.Equal("b := F/4 = 1250", noTree.GetDisplayText());
         Assert.Equal("f(3) = 10", call.GetDisplayText());
         Assert.Equal(9.0, sum.Value);
         Assert.Equal("msg = F is 5 kN", msg.GetDisplayText());

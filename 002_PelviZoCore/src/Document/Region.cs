@@ -535,9 +535,8 @@ public class Region
         // 정의식: 변수 := 수식
         if (IsDefinition)
         {
-            // This fallback definition display never shows the value, even when IsEvaluation is
-            // set.
-            return VariableName + " := " + displayExpr;
+            string valueSuffix = IsEvaluation && Value != null ? " = " + FormatValue(Value) + (string.IsNullOrEmpty(Unit) ? "" : " " + Unit) : "";
+            return VariableName + " := " + displayExpr + valueSuffix;
         }
 
         // 평가식: 수식 = 값 (Unit 포함)

@@ -86,9 +86,11 @@ public class WorksheetCalculator
             if (namesVariable && value is DrawingShape shape)
                 Evaluator.ShapeRegistry.RegisterShape(name!, shape);
 
-            // Values are in base units; the unit written in the formula (or the user's unit) tells
-            // the kind of quantity. An evaluation of a bare variable shows that variable's unit.
-            var unitText = WrittenUnit(region.MathEditor?.Root) ?? region.UserUnit;
+            // Values are in base units. A unit written in a formula that reads no variable with a
+            // unit (an input such as F := 12 kN) tells the kind of quantity; a calculated value has
+            // only the user's unit. An evaluation of a bare variable shows that variable's unit.
+            var readsUnit = region.ExtractReferencedVariables().Any(v => Evaluator.GetVariableUnit(v) != null);
+            var unitText = (readsUnit ? null : WrittenUnit(region.MathEditor?.Root)) ?? region.UserUnit;
             var unit = string.IsNullOrEmpty(unitText) ? null : UnitExpression.Parse(unitText);
             if (namesVariable)
                 Evaluator.SetVariableUnit(name!, unit);
