@@ -74,8 +74,6 @@ public class WorksheetCalculator
                 .FirstOrDefault(r => { r.ParseContent(); return r.IsDefinition && r.VariableName == variable.VariableName; });
             if (region == null)
                 continue;
-            region.MathEditor = null;
-            region.Content = "";
             region.InitializeMathEditor();
             var root = region.MathEditor!.Root;
             root.Clear();
