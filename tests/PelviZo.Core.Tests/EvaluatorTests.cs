@@ -34,4 +34,25 @@ public class EvaluatorTests
         // A sum's body is read by the scalar parser.
         Assert.Equal(-9, ev.Evaluate("sum(i=3, 3, -i^2)"));
     }
+
+    [Fact]
+    public void FailedCallsAndReassignmentsLeaveNoStaleState()
+    {
+        var ev = new Evaluator(new() { ["x"] = 7 });
+        // A chain of calls over the depth limit fails each time: the first does not weaken it.
+        ev.RegisterUserFunction("f0", ["n"], "n");
+        for (var i = 1; i <= 150; i++)
+            ev.RegisterUserFunction("f" + i, ["n"], $"f{i - 1}(n)");
+        Assert.Throws<FormulaException>(() => ev.Evaluate("f150(1)"));
+        Assert.Throws<FormulaException>(() => ev.Evaluate("f150(1)"));
+
+        // A string argument after a number fails, and the caller's x keeps its value.
+        ev.RegisterUserFunction("g", ["x", "s"], "x");
+        Assert.Throws<FormulaException>(() => ev.EvaluateGeneric("g(1, \"a\")"));
+        Assert.Equal(7, ev.Evaluate("x"));
+
+        ev.EvaluateGeneric("y := \"a\"");
+        ev.EvaluateGeneric("y := 2");
+        Assert.Equal(2, ev.Evaluate("y"));
+    }
 }

@@ -312,6 +312,7 @@ public partial class Evaluator
         _matrixVariables.Remove(name);
         _stringVariables.Remove(name);
         _objectVariables.Remove(name);
+        _objectArrays.Remove(name);
         _variableUnits.Remove(name);
         // A user function with the same name is removed as well, since a name is treated as one
         // symbol across all stores.
@@ -570,10 +571,12 @@ public partial class Evaluator
             // Parse the right-hand side expression
             var value = ParseExpressionGeneric();
 
-            // The value is stored in the store that matches its type, but the name is not removed
-            // from the other stores. A name that held a string and is then assigned a number still
-            // resolves to the string, because object and string lookups come first in
-            // ParsePrimaryGeneric.
+            // The value is stored in the store that matches its type, and the name is removed from
+            // the other stores, since ParsePrimaryGeneric searches object and string values first.
+            _variables.Remove(varName);
+            _matrixVariables.Remove(varName);
+            _stringVariables.Remove(varName);
+            _objectVariables.Remove(varName);
             if (value is double scalarValue)
             {
                 _variables[varName] = scalarValue;
@@ -2196,46 +2199,45 @@ public partial class Evaluator
         _userFuncCallDepth++;
         if (_userFuncCallDepth > MaxUserFuncCallDepth)
         {
-            // The counter is reset to 0 before throwing, because the increment above has no
-            // matching decrement on this path. Without the reset, later calls would start already
-            // near the limit.
-            _userFuncCallDepth = 0;
+            // The increment above has no matching finally on this path, so it is undone here; each
+            // outer frame's finally then undoes its own.
+            _userFuncCallDepth--;
             throw new FormulaException("Maximum function call depth exceeded (possible circular reference)");
         }
 
         // Save old variable values (scalar and matrix, MUST handle both — names collide!)
         var savedScalars = new (string Name, bool Had, double Value)[paramNames.Length];
         var savedMatrices = new (string Name, bool Had, MatrixValue? Value)[paramNames.Length];
-        for (var i = 0; i < paramNames.Length; i++)
-        {
-            var name = paramNames[i];
-            savedScalars[i] = (name, _variables.TryGetValue(name, out var sv), sv);
-            savedMatrices[i] = (name, _matrixVariables.TryGetValue(name, out var mv), mv);
-
-            // Only doubles and matrices can be bound. String or shape arguments throw, and the
-            // parameters bound so far are not restored, because the try block has not started yet.
-            if (args[i] is double dd)
-            {
-                _variables[name] = dd;
-                _matrixVariables.Remove(name);
-            }
-            else if (args[i] is MatrixValue mat)
-            {
-                // Each parameter is bound in exactly one store, so a caller's scalar with the same
-                // name cannot shadow a matrix argument, or the other way round.
-                _matrixVariables[name] = mat;   // Assign FIRST — matrix presence signals indexing mode
-                _variables.Remove(name);        // Then clear scalar so parser doesn't treat name as scalar
-            }
-            else
-            {
-                throw new FormulaException($"Unsupported argument type for parameter '{name}'");
-            }
-        }
-
         var evalTokens = _tokens;
         var evalPos = _position;
         try
         {
+            for (var i = 0; i < paramNames.Length; i++)
+            {
+                var name = paramNames[i];
+                savedScalars[i] = (name, _variables.TryGetValue(name, out var sv), sv);
+                savedMatrices[i] = (name, _matrixVariables.TryGetValue(name, out var mv), mv);
+
+                // Only doubles and matrices can be bound. String or shape arguments throw, and the
+                // finally below restores the parameters saved so far and the depth.
+                if (args[i] is double dd)
+                {
+                    _variables[name] = dd;
+                    _matrixVariables.Remove(name);
+                }
+                else if (args[i] is MatrixValue mat)
+                {
+                    // Each parameter is bound in exactly one store, so a caller's scalar with the
+                    // same name cannot shadow a matrix argument, or the other way round.
+                    _matrixVariables[name] = mat;   // Assign FIRST — matrix presence signals indexing mode
+                    _variables.Remove(name);        // Then clear scalar so parser doesn't treat name as scalar
+                }
+                else
+                {
+                    throw new FormulaException($"Unsupported argument type for parameter '{name}'");
+                }
+            }
+
             // Parameters are bound in the shared variable stores, not a separate scope, so the
             // body can also read and assign the caller's other variables. Assignments to parameter
             // names are undone by the restore below.
@@ -2248,8 +2250,8 @@ public partial class Evaluator
             _tokens = evalTokens;
             _position = evalPos;
 
-            // Restore original variable values
-            for (var i = 0; i < paramNames.Length; i++)
+            // Restore original variable values (only those saved before a failed binding)
+            for (var i = 0; i < paramNames.Length && savedScalars[i].Name != null; i++)
             {
                 var name = paramNames[i];
                 if (savedScalars[i].Had) _variables[name] = savedScalars[i].Value;
