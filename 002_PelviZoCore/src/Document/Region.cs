@@ -636,6 +636,12 @@ public class Region
         // 정의 변수 자체는 제외
         if (hasAssignOperator && !string.IsNullOrEmpty(VariableName))
             result.Remove(VariableName);
+        // A function's own name and its parameters are not references to variables.
+        if (hasAssignOperator && IsFunctionDefinition)
+        {
+            result.Remove(FunctionName!);
+            result.ExceptWith(FunctionParams!);
+        }
 
         return result;
     }

@@ -206,11 +206,10 @@ namespace PelviZo.Core.Document
 
         public void RemoveRegion(Region region)
         {
-            // RemoveRegion does not invalidate the caches, so cached lookups may still report the
-            // removed ID.
             Regions.Remove(region);
             foreach (var section in AreaSections)
                 section.RemoveRegion(region.Id);
+            InvalidateCollapsedCache();
         }
 
         public AreaSection AddAreaSection(double x, double y, double width = 0, double height = 80)
