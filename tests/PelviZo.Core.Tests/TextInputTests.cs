@@ -98,6 +98,16 @@ public class TextInputTests
         Assert.True(t.TryTransform("a:", 2).WasTransformed);
     }
 
+    [Theory]
+    [InlineData(StringQuoteType.Single, "say \"hi\"", StringQuoteType.Single)]
+    [InlineData(StringQuoteType.Double, "say \"hi\"", StringQuoteType.Single)]
+    public void StringExpressionKeepsItsTextAndQuoteKind(StringQuoteType kind, string text, StringQuoteType back)
+    {
+        var s = new MathString(text) { QuoteType = kind };
+        var read = Assert.IsType<MathString>(new ExpressionToMathConverter().Convert(s.ToExpression()));
+        Assert.Equal((text, back), (read.Text, read.QuoteType));
+    }
+
     [Fact]
     public void MarkdownGivesLineTypesAndStyledRuns()
     {

@@ -483,9 +483,11 @@ public class MathString : MathAtom
 
     public override string ToExpression()
     {
-        // Quotes are not escaped; InsertChar blocks only the matching quote, so the other kind can
-        // appear in Text.
-        return "\"" + Text + "\"";
+        // The tokenizer knows no escapes, so the string keeps its own quote kind, which InsertChar
+        // keeps out of Text; text holding that quote anyway (e.g. from import) takes the other kind.
+        string quote = QuoteType == StringQuoteType.Single ? "'" : "\"";
+        if ((Text ?? "").Contains(quote)) quote = quote == "'" ? "\"" : "'";
+        return quote + Text + quote;
     }
 
     public override string ToDisplayText() => Text;
