@@ -113,6 +113,11 @@ public class MathString : MathAtom
             lineWidth += context.Renderer.MeasureStringLiteral(prefix, fontSize).X;
             lineWidth += fontSize * 0.3f; // extra gap after number
         }
+        else if (mdLine.LineType == MdLineType.Blockquote)
+        {
+            // Render draws a bar and a 0.8-font gap instead of the prefix.
+            lineWidth += fontSize * 0.8f;
+        }
         else if (!string.IsNullOrEmpty(prefix) && context.Renderer != null)
         {
             lineWidth += context.Renderer.MeasureStringLiteral(prefix, fontSize).X;
@@ -157,6 +162,9 @@ public class MathString : MathAtom
             case MdStyle.Bold:
             case MdStyle.BoldItalic:
                 width = context.Renderer.MeasureStringLiteralBold(run.Text, fontSize).X;
+                break;
+            case MdStyle.Code:
+                width = context.Renderer.MeasureStringLiteral(run.Text, fontSize * 0.9f).X;
                 break;
             case MdStyle.Small:
                 width = context.Renderer.MeasureStringLiteral(run.Text, fontSize * 0.75f).X;
@@ -336,7 +344,8 @@ public class MathString : MathAtom
             // Draw runs
             var isHeading = mdLine.LineType == MdLineType.Heading1 ||
                            mdLine.LineType == MdLineType.Heading2 ||
-                           mdLine.LineType == MdLineType.Heading3;
+                           mdLine.LineType == MdLineType.Heading3 ||
+                           mdLine.LineType == MdLineType.Heading4;
 
             foreach (var run in mdLine.Runs)
             {
