@@ -184,9 +184,8 @@ public class MathIndex : MathContainer
         if (_colIndex != null)
         {
             var colText = ToSubscript(_colIndex.ToDisplayText());
-            // The row and column text are put together with no separator here, so row 1 and column
-            // 2 display as ₁₂.
-            return $"{baseText}{rowText}{colText}";
+            // The comma keeps row 1, column 2 (₁,₂) apart from index twelve (₁₂).
+            return $"{baseText}{rowText},{colText}";
         }
         
         return $"{baseText}{rowText}";
@@ -224,14 +223,14 @@ public class MathIndex : MathContainer
 
     public override MathElement Clone()
     {
-        // Only IndexFontRatio is copied; SubscriptRatio goes back to its default in the copy.
         return new MathIndex(
             _base.Clone(),
             _rowIndex.Clone(),
             _colIndex?.Clone()
         )
         {
-            IndexFontRatio = IndexFontRatio
+            IndexFontRatio = IndexFontRatio,
+            SubscriptRatio = SubscriptRatio
         };
     }
 }
