@@ -124,7 +124,7 @@ public class MathLimit : MathContainer
         var varSize = _variable.Measure(subscriptContext);
         var approachSize = _approach.Measure(subscriptContext);
         float arrowWidth = subscriptContext.CurrentFontSize * 0.8f;
-        float subWidth = varSize.X + arrowWidth + approachSize.X;
+        float subWidth = varSize.X + arrowWidth + approachSize.X + MeasureDirectionSuffix(subscriptContext);
         float subHeight = System.Math.Max(varSize.Y, approachSize.Y);
 
         // Body
@@ -155,7 +155,8 @@ public class MathLimit : MathContainer
         var varSize = _variable.Measure(subscriptContext);
         var approachSize = _approach.Measure(subscriptContext);
         float arrowWidth = subscriptContext.CurrentFontSize * 0.8f;
-        float subWidth = varSize.X + arrowWidth + approachSize.X;
+        float subWidth = varSize.X + arrowWidth + approachSize.X + MeasureDirectionSuffix(subscriptContext);
+        float subHeight = System.Math.Max(varSize.Y, approachSize.Y);
 
         float subColumnWidth = System.Math.Max(limWidth, subWidth);
         var bodySize = _body.Measure(context);
@@ -164,8 +165,8 @@ public class MathLimit : MathContainer
 
         // "lim" text
         float limX = position.X + (subColumnWidth - limWidth) / 2;
-        // Centres the stack of "lim" and the variable's height inside the total height.
-        float limY = position.Y + (totalSize.Y - limHeight - varSize.Y) / 2;
+        // Centres the stack of "lim" and the subscript's height inside the total height.
+        float limY = position.Y + (totalSize.Y - limHeight - subHeight) / 2;
         context.Renderer.DrawText("lim", new Vector2(limX, limY), context.CurrentFontSize, context.Color);
 
         // Subscript: var → approach
@@ -191,7 +192,7 @@ public class MathLimit : MathContainer
         };
 
         // The approach starts right after the arrow. A one-sided suffix is drawn after the
-        // approach but is not counted in the measured width.
+        // approach and counted in the measured width.
         _approach.Render(subscriptContext, new Vector2(afterArrowX, subY));
 
         if (!string.IsNullOrEmpty(directionSuffix))
@@ -205,6 +206,17 @@ public class MathLimit : MathContainer
         float bodyX = position.X + subColumnWidth + context.CurrentFontSize * 0.2f;
         float bodyY = position.Y + (totalSize.Y - bodySize.Y) / 2;
         _body.Render(context, new Vector2(bodyX, bodyY));
+    }
+
+    /// <summary>
+    /// Width of the one-sided suffix drawn after the approach at 0.7 of the subscript size; zero
+    /// for a two-sided limit or without a renderer.
+    /// </summary>
+    private float MeasureDirectionSuffix(MathRenderContext subscriptContext)
+    {
+        if (Direction == LimitDirection.Both) return 0;
+        string suffix = Direction == LimitDirection.Left ? "⁻" : "⁺";
+        return subscriptContext.Renderer?.MeasureText(suffix, subscriptContext.CurrentFontSize * 0.7f).X ?? 0;
     }
 
     /// <summary>
