@@ -257,7 +257,8 @@ public class MathSum : MathContainer
         return new MathSum(_lowerBound.Clone(), _upperBound.Clone(), _body.Clone())
         {
             SymbolSizeRatio = SymbolSizeRatio,
-            BoundsFontRatio = BoundsFontRatio
+            BoundsFontRatio = BoundsFontRatio,
+            BoundsGapRatio = BoundsGapRatio
         };
     }
 }
