@@ -29,6 +29,15 @@ public class MathVariable : MathAtom
         {"psi","ψ"},{"Psi","Ψ"},{"omega","ω"},{"Omega","Ω"}
     };
 
+    /// <summary>
+    /// Greek letters that standard LaTeX has no command for, because they look like Latin ones.
+    /// </summary>
+    private static readonly Dictionary<string, string> LatinLookalikes = new()
+    {
+        {"Alpha","A"},{"Beta","B"},{"Epsilon","E"},{"Zeta","Z"},{"Eta","H"},{"Iota","I"},{"Kappa","K"},
+        {"Mu","M"},{"Nu","N"},{"omicron","o"},{"Omicron","O"},{"Rho","P"},{"Tau","T"},{"Chi","X"}
+    };
+
     public string DisplayText => GetDisplayText();
 
     private string GetDisplayText()
@@ -63,7 +72,11 @@ public class MathVariable : MathAtom
 
     public override string ToLatex()
     {
-        // Capitalized names give commands such as \Alpha, which standard LaTeX may not define.
+        // Letters without a LaTeX command are written as the Latin letter they look like.
+        if (LatinLookalikes.TryGetValue(Text, out var latin))
+        {
+            return latin;
+        }
         if (GreekLetters.ContainsKey(Text))
         {
             return "\\" + Text;
