@@ -125,6 +125,18 @@ public class AiServicesTests
         Assert.Equal("M", regions[2].VariableName);
     }
 
+    [Theory]
+    [InlineData("""[{"latex":"M := \frac{w L^{2}}{8} \cdot \beta"}]""")]
+    [InlineData("""[{"latex":"M := \frac{w L^{2}}{8} \theta"}]""")]
+    public async Task RawPrompt_LatexCommandsThatLookLikeJsonEscapes_StayLatex(string reply)
+    {
+        // \f, \b, \t read as JSON escapes would make form feed, backspace and tab.
+        using var ai = new ClaudeAiService();
+        ai.SetApiKey("test-key");
+        var formula = Assert.Single(await ai.GenerateFormulasFromRawPromptAsync(reply));
+        Assert.Equal(reply[11..^3], formula.Content);
+    }
+
     [Fact]
     public async Task PythonCodeAndDirectCompute_ParseTheReply()
     {

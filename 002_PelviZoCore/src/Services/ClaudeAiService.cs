@@ -128,9 +128,9 @@ JSON 배열만 반환하세요."
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
         });
 
-        var content = new StringContent(json, Encoding.UTF8, "application/json");
+        using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-        var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
+        using var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
         var responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
 
         if (!response.IsSuccessStatusCode)
@@ -189,9 +189,9 @@ LaTeX:";
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
         });
 
-        var content = new StringContent(json, Encoding.UTF8, "application/json");
+        using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-        var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
+        using var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
         var responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
 
         if (!response.IsSuccessStatusCode)
@@ -248,11 +248,14 @@ LaTeX:";
                     NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString
                 };
 
-                // 1차 시도: 그대로 파싱
+                // 1차 시도: 그대로 파싱. LaTeX commands such as \frac, \beta or \theta also read as JSON
+                // escapes, so text the fix below would change goes to the 2nd try instead.
                 List<ExtractedFormula>? parsedFormulas = null;
                 try
                 {
-                    parsedFormulas = JsonSerializer.Deserialize<List<ExtractedFormula>>(jsonArray, options);
+                    parsedFormulas = FixJsonLatexEscaping(jsonArray) == jsonArray
+                        ? JsonSerializer.Deserialize<List<ExtractedFormula>>(jsonArray, options)
+                        : throw new JsonException();
                 }
                 catch (JsonException)
                 {
@@ -300,10 +303,11 @@ LaTeX:";
     private static string FixJsonLatexEscaping(string json)
     {
         // JSON 유효 이스케이프: \" \\ \/ \b \f \n \r \t \uXXXX
-        // 그 외 백슬라시(LaTeX 명령어 등)는 \\로 이중화
+        // 그 외 백슬라시(LaTeX 명령어 등)는 \\로 이중화. \b \f \n \r \t followed by a letter, or \u not
+        // followed by four hex digits, is a LaTeX command (\frac, \beta, \nu, \rho, \theta, \underline).
         return System.Text.RegularExpressions.Regex.Replace(
             json,
-            @"(?<!\\)\\(?![""\\\/bfnrtu])",
+            @"(?<!\\)\\(?![""\\\/]|[bfnrt](?![A-Za-z])|u[0-9A-Fa-f]{4})",
             @"\\");
     }
 
@@ -343,9 +347,9 @@ LaTeX:";
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
         });
 
-        var content = new StringContent(json, Encoding.UTF8, "application/json");
+        using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-        var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
+        using var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
         var responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
 
         if (!response.IsSuccessStatusCode)
@@ -396,9 +400,9 @@ LaTeX:";
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
         });
 
-        var content = new StringContent(json, Encoding.UTF8, "application/json");
+        using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-        var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
+        using var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
         var responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
 
         if (!response.IsSuccessStatusCode)
@@ -465,7 +469,7 @@ Python code:";
 
         try
         {
-            var requestContent = new StringContent(
+            using var requestContent = new StringContent(
                 JsonSerializer.Serialize(new ClaudeRequest
                 {
                     Model = _model,
@@ -496,7 +500,7 @@ Python code:";
             _httpClient.DefaultRequestHeaders.Remove("x-api-key");
             _httpClient.DefaultRequestHeaders.Add("x-api-key", _apiKey);
 
-            var response = await _httpClient.PostAsync(ClaudeApiUrl, requestContent, cancellationToken);
+            using var response = await _httpClient.PostAsync(ClaudeApiUrl, requestContent, cancellationToken);
             var responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
 
             if (!response.IsSuccessStatusCode)
@@ -578,7 +582,7 @@ Output variables: {outputDesc}
 
 JSON:";
 
-        var content = new StringContent(
+        using var content = new StringContent(
             JsonSerializer.Serialize(new ClaudeRequest
             {
                 Model = _model,
@@ -604,7 +608,7 @@ JSON:";
         _httpClient.DefaultRequestHeaders.Remove("x-api-key");
         _httpClient.DefaultRequestHeaders.Add("x-api-key", _apiKey);
 
-        var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
+        using var response = await _httpClient.PostAsync(ClaudeApiUrl, content, cancellationToken);
         var responseBody = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode)
             throw new AiServiceException($"API 오류 ({response.StatusCode}): {responseBody}");
@@ -613,9 +617,13 @@ JSON:";
             new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
         var text = claudeResponse?.Content?.FirstOrDefault()?.Text?.Trim() ?? "";
 
-        // strip markdown code blocks if any
+        // strip markdown code blocks if any: the text between the first two fences, less its
+        // language tag, so a block on one line or with nothing inside is no special case
         if (text.StartsWith("```"))
-            text = text.Split('\n').Skip(1).TakeWhile(l => !l.StartsWith("```")).Aggregate((a, b) => a + "\n" + b);
+        {
+            var block = text.Split("```")[1];
+            text = block[block.TakeWhile(char.IsLetter).Count()..];
+        }
 
         // The prompt asks for a bare JSON object, and the code takes the reply text as is. Any
         // text before or after the object, or a top-level array, makes this throw JsonException,
