@@ -59,8 +59,8 @@ public class AiChatService : IChatService, IDisposable
     /// </summary>
     public async Task<ChatResponse> SendMessageAsync(string userMessage, string worksheetContext, CancellationToken ct = default)
     {
-        // The user message is recorded before the call; if the call throws, it stays in history
-        // with no assistant reply after it, and the next message follows it directly.
+        // The user message is recorded before the call; a failed request takes it back out, but
+        // without an API key it stays in history, and the next message follows it directly.
         _history.Add(new ChatMessage { Role = "user", Content = userMessage });
         return await CallApiAsync(worksheetContext, ct);
     }
@@ -106,8 +106,7 @@ public class AiChatService : IChatService, IDisposable
             content = tr.resultJson
         }).ToArray();
 
-        // The results are added to history before the call, so if the call fails they stay there
-        // and the next send carries them again.
+        // The results are added to history before the call; a failed request takes them back out.
         _history.Add(new ChatMessage { Role = "user", Content = resultBlocks });
         return await CallApiAsync(worksheetContext, ct);
     }
@@ -159,18 +158,29 @@ public class AiChatService : IChatService, IDisposable
             DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
         });
 
-        var content = new StringContent(json, Encoding.UTF8, "application/json");
-        var response = await _httpClient.PostAsync(ApiUrl, content, ct);
-
-        // A non-success status throws with the body text and adds no assistant turn.
-        if (!response.IsSuccessStatusCode)
+        using var content = new StringContent(json, Encoding.UTF8, "application/json");
+        // A failure (a status, a network error or cancellation) adds no assistant turn and takes
+        // the turn the caller appended back out, so a retry sends it once.
+        ChatResponse parsed;
+        try
         {
-            var errorBody = await response.Content.ReadAsStringAsync(ct);
-            throw new AiServiceException($"API 호출 실패: {response.StatusCode} - {errorBody}");
-        }
+            using var response = await _httpClient.PostAsync(ApiUrl, content, ct);
 
-        var responseJson = await response.Content.ReadAsStringAsync(ct);
-        var parsed = ParseResponse(responseJson);
+            // A non-success status throws with the body text.
+            if (!response.IsSuccessStatusCode)
+            {
+                var errorBody = await response.Content.ReadAsStringAsync(ct);
+                throw new AiServiceException($"API 호출 실패: {response.StatusCode} - {errorBody}");
+            }
+
+            var responseJson = await response.Content.ReadAsStringAsync(ct);
+            parsed = ParseResponse(responseJson);
+        }
+        catch
+        {
+            _history.RemoveAt(_history.Count - 1);
+            throw;
+        }
 
         // Store assistant message with full content blocks (preserving tool_use blocks)
         if (parsed.RawContentBlocks != null)

@@ -168,29 +168,38 @@ public class GeminiChatService : IChatService, IDisposable
         // The API key is passed as a query parameter, so the full URL counts as secret wherever it
         // is logged or shown.
         var url = $"{ApiBaseUrl}/{_model}:generateContent?key={_apiKey}";
-        var content = new StringContent(json, Encoding.UTF8, "application/json");
+        using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-        var response = await _httpClient.PostAsync(url, content, ct);
-        // On failure nothing is added for the model turn, but the user turn appended by the caller
-        // stays in the history, so a retry sends that turn twice.
-        if (!response.IsSuccessStatusCode)
+        // On failure (a status, a network error or cancellation) nothing is added for the model
+        // turn, and the turn the caller appended is taken back out, so a retry sends it once.
+        ChatResponse result;
+        try
         {
-            var error = await response.Content.ReadAsStringAsync(ct);
-            // A 429 gets its own message telling the user to pick another model, since quota is
-            // tracked per model.
-            if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+            using var response = await _httpClient.PostAsync(url, content, ct);
+            if (!response.IsSuccessStatusCode)
             {
-                throw new AiServiceException(
-                    $"Gemini API 사용량 초과 (429).\n" +
-                    $"현재 모델 '{_model}'의 무료 등급 쿼터가 소진되었습니다.\n" +
-                    $"잠시 후 다시 시도하거나, Settings에서 다른 모델을 선택하세요.\n\n" +
-                    $"상세: {error}");
+                var error = await response.Content.ReadAsStringAsync(ct);
+                // A 429 gets its own message telling the user to pick another model, since quota is
+                // tracked per model.
+                if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+                {
+                    throw new AiServiceException(
+                        $"Gemini API 사용량 초과 (429).\n" +
+                        $"현재 모델 '{_model}'의 무료 등급 쿼터가 소진되었습니다.\n" +
+                        $"잠시 후 다시 시도하거나, Settings에서 다른 모델을 선택하세요.\n\n" +
+                        $"상세: {error}");
+                }
+                throw new AiServiceException($"Gemini API 호출 실패: {response.StatusCode} - {error}");
             }
-            throw new AiServiceException($"Gemini API 호출 실패: {response.StatusCode} - {error}");
-        }
-        var responseJson = await response.Content.ReadAsStringAsync(ct);
+            var responseJson = await response.Content.ReadAsStringAsync(ct);
 
-        var result = ParseResponse(responseJson);
+            result = ParseResponse(responseJson);
+        }
+        catch
+        {
+            _history.RemoveAt(_history.Count - 1);
+            throw;
+        }
 
         // 대화 이력에 모델 응답 추가
         if (result.RawContentBlocks != null)

@@ -143,9 +143,9 @@ public class OllamaChatService : IChatService, IDisposable
         try
         {
             var json = JsonSerializer.Serialize(requestBody);
-            var content = new StringContent(json, Encoding.UTF8, "application/json");
+            using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-            var response = await _httpClient.PostAsync(apiUrl, content, ct);
+            using var response = await _httpClient.PostAsync(apiUrl, content, ct);
             string responseJson = await response.Content.ReadAsStringAsync(ct);
 
             // Non-success replies are turned into text instead of thrown, and they add no
