@@ -281,8 +281,8 @@ public class PdfImportService
             else region.Unit = formula.Unit;
         }
 
-        // Append evaluation result after parsing (display only)
-        if (formula.IsEvaluation)
+        // Append evaluation result after parsing (display only), unless the expression ends with it
+        if (formula.IsEvaluation && region.MathEditor.Root.Children.LastOrDefault()?.ToExpression() != "=")
         {
             region.MathEditor.Root.Add(new MathOperator("="));
         }
