@@ -172,9 +172,15 @@ public class PythonExecutionService
             var stdoutTask = process.StandardOutput.ReadToEndAsync();
             var stderrTask = process.StandardError.ReadToEndAsync();
 
-            if (!process.WaitForExit(timeout))
+            // Waits for the exit, the timeout or the caller's cancellation; a cancelled run is ended
+            // and throws, a timed-out one is ended and reported
+            using var waitCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            waitCts.CancelAfter(timeout);
+            try { await process.WaitForExitAsync(waitCts.Token); }
+            catch (OperationCanceledException)
             {
                 try { process.Kill(entireProcessTree: true); } catch { }
+                cancellationToken.ThrowIfCancellationRequested();
                 return new PythonExecutionResult
                 {
                     Success = false,
