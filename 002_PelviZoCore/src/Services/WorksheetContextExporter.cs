@@ -82,7 +82,7 @@ public static class WorksheetContextExporter
     private static string FormatValue(double value)
     {
         if (double.IsNaN(value)) return "NaN";
-        if (double.IsInfinity(value)) return "∞";
+        if (double.IsInfinity(value)) return value > 0 ? "∞" : "-∞";
         // 간결한 표시: 정수 값은 소수점 제거
         if (value == System.Math.Floor(value) && System.Math.Abs(value) < 1e15)
             return value.ToString("F0");
