@@ -30,6 +30,12 @@ public class TableAndControlSheetTests
         one.RemoveRow(0);
         one.RemoveColumn(0);
         Assert.Equal((1, 1, 1), (one.RowCount, one.ColumnCount, one.Cells.Count));
+
+        // A table made without Create has no cells yet; they are filled in before inserting.
+        var bare = new TableSettings();
+        bare.InsertColumn(3);
+        bare.InsertRow(3);
+        Assert.Equal(16, bare.Cells.Count);
     }
 
     [Fact]

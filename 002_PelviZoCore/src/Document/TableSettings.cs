@@ -207,6 +207,7 @@ public class TableSettings
     {
         if (atRow < 0) atRow = 0;
         if (atRow > RowCount) atRow = RowCount;
+        EnsureCellsCapacity();
 
         var newCells = new List<TableCell>();
         for (int c = 0; c < ColumnCount; c++)
@@ -218,7 +219,8 @@ public class TableSettings
         // The new row copies the height of the row it displaces, or of the last row when
         // appending. It uses 25 when no heights exist.
         double h = RowHeights.Count > 0 ? RowHeights[System.Math.Min(atRow, RowHeights.Count - 1)] : 25;
-        RowHeights.Insert(atRow, h);
+        // Heights may be fewer than the rows, e.g. none in a table made without Create.
+        RowHeights.Insert(System.Math.Min(atRow, RowHeights.Count), h);
         RowCount++;
     }
 
@@ -242,6 +244,7 @@ public class TableSettings
     {
         if (atCol < 0) atCol = 0;
         if (atCol > ColumnCount) atCol = ColumnCount;
+        EnsureCellsCapacity();
 
         // Inserting from the last row backwards keeps the indexes of earlier rows valid. Those
         // indexes still use the old ColumnCount, which is increased only after the loop.
@@ -249,7 +252,7 @@ public class TableSettings
             Cells.Insert(r * ColumnCount + atCol, new TableCell());
 
         double w = ColumnWidths.Count > 0 ? ColumnWidths[System.Math.Min(atCol, ColumnWidths.Count - 1)] : 80;
-        ColumnWidths.Insert(atCol, w);
+        ColumnWidths.Insert(System.Math.Min(atCol, ColumnWidths.Count), w);
         ColumnCount++;
     }
 
