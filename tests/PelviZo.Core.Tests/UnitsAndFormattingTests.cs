@@ -60,6 +60,7 @@ public class UnitsAndFormattingTests
     [InlineData(0.00123, NumberFormatMode.Scientific, 2, "1.23×10⁻³")]
     [InlineData(double.PositiveInfinity, NumberFormatMode.Auto, 2, "∞")]
     [InlineData(double.NegativeInfinity, NumberFormatMode.Fixed, 2, "-∞")]
+    [InlineData(double.NaN, NumberFormatMode.Scientific, 2, "NaN")]
     public void FormatNumberFollowsTheMode(double d, NumberFormatMode mode, int decimals, string expected)
         => Assert.Equal(expected, PageSettings.FormatNumber(d, mode, decimals));
 

@@ -180,6 +180,8 @@ public class PageSettings
     {
         if (double.IsInfinity(d))
             return d > 0 ? "∞" : "-∞";
+        if (double.IsNaN(d))
+            return "NaN";
 
         // 정수는 정수로 표시
         if (System.Math.Abs(d - System.Math.Round(d)) < 1e-10 && System.Math.Abs(d) < 1e15)
@@ -246,8 +248,10 @@ public class PageSettings
             return ConvertENotation(formatted);
 
         // 아직 완전히 표기된 숫자(15자리 이하)인 경우 수동 변환
-        int exp = (int)System.Math.Floor(System.Math.Log10(System.Math.Abs(d)));
-        // The mantissa is scaled into the range [1, 10) by dividing by 10^exp. For 123.45 this
+        // The exponent is taken from the rounded value, so 9.999 with 2 places, which rounds to 10,
+        // gives exp 1 and prints 1.00×10¹ rather than 10.00×10⁰.
+        int exp = (int)System.Math.Floor(System.Math.Log10(System.Math.Abs(double.Parse(formatted))));
+        // The mantissa is d divided by 10^exp, which prints in the range [1, 10). For 123.45 this
         // gives exp 2 and a mantissa of 1.2345.
         double mantissa = d / System.Math.Pow(10, exp);
         return $"{mantissa.ToString($"F{decimalPlaces}")}×10{ToSuperscript(exp)}";
