@@ -139,7 +139,7 @@ public class DxfImporterTests
          40
         3.0
           1
-        {\H2;Span}\P\LL\l=5 \Omax\o \H2;kN
+        {\H2;Span}\P\LL\l=5 {\Omax\o} \H2;k{\C1;N}
           0
         ENDSEC
           0

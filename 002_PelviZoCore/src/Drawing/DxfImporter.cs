@@ -278,11 +278,13 @@ public static class DxfImporter
         {
             var start = s.IndexOf("{\\");
             var end = s.IndexOf(';', start);
-            // A group with no ';' or no closing '}' stops the loop, which would otherwise never
-            // end. The rest is left unchanged.
-            if (end < 0) break;
-            var endCurly = s.IndexOf('}', end);
+            var endCurly = s.IndexOf('}', start);
+            // A group with no closing '}' stops the loop, which would otherwise never end. The
+            // rest is left unchanged.
             if (endCurly < 0) break;
+            // A group with no ';' before its '}' holds only switches such as \L, which have no
+            // ';', so only its braces go and its text is kept.
+            if (end < 0 || end > endCurly) end = start;
             s = s.Substring(0, start) + s.Substring(end + 1, endCurly - end - 1) + s.Substring(endCurly + 1);
         }
         // Remove \P (paragraph break) — replace with space
