@@ -20,7 +20,7 @@ namespace PelviZo.Core.Document
         /// <summary>
         /// Background fill opacity (0.0 = transparent, 1.0 = opaque).
         /// </summary>
-        public double BackgroundOpacity { get; set; }
+        public double BackgroundOpacity { get; set; } = 1.0;
 
         // ── Border ──
 
