@@ -32,10 +32,10 @@ public class TableAndControlSheetTests
         Assert.Equal((1, 1, 1), (one.RowCount, one.ColumnCount, one.Cells.Count));
 
         // A table made without Create has no cells yet; they are filled in before inserting.
-        var bare = new TableSettings();
-        bare.InsertColumn(3);
-        bare.InsertRow(3);
-        Assert.Equal(16, bare.Cells.Count);
+        var (rows, cols) = (new TableSettings(), new TableSettings());
+        rows.InsertRow(3);
+        cols.InsertColumn(3);
+        Assert.Equal((12, 12), (rows.Cells.Count, cols.Cells.Count));
     }
 
     [Fact]
