@@ -30,6 +30,12 @@ public class TableAndControlSheetTests
         one.RemoveRow(0);
         one.RemoveColumn(0);
         Assert.Equal((1, 1, 1), (one.RowCount, one.ColumnCount, one.Cells.Count));
+
+        // A table made without Create has no cells yet; they are filled in before inserting.
+        var (rows, cols) = (new TableSettings(), new TableSettings());
+        rows.InsertRow(3);
+        cols.InsertColumn(3);
+        Assert.Equal((12, 12), (rows.Cells.Count, cols.Cells.Count));
     }
 
     [Fact]
