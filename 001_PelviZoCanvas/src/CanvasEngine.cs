@@ -21,8 +21,9 @@ public class CanvasEngine
     {
         _sceneView = sceneView;
         // The camera exists from construction, so zoom and pan setters can run before Initialize.
-        // It is attached to the view only in Initialize.
-        _camera = new TargetPositionCamera();
+        // It is attached to the view only in Initialize. It gets the starting view width at once,
+        // because its own values are the ones read: wheel zoom and drag pan change the camera.
+        _camera = new TargetPositionCamera { ViewWidth = _viewWidth };
     }
 
     public MathRenderer? MathRenderer => _mathRenderer;
@@ -60,7 +61,7 @@ public class CanvasEngine
         _camera.ViewWidth = _viewWidth;
     }
 
-    public float GetZoom() => _viewWidth;
+    public float GetZoom() => _camera.ViewWidth;
 
     /// <summary>
     /// A smaller view width means a closer view. The defaults 0.8 and 1.25 cancel out. The width is
@@ -68,13 +69,13 @@ public class CanvasEngine
     /// </summary>
     public void ZoomIn(float factor = 0.8f)
     {
-        _viewWidth *= factor;
+        _viewWidth = _camera.ViewWidth * factor;
         _camera.ViewWidth = _viewWidth;
     }
 
     public void ZoomOut(float factor = 1.25f)
     {
-        _viewWidth *= factor;
+        _viewWidth = _camera.ViewWidth * factor;
         _camera.ViewWidth = _viewWidth;
     }
 
@@ -87,9 +88,9 @@ public class CanvasEngine
     public void PanBy(float dx, float dz)
     {
         _targetPosition = new System.Numerics.Vector3(
-            _targetPosition.X + dx,
+            _camera.TargetPosition.X + dx,
             0,
-            _targetPosition.Z + dz
+            _camera.TargetPosition.Z + dz
         );
         _camera.TargetPosition = _targetPosition;
     }
@@ -102,8 +103,8 @@ public class CanvasEngine
         var canvasWidth = _sceneView.ActualWidth;
         var canvasHeight = _sceneView.ActualHeight;
         if (canvasWidth <= 0 || canvasHeight <= 0)
-            return _viewWidth;
-        return _viewWidth * (float)(canvasHeight / canvasWidth);
+            return _camera.ViewWidth;
+        return _camera.ViewWidth * (float)(canvasHeight / canvasWidth);
     }
 
     public void ResetView()
@@ -184,7 +185,7 @@ public class CanvasEngine
         if (canvasWidth <= 0 || canvasHeight <= 0)
             return (0, 0);
         
-        var currentScale = canvasWidth / _viewWidth;
+        var currentScale = canvasWidth / _camera.ViewWidth;
         var deltaX = worldX - _camera.TargetPosition.X;
         var deltaZ = worldZ - _camera.TargetPosition.Z;
         var screenX = canvasWidth / 2.0 + deltaX * currentScale;
@@ -196,7 +197,7 @@ public class CanvasEngine
     {
         var canvasWidth = _sceneView.ActualWidth;
         if (canvasWidth <= 0) return worldUnits;
-        var currentScale = canvasWidth / _viewWidth;
+        var currentScale = canvasWidth / _camera.ViewWidth;
         return worldUnits * currentScale;
     }
 
@@ -207,7 +208,7 @@ public class CanvasEngine
     {
         var canvasWidth = _sceneView.ActualWidth;
         if (canvasWidth <= 0) return (float)screenPixels;
-        var scale = _viewWidth / canvasWidth;
+        var scale = _camera.ViewWidth / canvasWidth;
         return (float)(screenPixels * scale);
     }
 
@@ -236,6 +237,9 @@ public class CanvasEngine
         if (canvasWidth <= 0 || canvasHeight <= 0)
             return false;
 
+        // The camera controller may have zoomed or panned, so the cache is taken from the camera.
+        _viewWidth = _camera.ViewWidth;
+        _targetPosition = _camera.TargetPosition;
         var aspectRatio = canvasHeight / canvasWidth;
         var viewHeight = _viewWidth * (float)aspectRatio;
         
@@ -299,8 +303,8 @@ public class CanvasEngine
         var pageHeight = (float)pageSettings.PageHeight;
         var pageTopY = (float)pageLayout.GetPageTopY(pageIndex);
         
-        var originalViewWidth = _viewWidth;
-        var originalTargetPosition = _targetPosition;
+        var originalViewWidth = _camera.ViewWidth;
+        var originalTargetPosition = _camera.TargetPosition;
         var originalSceneViewWidth = _sceneView.Width;
         var originalSceneViewHeight = _sceneView.Height;
         
