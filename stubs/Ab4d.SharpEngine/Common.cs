@@ -42,6 +42,7 @@ namespace Ab4d.SharpEngine.Common
         Top,
         TopLeft,
         BottomLeft,
+        BottomRight,
     }
 
     /// <summary>Which point of a vector text mesh its position names; a missing flag centres that axis.</summary>

@@ -148,7 +148,7 @@ public class ChartRenderer : IDisposable
         RenderTickLabels(xTicks, yTicks, ToWorld, plotX, plotZ, plotW, plotH);
 
         // Count bar series for grouped bar layout
-        int barSeriesCount = cs.Series.Count(s => s.SeriesType == ChartSeriesType.Bar && s.XData != null);
+        int barSeriesCount = cs.Series.Count(s => s.SeriesType == ChartSeriesType.Bar && s.XData?.Length > 0 && s.YData?.Length > 0);
         int barSeriesIdx = 0;
 
         // Render data series
@@ -260,9 +260,12 @@ public class ChartRenderer : IDisposable
             }
         }
 
-        // An empty or single-valued range falls back to 0..1.
-        if (minX >= maxX) { minX = 0; maxX = 1; }
-        if (minY >= maxY) { minY = 0; maxY = 1; }
+        // An empty range falls back to 0..1. A single value is widened by half its size (at least
+        // 0.5) on each side, so it sits in the middle: 50 gives 25..75.
+        if (minX > maxX) { minX = 0; maxX = 1; }
+        else if (minX == maxX) { double h = Math.Max(Math.Abs(minX), 1) * 0.5; minX -= h; maxX += h; }
+        if (minY > maxY) { minY = 0; maxY = 1; }
+        else if (minY == maxY) { double h = Math.Max(Math.Abs(minY), 1) * 0.5; minY -= h; maxY += h; }
 
         // Ensure zero is included if all data is positive close to zero
         if (minY > 0 && minY < (maxY - minY) * 0.3) minY = 0;
@@ -378,7 +381,7 @@ public class ChartRenderer : IDisposable
         {
             var p = toWorld(0, t, TextY);
             string label = FormatTick(t);
-            RenderText(label, (float)(plotX - 2), p.Z, fontSize, labelColor, Ab4d.SharpEngine.Common.PositionTypes.BottomLeft);
+            RenderText(label, (float)(plotX - 2), p.Z, fontSize, labelColor, Ab4d.SharpEngine.Common.PositionTypes.BottomRight);
         }
     }
 
@@ -609,19 +612,34 @@ public class ChartRenderer : IDisposable
         float clampMinZ = (float)plotZ;
         float clampMaxZ = (float)(plotZ + plotH);
         float clampedZero = Math.Clamp(zeroZ, clampMinZ, clampMaxZ);
+        // The last drawn point. A non-finite point breaks the fill, as it breaks the line.
+        Vector2? prev = null;
 
         for (int i = 0; i < count; i++)
         {
             if (double.IsNaN(series.XData[i]) || double.IsInfinity(series.XData[i]) ||
                 double.IsNaN(series.YData[i]) || double.IsInfinity(series.YData[i]))
+            {
+                prev = null;
                 continue;
+            }
 
             Vector3 p = toWorld(series.XData[i], series.YData[i], FillY);
             float px = Math.Clamp(p.X, clampMinX, clampMaxX);
             float pz = Math.Clamp(p.Z, clampMinZ, clampMaxZ);
 
+            // The span from the previous point is filled with vertical lines 1 unit apart, each
+            // from the straight line between the two points down to zero.
+            if (prev is Vector2 q)
+            {
+                float step = px >= q.X ? 1f : -1f;
+                for (float fx = q.X + step; (px - fx) * step > 0; fx += step)
+                    AddLine(new Vector3(fx, FillY, q.Y + (pz - q.Y) * (fx - q.X) / (px - q.X)), new Vector3(fx, FillY, clampedZero), color, 1.0f, "Area");
+            }
+
             // Vertical fill line from data point down to zero
             AddLine(new Vector3(px, FillY, pz), new Vector3(px, FillY, clampedZero), color, 1.0f, "Area");
+            prev = new Vector2(px, pz);
         }
     }
 
@@ -803,8 +821,8 @@ public class ChartRenderer : IDisposable
             return new Color4(0f, 0f, 1f, opacity);
 
         // Only the six hex digits after '#' are read, and any further characters are ignored.
-        // Non-hex digits make Convert.ToInt32 throw.
-        if (colorStr.StartsWith("#") && colorStr.Length >= 7)
+        // A '#' colour with non-hex digits falls through to the name lookup and gets its default.
+        if (colorStr.StartsWith("#") && colorStr.Length >= 7 && colorStr.Substring(1, 6).All(Uri.IsHexDigit))
         {
             int r = Convert.ToInt32(colorStr.Substring(1, 2), 16);
             int g = Convert.ToInt32(colorStr.Substring(3, 2), 16);
