@@ -162,6 +162,14 @@ public class GraphRenderer : IDisposable
         if (pxRange < 1) pxRange = 100;
         pyRange = viewMaxY - viewMinY;
         if (pyRange < 1) pyRange = 100;
+        // When both are under 1, as for a single point, the 100-unit ranges are also written into
+        // the bounds, centred on them, because the aspect match below reads only the bounds. A
+        // range under 1 on one side only is widened there from the other side.
+        if (viewMaxX - viewMinX < 1 && viewMaxY - viewMinY < 1)
+        {
+            viewMinX = (viewMinX + viewMaxX - pxRange) / 2; viewMaxX = viewMinX + pxRange;
+            viewMinY = (viewMinY + viewMaxY - pyRange) / 2; viewMaxY = viewMinY + pyRange;
+        }
 
         // Re-adjust viewport to match region aspect ratio (needed after dim expansion)
         MatchViewportAspectRatio(rw, rh, ref viewMinX, ref viewMinY, ref viewMaxX, ref viewMaxY);
@@ -285,6 +293,12 @@ public class GraphRenderer : IDisposable
             if (pxRange < 1) pxRange = 100;
             pyRange = viewMaxY - viewMinY;
             if (pyRange < 1) pyRange = 100;
+            // As in Render, a box under 1 on both sides gets the 100-unit ranges in its bounds.
+            if (viewMaxX - viewMinX < 1 && viewMaxY - viewMinY < 1)
+            {
+                viewMinX = (viewMinX + viewMaxX - pxRange) / 2; viewMaxX = viewMinX + pxRange;
+                viewMinY = (viewMinY + viewMaxY - pyRange) / 2; viewMaxY = viewMinY + pyRange;
+            }
 
             // Re-adjust viewport to match region aspect ratio (needed after dim expansion)
             MatchViewportAspectRatio(rw, rh, ref viewMinX, ref viewMinY, ref viewMaxX, ref viewMaxY);
