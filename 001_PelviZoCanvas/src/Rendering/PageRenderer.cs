@@ -108,9 +108,11 @@ public class PageRenderer
         }
         else
         {
+            // Grids still attached, as after RenderPages, are not added a second time.
             foreach (var gridNode in _gridNodes)
             {
-                _pageGroup.Add(gridNode);
+                if (!_pageGroup.Contains(gridNode))
+                    _pageGroup.Add(gridNode);
             }
         }
     }
@@ -145,9 +147,11 @@ public class PageRenderer
         float contentW = (float)settings.ContentWidth;
         float contentH = (float)settings.ContentHeight;
         float marginLeft = (float)settings.MarginLeft;
+        float marginTop = (float)settings.MarginTop;
 
+        // The grid is centred on the content area. The page top is half a page above centerZ.
         float gridCenterX = marginLeft + contentW / 2f;
-        float gridCenterZ = centerZ;
+        float gridCenterZ = centerZ - pageH / 2f + marginTop + contentH / 2f;
 
         float gridSpacing = (float)settings.GridSpacing;
         // The cell counts are truncated so the grid never overruns the content area. For example,
@@ -204,7 +208,10 @@ public class PageRenderer
     public void RenderHeaderFooter()
     {
         // The group is cleared before the early returns, so disabling the header and footer, or a
-        // missing math renderer, removes the old text.
+        // missing math renderer, removes the old text. Image planes own their GPU texture, so it is
+        // released with them.
+        foreach (var node in _headerFooterGroup)
+            if (node is PlaneModelNode { Material: StandardMaterial { DiffuseTexture: { } texture } }) texture.Dispose();
         _headerFooterGroup.Clear();
 
         PageSettings? settings = _layout.Settings;
