@@ -49,6 +49,8 @@ namespace Ab4d.SharpEngine.Core
     public class GpuImage
     {
         public GpuImage(GpuDevice gpuDevice, RawImageData rawImageData, bool option, string name) { }
+
+        public void Dispose() { }
     }
 }
 

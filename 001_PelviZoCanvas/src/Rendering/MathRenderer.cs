@@ -55,14 +55,13 @@ namespace PelviZo.Canvas.Rendering
         /// </summary>
         public bool Initialize()
         {
-            // Math font init runs before the vector font, so its fallback to _vectorFontFactory
-            // (used when no math font file exists) always sees null at that point. The result is
-            // true only if a math font file itself loaded. A failing vector or bold load does not
-            // change it.
+            // The vector font is loaded first, so the math font can fall back to it when no math
+            // font file exists. The result is true if either gave a math font. A failing bold load
+            // does not change it.
             try
             {
-                InitializeMathFont();
                 InitializeVectorFont();
+                InitializeMathFont();
                 InitializeBoldFont();
                 return _mathFontFactory != null;
             }
@@ -283,6 +282,9 @@ namespace PelviZo.Canvas.Rendering
             if (_regionGroups.TryGetValue(regionId, out var oldGroup))
             {
                 _sceneView.Scene.RootNode.Remove(oldGroup);
+                // Image planes own their GPU texture, so it is released with the group.
+                foreach (var node in oldGroup)
+                    if (node is PlaneModelNode { Material: StandardMaterial { DiffuseTexture: { } texture } }) texture.Dispose();
                 oldGroup.Clear();
                 _regionGroups.Remove(regionId);
             }
@@ -472,6 +474,9 @@ namespace PelviZo.Canvas.Rendering
             if (_regionGroups.TryGetValue(regionId, out var group))
             {
                 _sceneView.Scene.RootNode.Remove(group);
+                // Image planes own their GPU texture, so it is released with the group.
+                foreach (var node in group)
+                    if (node is PlaneModelNode { Material: StandardMaterial { DiffuseTexture: { } texture } }) texture.Dispose();
                 group.Clear();
                 _regionGroups.Remove(regionId);
             }
@@ -580,8 +585,10 @@ namespace PelviZo.Canvas.Rendering
             }
             catch (Exception)
             {
+                // The region is closed before the error goes on to the caller.
+                EndRegion();
+                throw;
             }
-            // EndRegion runs on every path, including after a swallowed exception.
             EndRegion();
         }
 
@@ -1427,30 +1434,27 @@ namespace PelviZo.Canvas.Rendering
         {
             if (imageData == null || targetGroup == null) return;
 
-            try
+            // The size arguments are ignored, and the image's own pixel size is used.
+            var rawData = ConvertPngToRawImageData(imageData, 0, 0);
+            if (rawData == null) return;
+
+            // Every image gets a new GPU texture. It is disposed by the owner of the group when it
+            // clears the group. An error in creating it goes on to the caller.
+            var gpuImage = new GpuImage(_sceneView.GpuDevice, rawData, false, $"HFImage_{_textNodeId}");
+            var material = new StandardMaterial { DiffuseTexture = gpuImage, Name = $"HFMaterial_{_textNodeId}" };
+
+            var plane = new PlaneModelNode($"HFImage_{_textNodeId}")
             {
-                // The size arguments are ignored, and the image's own pixel size is used.
-                var rawData = ConvertPngToRawImageData(imageData, 0, 0);
-                if (rawData == null) return;
+                Position = new Vector3(x + width / 2f, yLevel, z + height / 2f),
+                Size = new Vector2(width, height),
+                Normal = new Vector3(0f, 1f, 0f),
+                HeightDirection = new Vector3(0f, 0f, -1f),
+                Material = material,
+                BackMaterial = material
+            };
 
-                // Every image gets a new GPU texture. Nothing here reuses or disposes it.
-                var gpuImage = new GpuImage(_sceneView.GpuDevice, rawData, false, $"HFImage_{_textNodeId}");
-                var material = new StandardMaterial { DiffuseTexture = gpuImage, Name = $"HFMaterial_{_textNodeId}" };
-
-                var plane = new PlaneModelNode($"HFImage_{_textNodeId}")
-                {
-                    Position = new Vector3(x + width / 2f, yLevel, z + height / 2f),
-                    Size = new Vector2(width, height),
-                    Normal = new Vector3(0f, 1f, 0f),
-                    HeightDirection = new Vector3(0f, 0f, -1f),
-                    Material = material,
-                    BackMaterial = material
-                };
-
-                targetGroup.Add(plane);
-                _textNodeId++;
-            }
-            catch (Exception) { }
+            targetGroup.Add(plane);
+            _textNodeId++;
         }
     }
 }
