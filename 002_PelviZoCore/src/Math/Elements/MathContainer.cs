@@ -80,7 +80,8 @@ public abstract class MathContainer : MathElement
     public override MathElement? GetNextEditable(NavigationDirection direction)
     {
         // A container is never its own child, so currentIndex stays -1 and Right scans from the
-        // first child while Left finds none and goes to the parent.
+        // first child while Left finds none and goes to the parent. The base asks a container
+        // parent from this container's own slot, so the parent does not rescan from its start.
         int currentIndex = -1;
         for (int i = 0; i < Children.Count; i++)
         {
@@ -97,7 +98,7 @@ public abstract class MathContainer : MathElement
                     var editable = Children[i].GetFirstEditable();
                     if (editable != null) return editable;
                 }
-                return Parent?.GetNextEditable(direction);
+                return base.GetNextEditable(direction);
 
             case NavigationDirection.Left:
             case NavigationDirection.Up:
@@ -107,7 +108,7 @@ public abstract class MathContainer : MathElement
                     var editable = Children[i].GetLastEditable();
                     if (editable != null) return editable;
                 }
-                return Parent?.GetNextEditable(direction);
+                return base.GetNextEditable(direction);
 
             default:
                 return null;
