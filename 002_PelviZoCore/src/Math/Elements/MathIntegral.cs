@@ -7,8 +7,7 @@ namespace PelviZo.Core.Math.Elements
     public class MathIntegral : MathContainer
     {
         /// <summary>
-        /// Either bound may be null. Text output and SetChild treat bounds as present only when
-        /// both are set.
+        /// Either bound may be null. Text output treats bounds as present only when both are set.
         /// </summary>
         private MathElement _lowerBound;
         private MathElement _upperBound;
@@ -55,7 +54,7 @@ namespace PelviZo.Core.Math.Elements
 
         /// <summary>
         /// Index positions shift with the bounds. With both bounds set, the integrand is index 2;
-        /// otherwise it is index 0. SetChild follows this layout.
+        /// with one, index 1; otherwise index 0. SetChild follows this layout.
         /// </summary>
         public override IReadOnlyList<MathElement> Children
         {
@@ -73,8 +72,6 @@ namespace PelviZo.Core.Math.Elements
         protected override void SetChild(int index, MathElement child)
         {
             child.Parent = this;
-            // With only one bound set, Children still lists it first. The no-bounds index mapping
-            // here then disagrees with Children.
             bool hasBounds = _lowerBound != null && _upperBound != null;
             if (hasBounds)
             {
@@ -88,6 +85,16 @@ namespace PelviZo.Core.Math.Elements
             }
             else
             {
+                // With only one bound set, Children lists it first, so the rest shift by one.
+                if (_lowerBound != null || _upperBound != null)
+                {
+                    if (index == 0)
+                    {
+                        if (_lowerBound != null) _lowerBound = child; else _upperBound = child;
+                        return;
+                    }
+                    index--;
+                }
                 switch (index)
                 {
                     case 0: _integrand = child; break;
@@ -148,10 +155,10 @@ namespace PelviZo.Core.Math.Elements
             var variableSize = _variable.Measure(context);
 
             float innerGap = context.CurrentFontSize * 0.1f;
-            float dGap = context.CurrentFontSize * 0.3f;
-            // Only half of the wider bound is reserved, because bounds sit partly over the symbol.
-            // The dGap term covers the "d" drawn before the variable.
-            float width = symbolWidth + System.Math.Max(boundsWidth, upperBoundsWidth) * 0.5f + integrandSize.X + innerGap + variableSize.X + dGap;
+            float dGap = context.CurrentFontSize * 0.5f;
+            // The full width of the wider bound is reserved, because Render starts the integrand
+            // after it. The dGap term covers the "d", which Render advances half a font size.
+            float width = symbolWidth + System.Math.Max(boundsWidth, upperBoundsWidth) + integrandSize.X + innerGap + variableSize.X + dGap;
             float height = System.Math.Max(symbolSize, integrandSize.Y);
 
             if (_lowerBound != null || _upperBound != null)
@@ -161,9 +168,10 @@ namespace PelviZo.Core.Math.Elements
                 height = System.Math.Max(height, upperBoundsHeight + symbolSize * 0.8f + boundsHeight);
             }
 
-            // Each extra symbol beyond the first adds 0.7 of a symbol width. This assumes the enum
-            // value equals the symbol count, for example Double = 2.
-            return new Vector2(width + symbolWidth * ((int)Type - 1) * 0.7f, height);
+            // Each extra symbol beyond the first adds 0.7 of a symbol width. The enum value is the
+            // symbol count, for example Double = 2, except Contour, which is one symbol.
+            int symbolCount = Type == IntegralType.Contour ? 1 : (int)Type;
+            return new Vector2(width + symbolWidth * (symbolCount - 1) * 0.7f, height);
         }
 
         public override void Render(MathRenderContext context, Vector2 position)
@@ -179,9 +187,9 @@ namespace PelviZo.Core.Math.Elements
             Bounds = new RectF(position.X, position.Y, size.X, size.Y);
 
             float x = position.X;
-            // The number of symbols drawn is the enum's integer value, so Contour draws that many
-            // plain symbols. Its ring is not drawn here.
-            int symbolCount = (int)Type;
+            // The number of symbols drawn is the enum's integer value, except Contour: one symbol
+            // with a ring around the middle of its stem.
+            int symbolCount = Type == IntegralType.Contour ? 1 : (int)Type;
 
             for (int i = 0; i < symbolCount; i++)
             {
@@ -189,6 +197,18 @@ namespace PelviZo.Core.Math.Elements
                 RenderIntegralSymbol(context, new Vector2(x, symbolY), symbolWidth, symbolSize);
                 // Symbols overlap, each advancing 70% of a symbol width.
                 x += symbolWidth * 0.7f;
+            }
+
+            if (Type == IntegralType.Contour)
+            {
+                var centre = new Vector2(position.X + symbolWidth * 0.5f, position.Y + size.Y / 2);
+                float r = symbolWidth * 0.3f;
+                for (int k = 0; k < 16; k++)
+                {
+                    float a0 = k * MathF.PI / 8, a1 = (k + 1) * MathF.PI / 8;
+                    context.Renderer.DrawLine(centre + r * new Vector2(MathF.Cos(a0), MathF.Sin(a0)),
+                        centre + r * new Vector2(MathF.Cos(a1), MathF.Sin(a1)), context.CurrentFontSize * 0.05f, context.Color);
+                }
             }
 
             if (_upperBound != null)
@@ -216,8 +236,7 @@ namespace PelviZo.Core.Math.Elements
                 if (_upperBound != null) boundsLeft = System.Math.Max(boundsLeft, _upperBound.Measure(boundsContext).X);
             }
 
-            // The integrand starts after the full width of the wider bound. Measure reserves only
-            // half of it, so drawing can extend past Bounds.
+            // The integrand starts after the full width of the wider bound, as Measure reserves.
             float contentX = position.X + symbolWidth * symbolCount * 0.7f + boundsLeft + context.CurrentFontSize * 0.1f;
 
             var integrandSize = _integrand.Measure(context);
