@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Numerics;
 
 namespace PelviZo.Core.Math.Elements
@@ -5,10 +6,10 @@ namespace PelviZo.Core.Math.Elements
     public class MathNumber : MathAtom
     {
         /// <summary>
-        /// Parsing uses the current culture. The value is null when the text does not parse,
-        /// including empty text.
+        /// Parsing uses the invariant culture, since the text holds a '.' decimal point. The value
+        /// is null when the text does not parse, including empty text.
         /// </summary>
-        public double? Value => double.TryParse(Text, out var result) ? result : null;
+        public double? Value => double.TryParse(Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var result) ? result : null;
 
         public MathNumber()
         {
@@ -21,9 +22,9 @@ namespace PelviZo.Core.Math.Elements
 
         public MathNumber(double value)
         {
-            // The "G" format also uses the current culture, so the decimal separator follows the
-            // locale.
-            Text = value.ToString("G");
+            // The invariant culture writes the '.' decimal point that editing and the expression
+            // expect, whatever the locale.
+            Text = value.ToString("G", CultureInfo.InvariantCulture);
         }
         
         public override Vector2 Measure(MathRenderContext context)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Numerics;
 using PelviZo.Core.Math.Units;
 
@@ -50,8 +51,8 @@ public class MathUnit : MathAtom
         if (unitDef.ToBaseFactor == System.Math.Floor(unitDef.ToBaseFactor) && unitDef.ToBaseFactor < 1e15)
             return ((long)unitDef.ToBaseFactor).ToString();
 
-        // At most 20 decimals, with trailing zeros dropped.
-        return unitDef.ToBaseFactor.ToString("0.####################");
+        // At most 20 decimals, with trailing zeros dropped, and a '.' decimal point in any locale.
+        return unitDef.ToBaseFactor.ToString("0.####################", CultureInfo.InvariantCulture);
     }
 
     public override string ToDisplayText() => Text;
