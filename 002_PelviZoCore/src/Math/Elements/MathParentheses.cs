@@ -214,14 +214,16 @@ namespace PelviZo.Core.Math.Elements
             var endX = isLeft ? position.X : position.X + width;
             var midY = position.Y + height / 2;
             
+            // The ends sit at the inner side and the stem in the middle; the tip points to the
+            // outer side, so it stays inside the bracket area on both sides.
             // 上半部分
             context.Renderer.DrawLine(new Vector2(startX, position.Y), new Vector2((startX + endX) / 2, position.Y + height * 0.15f), thickness, context.Color);
-            context.Renderer.DrawLine(new Vector2((startX + endX) / 2, position.Y + height * 0.15f), new Vector2(endX, midY - height * 0.1f), thickness, context.Color);
-            context.Renderer.DrawLine(new Vector2(endX, midY - height * 0.1f), new Vector2(endX - width * 0.3f, midY), thickness, context.Color);
+            context.Renderer.DrawLine(new Vector2((startX + endX) / 2, position.Y + height * 0.15f), new Vector2((startX + endX) / 2, midY - height * 0.1f), thickness, context.Color);
+            context.Renderer.DrawLine(new Vector2((startX + endX) / 2, midY - height * 0.1f), new Vector2(endX, midY), thickness, context.Color);
             
             // 下半部分
-            context.Renderer.DrawLine(new Vector2(endX - width * 0.3f, midY), new Vector2(endX, midY + height * 0.1f), thickness, context.Color);
-            context.Renderer.DrawLine(new Vector2(endX, midY + height * 0.1f), new Vector2((startX + endX) / 2, position.Y + height * 0.85f), thickness, context.Color);
+            context.Renderer.DrawLine(new Vector2(endX, midY), new Vector2((startX + endX) / 2, midY + height * 0.1f), thickness, context.Color);
+            context.Renderer.DrawLine(new Vector2((startX + endX) / 2, midY + height * 0.1f), new Vector2((startX + endX) / 2, position.Y + height * 0.85f), thickness, context.Color);
             context.Renderer.DrawLine(new Vector2((startX + endX) / 2, position.Y + height * 0.85f), new Vector2(startX, position.Y + height), thickness, context.Color);
         }
 
