@@ -92,7 +92,8 @@ public class MathPower : MathContainer
             // the two instead of adding them.
             width = global::System.Math.Max(width, baseSize.X + subscriptSize.X);
             var subDrop = baseSize.Y * SubscriptDropRatio;
-            height = global::System.Math.Max(height, baseSize.Y + subDrop);
+            // Render centres the base, so the drop is reserved below and above it.
+            height = global::System.Math.Max(height, baseSize.Y + 2 * subDrop);
         }
         
         return new global::System.Numerics.Vector2(width, height);
@@ -157,10 +158,10 @@ public class MathPower : MathContainer
             baseExp = $"({baseExp})";
         }
         
-        // The subscript belongs to the base: x_1^(2).
+        // The subscript belongs to the base: x_1^(2), bracketed as in MathSubscript when not one name.
         if (_subscript != null)
         {
-            return $"{baseExp}_{_subscript.ToExpression()}^({expExp})";
+            return $"{baseExp}_{MathSubscript.GroupSubscript(_subscript.ToExpression())}^({expExp})";
         }
         
         return $"{baseExp}^({expExp})";

@@ -99,10 +99,15 @@ public class MathSubscript : MathContainer
 
     public override string ToExpression()
     {
-        // No braces around the subscript, so a subscript with several tokens is written flat after
-        // the underscore.
-        return $"{_base.ToExpression()}_{_subscript.ToExpression()}";
+        return $"{_base.ToExpression()}_{GroupSubscript(_subscript.ToExpression())}";
     }
+
+    /// <summary>
+    /// A subscript that is one name, such as 1 or max, stays part of the identifier; any other,
+    /// such as i+1, is bracketed so it does not read back as x_i followed by +1.
+    /// </summary>
+    internal static string GroupSubscript(string sub) =>
+        sub.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '\'' || c == '′') ? sub : $"({sub})";
 
     public override string ToDisplayText()
     {
