@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Numerics;
 using PelviZo.Core.Formula;
 using PelviZo.Core.Math.Elements;
@@ -121,6 +122,38 @@ public class FormulaTreeTests
             Assert.Same(cells[i + 1], cells[i].GetNextEditable(NavigationDirection.Right));
         Assert.Same(cells[2], cells[3].GetNextEditable(NavigationDirection.Left));
         Assert.Same(cells[3], cells[0].GetNextEditable(NavigationDirection.Down));
+
+        // A container with nothing editable (a bracketed unit) is passed in place, both ways.
+        var (a, unit, b) = (V("a"), new MathParentheses(new MathUnit("m")), V("b"));
+        Row(a, unit, b);
+        Assert.Same(b, unit.GetNextEditable(NavigationDirection.Right));
+        Assert.Same(a, unit.GetNextEditable(NavigationDirection.Left));
+    }
+
+    [Fact]
+    public void ContainersKeepTheirPartsApart()
+    {
+        var integral = new MathIntegral(new MathPlaceholder(), V("t"), N("0"));
+        integral.ReplaceChild(integral.Integrand, N("5"));
+        Assert.Equal(("5", "t", "0"), (integral.Integrand.ToExpression(), integral.Variable.ToExpression(), integral.LowerBound.ToExpression()));
+
+        var sub = Row(V("i"), Op("+"), N("1"));
+        Assert.Equal("x_(i+1)", new MathSubscript(V("x"), sub).ToExpression());
+        Assert.Equal("x_(i+1)^(2)", new MathPower(V("x"), N("2"), sub.Clone()).ToExpression());
+    }
+
+    [Fact]
+    public void NumbersAndUnitsUseThePointUnderACommaCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Equal(2.5, N("2.5").Value);
+            Assert.Equal("2.5", new MathNumber(2.5).Text);
+            Assert.Equal("0.001", new MathUnit("mm").ToExpression());
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
@@ -151,17 +184,19 @@ public class FormulaTreeTests
         Assert.False(Op("+").InsertChar('1'));
     }
 
-    /// <summary>Text is 0.5 font wide per char and one font high; counts the draw calls.</summary>
+    /// <summary>Text is 0.5 font wide per char and one font high; counts the draw calls and keeps their extent.</summary>
     private sealed class FixedRenderer : IMathRenderer
     {
         public int Texts, Lines;
+        public Vector2 Low = new(float.MaxValue), High = new(float.MinValue);
+        private void Extend(Vector2 a, Vector2 b) => (Low, High) = (Vector2.Min(Low, Vector2.Min(a, b)), Vector2.Max(High, Vector2.Max(a, b)));
         public Vector2 MeasureText(string text, float fontSize) => new(text.Length * fontSize * 0.5f, fontSize);
         public Vector2 MeasureStringLiteral(string text, float fontSize) => MeasureText(text, fontSize);
         public Vector2 MeasureStringLiteralBold(string text, float fontSize) => MeasureText(text, fontSize);
-        public void DrawText(string text, Vector2 position, float fontSize, MathColor color) => Texts++;
+        public void DrawText(string text, Vector2 position, float fontSize, MathColor color) { Texts++; Extend(position, position + MeasureText(text, fontSize)); }
         public void DrawStringLiteral(string text, Vector2 position, float fontSize, MathColor color) => Texts++;
         public void DrawStringLiteralBold(string text, Vector2 position, float fontSize, MathColor color) => Texts++;
-        public void DrawLine(Vector2 start, Vector2 end, float thickness, MathColor color) => Lines++;
+        public void DrawLine(Vector2 start, Vector2 end, float thickness, MathColor color) { Lines++; Extend(start, end); }
         public void DrawRect(Vector2 position, Vector2 size, MathColor color, bool filled) { }
     }
 
@@ -181,6 +216,20 @@ public class FormulaTreeTests
         frac.Render(ctx, new Vector2(5, 7));
         Assert.Equal((2, 1), (renderer.Texts, renderer.Lines));
         Assert.Equal(new RectF(5, 7, size.X, size.Y), frac.Bounds);
+    }
+
+    [Fact]
+    public void RenderStaysInsideTheMeasuredBounds()
+    {
+        foreach (var e in new MathElement[] { new MathParentheses(V("x"), BracketType.Curly),
+            new MathIntegral(V("x"), V("x"), N("0"), N("1000")), new MathPower(V("x"), N("2"), N("1")) })
+        {
+            var r = new FixedRenderer();
+            e.Render(new MathRenderContext { Renderer = r }, Vector2.Zero);
+            Assert.True(r.Low.X >= 0 && r.Low.Y >= 0 && r.High.X <= e.Bounds.Width && r.High.Y <= e.Bounds.Height, e.ToExpression());
+        }
+        var ctx = new MathRenderContext { Renderer = new FixedRenderer() };
+        Assert.Equal(new MathIntegral().Measure(ctx), new MathIntegral { Type = IntegralType.Contour }.Measure(ctx));
     }
 
     [Theory]
