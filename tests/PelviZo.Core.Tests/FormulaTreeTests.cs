@@ -140,6 +140,8 @@ public class FormulaTreeTests
         var sub = Row(V("i"), Op("+"), N("1"));
         Assert.Equal("x_(i+1)", new MathSubscript(V("x"), sub).ToExpression());
         Assert.Equal("x_(i+1)^(2)", new MathPower(V("x"), N("2"), sub.Clone()).ToExpression());
+        var read = Assert.IsType<MathSubscript>(new ExpressionToMathConverter().Convert("x_(i+1)"));
+        Assert.Equal("i+1", read.SubscriptValue.ToExpression());
     }
 
     [Fact]

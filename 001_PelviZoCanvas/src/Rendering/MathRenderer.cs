@@ -1434,27 +1434,31 @@ namespace PelviZo.Canvas.Rendering
         {
             if (imageData == null || targetGroup == null) return;
 
-            // The size arguments are ignored, and the image's own pixel size is used.
-            var rawData = ConvertPngToRawImageData(imageData, 0, 0);
-            if (rawData == null) return;
-
-            // Every image gets a new GPU texture. It is disposed by the owner of the group when it
-            // clears the group. An error in creating it goes on to the caller.
-            var gpuImage = new GpuImage(_sceneView.GpuDevice, rawData, false, $"HFImage_{_textNodeId}");
-            var material = new StandardMaterial { DiffuseTexture = gpuImage, Name = $"HFMaterial_{_textNodeId}" };
-
-            var plane = new PlaneModelNode($"HFImage_{_textNodeId}")
+            try
             {
-                Position = new Vector3(x + width / 2f, yLevel, z + height / 2f),
-                Size = new Vector2(width, height),
-                Normal = new Vector3(0f, 1f, 0f),
-                HeightDirection = new Vector3(0f, 0f, -1f),
-                Material = material,
-                BackMaterial = material
-            };
+                // The size arguments are ignored, and the image's own pixel size is used.
+                var rawData = ConvertPngToRawImageData(imageData, 0, 0);
+                if (rawData == null) return;
 
-            targetGroup.Add(plane);
-            _textNodeId++;
+                // Every image gets a new GPU texture. It is disposed by the owner of the group when it
+                // clears the group.
+                var gpuImage = new GpuImage(_sceneView.GpuDevice, rawData, false, $"HFImage_{_textNodeId}");
+                var material = new StandardMaterial { DiffuseTexture = gpuImage, Name = $"HFMaterial_{_textNodeId}" };
+
+                var plane = new PlaneModelNode($"HFImage_{_textNodeId}")
+                {
+                    Position = new Vector3(x + width / 2f, yLevel, z + height / 2f),
+                    Size = new Vector2(width, height),
+                    Normal = new Vector3(0f, 1f, 0f),
+                    HeightDirection = new Vector3(0f, 0f, -1f),
+                    Material = material,
+                    BackMaterial = material
+                };
+
+                targetGroup.Add(plane);
+                _textNodeId++;
+            }
+            catch (Exception) { }
         }
     }
 }

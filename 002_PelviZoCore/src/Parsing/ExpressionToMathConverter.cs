@@ -251,6 +251,15 @@ public class ExpressionToMathConverter
     /// </summary>
     private MathElement ParseSubscriptContent()
     {
+        // A bracketed subscript, as MathSubscript writes one that is not a single name: x_(i+1).
+        if (_pos < _input.Length && _input[_pos] == '(')
+        {
+            _pos++;
+            var inner = new MathRow();
+            ParseContent(inner, ')');
+            if (_pos < _input.Length && _input[_pos] == ')') _pos++;
+            return Unwrap(inner);
+        }
         // Match: letters, digits, prime (') and underscore.
         var start = _pos;
         while (_pos < _input.Length)
