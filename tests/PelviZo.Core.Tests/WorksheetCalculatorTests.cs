@@ -136,6 +136,7 @@ public class WorksheetCalculatorTests
             .Select(d => Path.Combine(d, "python3")).First(File.Exists);
         var ws = new Worksheet();
         Add(ws, "x := 3");
+        Add(ws, "y := \"text\"");
         var py = AddOther(ws, RegionType.PythonCode);
         py.PythonCodeSettings = new PythonCodeSettings
         {

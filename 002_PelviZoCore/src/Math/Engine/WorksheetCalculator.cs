@@ -170,6 +170,8 @@ public class WorksheetCalculator
             foreach (var (name, value) in outputs)
             {
                 var e = value is JsonElement j ? j : JsonSerializer.SerializeToElement(value);
+                // An output replaces whatever the name held, in any store, as an assignment does.
+                Evaluator.RemoveVariable(name);
                 if (e.ValueKind == JsonValueKind.Number)
                     Evaluator.SetVariable(name, e.GetDouble());
                 else if (e.ValueKind == JsonValueKind.String)
