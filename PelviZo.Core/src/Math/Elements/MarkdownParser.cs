@@ -112,16 +112,15 @@ namespace PelviZo.Core.Math.Elements
             // 提取缩进级别（每2个空格为一级）
             var indentLevel = 0;
             var indentCount = 0;
-            var bullet = line;
             // Only spaces count as indent; a leading tab leaves the indent at zero and usually
             // blocks list detection.
-            while (indentCount < bullet.Length && bullet[indentCount] == ' ')
+            while (indentCount < line.Length && line[indentCount] == ' ')
             {
                 indentCount++;
             }
             // Headings, quotes and checkboxes above used the trimmed line; lists use this
             // left-stripped copy so the indent can be measured first.
-            var normalized = bullet.Substring(indentCount);
+            var normalized = line.Substring(indentCount);
             
             // 计算缩进级别（每2个空格为一级）
             indentLevel = indentCount / 2;
