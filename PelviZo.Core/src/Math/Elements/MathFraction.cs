@@ -237,15 +237,15 @@ namespace PelviZo.Core.Math.Elements
         /// </summary>
         public override MathElement? GetNextEditableFromChild(MathElement child, NavigationDirection direction)
         {
-            // Object casts force reference comparison so an equal but distinct child is not
-            // mistaken for this fraction's part.
-            if ((object)child == _numerator)
+            // Reference comparison, so an equal but distinct child is not mistaken for this
+            // fraction's part.
+            if (child == _numerator)
             {
                 // 从分子继续向下 → 分母第一个元素
                 if (direction == NavigationDirection.Down)
                     return _denominator.GetFirstEditable();
             }
-            else if ((object)child == _denominator)
+            else if (child == _denominator)
             {
                 // 从分母继续向上 → 分子最后一个元素
                 if (direction == NavigationDirection.Up)
