@@ -82,16 +82,16 @@ public class MathIndex : MathContainer
         var indexContext = CreateSubscriptContext(context);
         var rowSize = _rowIndex.Measure(indexContext);
         // Bracket width is taken as 0.4 of the index font size on each side; the comma takes 0.3.
-        var descender = indexContext.CurrentFontSize * 0.4f;
+        var bracketWidth = indexContext.CurrentFontSize * 0.4f;
         
-        float indexWidth = descender + rowSize.X;
+        float indexWidth = bracketWidth + rowSize.X;
         if (_colIndex != null)
         {
             var colSize = _colIndex.Measure(indexContext);
             var indexComma = indexContext.CurrentFontSize * 0.3f;
             indexWidth += indexComma + colSize.X;
         }
-        indexWidth += descender;
+        indexWidth += bracketWidth;
         
         var totalWidth = baseSize.X + indexWidth;
         // Extra height is 30% of the row index height, leaving room for the lowered index.
@@ -113,7 +113,7 @@ public class MathIndex : MathContainer
         
         var indexContext = CreateSubscriptContext(context);
         var rowSize = _rowIndex.Measure(indexContext);
-        var descender = indexContext.CurrentFontSize * 0.4f;
+        var bracketWidth = indexContext.CurrentFontSize * 0.4f;
         var commaWidth = indexContext.CurrentFontSize * 0.3f;
         
         float indexX = position.X + baseSize.X;
@@ -121,7 +121,7 @@ public class MathIndex : MathContainer
         float indexY = position.Y + baseSize.Y * 0.4f;
         
         context.Renderer.DrawText("[", new System.Numerics.Vector2(indexX, indexY), indexContext.CurrentFontSize, context.Color);
-        indexX += descender;
+        indexX += bracketWidth;
         
         _rowIndex.Render(indexContext, new System.Numerics.Vector2(indexX, indexY));
         indexX += rowSize.X;
