@@ -133,13 +133,13 @@ namespace PelviZo.Core.Math.Elements
             // it is 40 tall and 16 wide.
             float symbolWidth = symbolSize * 0.4f;
 
-            float boundsWidth = 0;
-            float boundsHeight = 0;
+            float lowerBoundsWidth = 0;
+            float lowerBoundsHeight = 0;
             if (_lowerBound != null)
             {
                 var lb = _lowerBound.Measure(boundsContext);
-                boundsWidth = lb.X;
-                boundsHeight = lb.Y;
+                lowerBoundsWidth = lb.X;
+                lowerBoundsHeight = lb.Y;
             }
 
             float upperBoundsWidth = 0;
@@ -158,14 +158,14 @@ namespace PelviZo.Core.Math.Elements
             float dGap = context.CurrentFontSize * 0.5f;
             // The full width of the wider bound is reserved, because Render starts the integrand
             // after it. The dGap term covers the "d", which Render advances half a font size.
-            float width = symbolWidth + System.Math.Max(boundsWidth, upperBoundsWidth) + integrandSize.X + innerGap + variableSize.X + dGap;
+            float width = symbolWidth + System.Math.Max(lowerBoundsWidth, upperBoundsWidth) + integrandSize.X + innerGap + variableSize.X + dGap;
             float height = System.Math.Max(symbolSize, integrandSize.Y);
 
             if (_lowerBound != null || _upperBound != null)
             {
                 // With bounds, the height must fit the upper bound, then 80% of the symbol, then
                 // the lower bound stacked.
-                height = System.Math.Max(height, upperBoundsHeight + symbolSize * 0.8f + boundsHeight);
+                height = System.Math.Max(height, upperBoundsHeight + symbolSize * 0.8f + lowerBoundsHeight);
             }
 
             // Each extra symbol beyond the first adds 0.7 of a symbol width. The enum value is the
@@ -409,7 +409,7 @@ namespace PelviZo.Core.Math.Elements
         {
             // The clone is built through the constructor, so every cloned child is re-parented to
             // the new integral.
-            var clone = new MathIntegral(
+            return new MathIntegral(
                 _integrand.Clone(),
                 _variable.Clone(),
                 _lowerBound?.Clone(),
@@ -419,7 +419,6 @@ namespace PelviZo.Core.Math.Elements
                 SymbolSizeRatio = SymbolSizeRatio,
                 BoundsFontRatio = BoundsFontRatio
             };
-            return clone;
         }
     }
 }
