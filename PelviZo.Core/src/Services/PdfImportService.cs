@@ -75,7 +75,7 @@ public class PdfImportService
         var regions = new List<Region>();
         float startX = 50;
         float indent = 50;
-        float lineHeight = 100; // Increased to avoid overlap
+        float y = 100; // Increased to avoid overlap
         float ySpacing = 50;
 
         // Additional spacing for structural elements
@@ -119,29 +119,29 @@ public class PdfImportService
             {
                 if (isHeadingParagraphStart)
                 {
-                    lineHeight += headingParagraphExtra;
+                    y += headingParagraphExtra;
                 }
                 else if (isSubheadingStart)
                 {
-                    lineHeight += subheadingParagraphExtra;
+                    y += subheadingParagraphExtra;
                 }
             }
 
             Region region;
             if (formula.IsText)
             {
-                region = CreateTextRegion(formula, x, lineHeight);
+                region = CreateTextRegion(formula, x, y);
             }
             else if (formula.IsFormula)
             {
-                region = CreateMathRegion(formula, x, lineHeight);
+                region = CreateMathRegion(formula, x, y);
             }
             else
             {
                 region = new Region
                 {
                     X = x,
-                    Y = lineHeight,
+                    Y = y,
                     Content = formula.Content,
                 };
             }
@@ -150,7 +150,7 @@ public class PdfImportService
             ApplyColor(region, formula.Color);
 
             regions.Add(region);
-            lineHeight += ySpacing;
+            y += ySpacing;
             firstItem = false;
         }
 
@@ -160,9 +160,9 @@ public class PdfImportService
         foreach (var graphName in graphNames)
         {
             var graph = new GraphSettings { GraphName = graphName };
-            regions.Add(new Region { X = startX + indent, Y = lineHeight, Type = RegionType.Graph,
+            regions.Add(new Region { X = startX + indent, Y = y, Type = RegionType.Graph,
                 Width = graph.DefaultWidth, Height = graph.DefaultHeight, GraphSettings = graph });
-            lineHeight += (float)graph.DefaultHeight + ySpacing;
+            y += (float)graph.DefaultHeight + ySpacing;
         }
 
         return regions;
@@ -239,7 +239,7 @@ public class PdfImportService
         var mathExpr = _exprConverter.Convert(expr);
 
         // Flatten MathRow children into root directly to avoid nesting issues
-        // when Evaluator handles MathRow elements (Bug B: ParseTokenToMath recursion)
+        // when Evaluator handles MathRow elements (ParseTokenToMath recursion)
         if (mathExpr is MathRow exprRow)
         {
             foreach (var child in exprRow.Children)
@@ -254,8 +254,8 @@ public class PdfImportService
 
         // For definitions with color=red and unit, add the unit after the value before Content is
         // built, so its factor reaches Content (values are in base units)
-        bool isUnitDisplay = formula.IsDefinition && formula.Color == "red" && !string.IsNullOrEmpty(formula.Unit);
-        if (isUnitDisplay)
+        bool unitInContent = formula.IsDefinition && formula.Color == "red" && !string.IsNullOrEmpty(formula.Unit);
+        if (unitInContent)
         {
             AppendUnit(region.MathEditor.Root, formula.Unit!);
         }
@@ -286,7 +286,7 @@ public class PdfImportService
         {
             region.MathEditor.Root.Add(new MathOperator("="));
         }
-        else if (!isUnitDisplay && !string.IsNullOrEmpty(formula.Unit))
+        else if (!unitInContent && !string.IsNullOrEmpty(formula.Unit))
         {
             // Fallback: non-definition items with unit, add separator for display
             AppendUnit(region.MathEditor.Root, formula.Unit!);
