@@ -137,13 +137,13 @@ public class GeminiChatService : IChatService, IDisposable
         if (!HasApiKey)
             throw new AiServiceException("API 키가 설정되지 않았습니다.");
 
-        var staticPart = AiChatSystemPrompt.BuildStatic();
+        var systemPrompt = AiChatSystemPrompt.BuildStatic();
         var dynamicPart = AiChatSystemPrompt.BuildDynamic(worksheetContext);
         // The worksheet context is appended to the system text and rebuilt on every call, so the
         // model always sees the current worksheet rather than the one from when each history entry
         // was added.
         if (!string.IsNullOrEmpty(dynamicPart))
-            staticPart += "\n\n" + dynamicPart;
+            systemPrompt += "\n\n" + dynamicPart;
 
         // Anonymous objects with camelCase member names are used here, because the typed Gemini
         // classes above would serialize as PascalCase under default JsonSerializer options.
@@ -151,7 +151,7 @@ public class GeminiChatService : IChatService, IDisposable
         {
             systemInstruction = new
             {
-                parts = new[] { new { text = staticPart } }
+                parts = new[] { new { text = systemPrompt } }
             },
             tools = new[]
             {
