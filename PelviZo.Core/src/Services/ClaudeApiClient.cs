@@ -13,7 +13,7 @@ public class ExtractedFormula
     /// </summary>
     [JsonPropertyName("type")] public string Type { get; set; } = "formula";   // formula, text
     [JsonPropertyName("latex")] public string? Latex { get; set; }             // 수식 LaTeX (legacy)
-    [JsonPropertyName("expression")] public string? Expression { get; set; }    // 엔진 표현식 (27change-1)
+    [JsonPropertyName("expression")] public string? Expression { get; set; }    // 엔진 표현식
     [JsonPropertyName("text")] public string? Text { get; set; }               // 텍스트 내용
     /// <summary>
     /// Defaults to 0.5, the middle of the 0 to 1 range, when the response leaves it out.
@@ -21,7 +21,7 @@ public class ExtractedFormula
     [JsonPropertyName("y_position")] public double YPosition { get; set; } = 0.5; // 세로 위치 0~1
     [JsonPropertyName("description")] public string? Description { get; set; }   // 수식 설명
 
-    // 27change-1 엔진 필드
+    // 엔진 필드
     [JsonPropertyName("variable_name")] public string? VariableName { get; set; }
     [JsonPropertyName("operator")] public string? Operator { get; set; }
     [JsonPropertyName("unit")] public string? Unit { get; set; }

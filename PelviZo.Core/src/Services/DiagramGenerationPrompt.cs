@@ -4,7 +4,7 @@ namespace PelviZo.Core.Services;
 
 /// <summary>
 /// AI 도식화 생성용 프롬프트 빌더
-/// 자연어 명령 → GarsaTor 27change-1 엔진 계산 시트 JSON 생성
+/// 자연어 명령 → GarsaTor 엔진 계산 시트 JSON 생성
 /// </summary>
 public static class DiagramGenerationPrompt
 {
