@@ -35,14 +35,14 @@ namespace PelviZo.Core.Drawing
         /// <summary>Unit normal vector (perpendicular to line, points outward from structure).</summary>
         public (double nx, double ny) GetNormal()
         {
-            double ddx = X2 - X1, ddy = Y2 - Y1;
+            double dx = X2 - X1, dy = Y2 - Y1;
             double len = Length;
             // A segment shorter than 0.001 has no usable direction, so the normal falls back to
             // straight up, (0, 1). This also avoids dividing by zero.
             if (len < 0.001) return (0, 1);
             // This rotates the direction 90° counter-clockwise. Start (0,0) to end (10,0) gives
             // normal (0, 1), so reversing the endpoints flips which side the load is drawn on.
-            return (-ddy / len, ddx / len);
+            return (-dy / len, dx / len);
         }
 
         protected override (double X, double Y) GetLocalAnchor(string anchorName)

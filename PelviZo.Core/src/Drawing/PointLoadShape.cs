@@ -35,8 +35,8 @@ namespace PelviZo.Core.Drawing
             // Adding 180° turns the arrow's pointing direction into the tip-to-tail direction. For
             // example, Angle 270 gives 450°, so the vector is (0, 1) and the tail sits above a
             // downward-pointing tip.
-            double badAngle = (Angle + 180.0) * System.Math.PI / 180.0; // +180° to point toward tail
-            return (System.Math.Cos(badAngle), System.Math.Sin(badAngle));
+            double tailAngle = (Angle + 180.0) * System.Math.PI / 180.0; // +180° to point toward tail
+            return (System.Math.Cos(tailAngle), System.Math.Sin(tailAngle));
         }
 
         /// <summary>Gets the tail endpoint (where the shaft starts).</summary>
