@@ -209,11 +209,9 @@ namespace PelviZo.Core.Drawing
                     // Rect 的左边界 = X, 右边界 = X + Width
                     // 镜像后: 新左边界 = 2*xLine - (X + Width), 新右边界 = 2*xLine - X
                     // 即: X_new = 2*xLine - (X + Width + offsetX), Width 不变
-                    var rsX = rs.X;
-                    var rsW = rs.Width;
                     // Reflecting the right edge gives the new left edge. Example: X=1, Width=2,
                     // OffsetX=0, xLine=5 gives X=7, so the span 1..3 becomes 7..9.
-                    rs.X = 2 * xLine - (rsX + rsW + rs.OffsetX);
+                    rs.X = 2 * xLine - (rs.X + rs.Width + rs.OffsetX);
                     shape.OffsetX = 0;
                     break;
 
@@ -223,18 +221,14 @@ namespace PelviZo.Core.Drawing
                     break;
 
                 case LineShape ls:
-                    var lx1 = 2 * xLine - (ls.X1 + ls.OffsetX);
-                    var lx2 = 2 * xLine - (ls.X2 + ls.OffsetX);
-                    ls.X1 = lx1;
-                    ls.X2 = lx2;
+                    ls.X1 = 2 * xLine - (ls.X1 + ls.OffsetX);
+                    ls.X2 = 2 * xLine - (ls.X2 + ls.OffsetX);
                     shape.OffsetX = 0;
                     break;
 
                 case ArrowShape als:
-                    var ax1 = 2 * xLine - (als.X1 + als.OffsetX);
-                    var ax2 = 2 * xLine - (als.X2 + als.OffsetX);
-                    als.X1 = ax1;
-                    als.X2 = ax2;
+                    als.X1 = 2 * xLine - (als.X1 + als.OffsetX);
+                    als.X2 = 2 * xLine - (als.X2 + als.OffsetX);
                     shape.OffsetX = 0;
                     break;
 
@@ -293,10 +287,8 @@ namespace PelviZo.Core.Drawing
                     break;
 
                 case LineLoadShape llS:
-                    var llx1 = 2 * xLine - (llS.X1 + shape.OffsetX);
-                    var llx2 = 2 * xLine - (llS.X2 + shape.OffsetX);
-                    llS.X1 = llx1;
-                    llS.X2 = llx2;
+                    llS.X1 = 2 * xLine - (llS.X1 + shape.OffsetX);
+                    llS.X2 = 2 * xLine - (llS.X2 + shape.OffsetX);
                     shape.OffsetX = 0;
                     break;
 
@@ -335,18 +327,14 @@ namespace PelviZo.Core.Drawing
                     break;
 
                 case LineShape ls:
-                    var ly1 = 2 * yLine - (ls.Y1 + shape.OffsetY);
-                    var ly2 = 2 * yLine - (ls.Y2 + shape.OffsetY);
-                    ls.Y1 = ly1;
-                    ls.Y2 = ly2;
+                    ls.Y1 = 2 * yLine - (ls.Y1 + shape.OffsetY);
+                    ls.Y2 = 2 * yLine - (ls.Y2 + shape.OffsetY);
                     shape.OffsetY = 0;
                     break;
 
                 case ArrowShape als:
-                    var ay1 = 2 * yLine - (als.Y1 + shape.OffsetY);
-                    var ay2 = 2 * yLine - (als.Y2 + shape.OffsetY);
-                    als.Y1 = ay1;
-                    als.Y2 = ay2;
+                    als.Y1 = 2 * yLine - (als.Y1 + shape.OffsetY);
+                    als.Y2 = 2 * yLine - (als.Y2 + shape.OffsetY);
                     shape.OffsetY = 0;
                     break;
 
@@ -404,10 +392,8 @@ namespace PelviZo.Core.Drawing
                     break;
 
                 case LineLoadShape llS:
-                    var lly1 = 2 * yLine - (llS.Y1 + shape.OffsetY);
-                    var lly2 = 2 * yLine - (llS.Y2 + shape.OffsetY);
-                    llS.Y1 = lly1;
-                    llS.Y2 = lly2;
+                    llS.Y1 = 2 * yLine - (llS.Y1 + shape.OffsetY);
+                    llS.Y2 = 2 * yLine - (llS.Y2 + shape.OffsetY);
                     shape.OffsetY = 0;
                     break;
 
