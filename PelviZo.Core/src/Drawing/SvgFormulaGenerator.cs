@@ -50,8 +50,8 @@ namespace PelviZo.Core.Drawing
             {
                 // Every shape's key was added in the first pass, so this lookup cannot miss;
                 // shapes with no formula still get a style variable above.
-                var svgVar = styleVars[StyleKey(shape.Style)];
-                var shapeLines = ShapeFormulas(shape, svgVar, counters);
+                var styleVar = styleVars[StyleKey(shape.Style)];
+                var shapeLines = ShapeFormulas(shape, styleVar, counters);
                 if (shapeLines != null)
                     lines.AddRange(shapeLines);
             }
@@ -157,10 +157,10 @@ namespace PelviZo.Core.Drawing
                 var name = NextName("arc", counters);
                 return Single(ArcFormula(ar, styleVar, name));
             }
-            if (shape is ArrowShape ar2)
+            if (shape is ArrowShape arrow)
             {
                 var name = NextName("arrow", counters);
-                return Single(ArrowFormula(ar2, styleVar, name));
+                return Single(ArrowFormula(arrow, styleVar, name));
             }
             // Dimensions, angle dimensions and loads return null and are skipped in the output.
             return null; // 其他类型（标注、荷载等）不生成公式
