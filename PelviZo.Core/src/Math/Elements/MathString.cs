@@ -98,8 +98,8 @@ public class MathString : MathAtom
         if (isBullet && !string.IsNullOrEmpty(prefix) && context.Renderer != null)
         {
             // Bullets are drawn at half the font size, followed by a half-font gap.
-            float bulletSize = (float)fontSize * 0.5f;
-            float gap = (float)fontSize * 0.5f;
+            float bulletSize = fontSize * 0.5f;
+            float gap = fontSize * 0.5f;
             lineWidth += context.Renderer.MeasureStringLiteral(prefix, bulletSize).X + gap;
         }
         else if (isCheckbox)
@@ -463,7 +463,7 @@ public class MathString : MathAtom
             case MdLineType.CheckboxChecked:
                 return new MathColor(0f, 0.5f, 0f, 1);
             case MdLineType.CheckboxUnchecked:
-                return new MathColor(0.5f, 0.5f, 0.5f, 1);
+                return MathColor.Gray;
             default:
                 return baseColor;
         }
@@ -483,7 +483,7 @@ public class MathString : MathAtom
                 color = new MathColor(0.6f, 0.2f, 0f, 1); // Brown/orange for code
                 break;
             case MdStyle.Strikethrough:
-                color = new MathColor(0.5f, 0.5f, 0.5f, 1); // Gray for strikethrough
+                color = MathColor.Gray; // Gray for strikethrough
                 break;
         }
 
