@@ -10,12 +10,9 @@ namespace PelviZo.Core.Math.Elements
         public const float DefaultSizeRatio = 0.8f;
         public bool IsFocused { get; set; }
         
-        /// <summary>
-        /// These reuse the constant 0.8 as a colour channel value.
-        /// </summary>
-        public static MathColor FocusedColor => new MathColor(0.2f, 0.4f, DefaultSizeRatio);
+        public static MathColor FocusedColor => new MathColor(0.2f, 0.4f, 0.8f);
         public static MathColor UnfocusedColor => new MathColor(0.7f, 0.7f, 0.7f);
-        public static MathColor ErrorColor => new MathColor(DefaultSizeRatio, 0.2f, 0.2f);
+        public static MathColor ErrorColor => new MathColor(0.8f, 0.2f, 0.2f);
         
         public bool IsError { get; set; }
         
