@@ -168,10 +168,10 @@ public class MathPiecewise : MathContainer
         }
         
         // Values and conditions form two aligned columns, each as wide as its widest entry.
-        var innerWidth = bracketWidth + padding + maxValueWidth + valueCondGap + maxCondWidth + padding;
+        var totalWidth = bracketWidth + padding + maxValueWidth + valueCondGap + maxCondWidth + padding;
         var totalHeightWithPadding = totalHeight + padding * 2;
         
-        return new global::System.Numerics.Vector2(innerWidth, totalHeightWithPadding);
+        return new global::System.Numerics.Vector2(totalWidth, totalHeightWithPadding);
     }
 
     public override void Render(MathRenderContext context, System.Numerics.Vector2 position)
