@@ -302,18 +302,17 @@ public class ExpressionToMathConverter
             int commaIdx = FindTopLevelChar(',', ')');
             if (commaIdx >= 0)
             {
-                var exprText = _input.Substring(_pos, commaIdx - _pos);
-                // The radicand text is parsed by a fresh converter so it does not disturb this
-                // instance's position; the degree is then parsed in place.
-                var expr = new ExpressionToMathConverter().Convert(exprText);
+                var degreeText = _input.Substring(_pos, commaIdx - _pos);
+                // The degree text is parsed by a fresh converter so it does not disturb this
+                // instance's position; the radicand is then parsed in place.
+                var degree = new ExpressionToMathConverter().Convert(degreeText);
                 _pos = commaIdx + 1;
                 SkipWhitespace();
-                var degree = new MathRow();
-                ParseContent(degree, ')');
+                var radicand = new MathRow();
+                ParseContent(radicand, ')');
                 if (_pos < _input.Length && _input[_pos] == ')') _pos++;
-                // The parsed degree is passed first and the radicand second, the reverse of the
-                // textual root(expr, n) order.
-                return new MathSqrt(Unwrap(degree), expr);
+                // root(n, x) is written degree first; MathSqrt takes the radicand first.
+                return new MathSqrt(Unwrap(radicand), degree);
             }
             else
             {
