@@ -161,16 +161,16 @@ namespace PelviZo.Core.Document
             {
                 // Z is outside all pages — clamp to nearest page
                 pageIndex = FindNearestPage(z);
-                var no = GetContentOrigin(pageIndex);
-                double noFallbackL = no.x;
-                double noFallbackT = no.y;
-                var ne = GetContentEnd(pageIndex);
-                double noFallbackR = ne.x;
-                double noFallbackB = ne.y;
+                var nearestOrigin = GetContentOrigin(pageIndex);
+                double nearestLeft = nearestOrigin.x;
+                double nearestTop = nearestOrigin.y;
+                var nearestEnd = GetContentEnd(pageIndex);
+                double nearestRight = nearestEnd.x;
+                double nearestBottom = nearestEnd.y;
                 // Outside every page Z moves to the nearer page's content top if it is above it,
                 // and otherwise to its content bottom.
-                z = z < noFallbackT ? noFallbackT : noFallbackB;
-                x = System.Math.Max(noFallbackL, System.Math.Min(x, noFallbackR));
+                z = z < nearestTop ? nearestTop : nearestBottom;
+                x = System.Math.Max(nearestLeft, System.Math.Min(x, nearestRight));
                 return (x, z);
             }
 
