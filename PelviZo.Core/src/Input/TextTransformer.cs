@@ -137,8 +137,8 @@ namespace PelviZo.Core.Input
                         FullText = text,
                         CursorPosition = cursorPosition,
                         TriggerStartIndex = triggerStart,
-                        CharBefore = triggerStart > 0 ? text[triggerStart - 1] : (char?)null,
-                        CharAfter = cursorPosition < text.Length ? text[cursorPosition] : (char?)null
+                        CharBefore = triggerStart > 0 ? text[triggerStart - 1] : null,
+                        CharAfter = cursorPosition < text.Length ? text[cursorPosition] : null
                     };
 
                     // A failed condition falls through to the next shorter rule instead of ending
