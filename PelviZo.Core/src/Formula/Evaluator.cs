@@ -1879,7 +1879,7 @@ public partial class Evaluator
         if (hadVarValMatrix) _matrixVariables.Remove(varName);
 
         var loopResults = new List<object>();
-        var finalResult = (object)(0.0);
+        object finalResult = 0.0;
 
         try
         {
@@ -2055,8 +2055,7 @@ public partial class Evaluator
                 sum += (i % 2 == 1) ? 4 * fValue : 2 * fValue;
             }
 
-            var result = (sum * h) / 3.0;
-            return result;
+            return (sum * h) / 3.0;
         }
         finally
         {
@@ -2844,8 +2843,8 @@ public partial class Evaluator
         for (int i = 0; i + 1 < args.Count; i += 2)
         {
             double cond;
-            var cond_g = args[i + 1];
-            if (cond_g is double cd) cond = cd;
+            var condArg = args[i + 1];
+            if (condArg is double cd) cond = cd;
             else cond = 0;
             if (cond != 0)
                 return args[i];

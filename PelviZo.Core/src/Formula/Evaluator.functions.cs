@@ -532,7 +532,7 @@ public partial class Evaluator
     private static double ToDouble(object arg)
     {
         return arg is double d ? d :
-               arg is int i ? (double)i :
+               arg is int i ? i :
                throw new FormulaException($"Expected number, got {arg?.GetType().Name}: {arg}");
     }
 
