@@ -2020,7 +2020,7 @@ public partial class Evaluator
             return 0;
 
         // Use Simpson's rule with 100 intervals
-        var intervals = MaxUserFuncCallDepth;
+        var intervals = 100;
         // For example, int(x^2, x, 0, 3) uses h = 0.03 and gives 9 exactly, because Simpson's rule
         // is exact for cubics.
         var h = (upperBound - lowerBound) / intervals;
@@ -2326,9 +2326,9 @@ public partial class Evaluator
         {
             // Newton-Raphson first
             var x = guess;
-            // Newton iterations are capped by the shared limit of 100. The derivative is a central
+            // Newton iterations are capped at 100. The derivative is a central
             // difference with h = 1e-8.
-            for (var iter = 0; iter < MaxUserFuncCallDepth; iter++)
+            for (var iter = 0; iter < 100; iter++)
             {
                 var fx = EvalBody(x);
 
@@ -2373,7 +2373,7 @@ public partial class Evaluator
             if (fa * fb > 0)
                 throw new FormulaException($"solve: Could not find root near x={guess}");
 
-            for (var iter = 0; iter < MaxUserFuncCallDepth; iter++)
+            for (var iter = 0; iter < 100; iter++)
             {
                 var mid = (a + b) / 2;
                 var fMid = EvalBody(mid);
@@ -2619,9 +2619,7 @@ public partial class Evaluator
             Advance();
 
             var n = (int)System.Math.Round(sizeExpr);
-            // The size limit of 1..100 reuses the call-depth constant, so changing that limit also
-            // changes the largest identity matrix.
-            if (n < 1 || n > MaxUserFuncCallDepth) throw new FormulaException("identity: Size must be between 1 and 100");
+            if (n < 1 || n > 100) throw new FormulaException("identity: Size must be between 1 and 100");
             var result = new MatrixValue(n, n);
             for (var i = 0; i < n; i++) result[i, i] = 1.0;
             return result;
