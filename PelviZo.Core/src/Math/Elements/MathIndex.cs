@@ -75,7 +75,7 @@ public class MathIndex : MathContainer
         }
     }
 
-    public override global::System.Numerics.Vector2 Measure(MathRenderContext context)
+    public override System.Numerics.Vector2 Measure(MathRenderContext context)
     {
         var baseSize = _base.Measure(context);
         
@@ -97,10 +97,10 @@ public class MathIndex : MathContainer
         // Extra height is 30% of the row index height, leaving room for the lowered index.
         var totalHeight = baseSize.Y + rowSize.Y * 0.3f;
         
-        return new global::System.Numerics.Vector2(totalWidth, totalHeight);
+        return new System.Numerics.Vector2(totalWidth, totalHeight);
     }
 
-    public override void Render(MathRenderContext context, global::System.Numerics.Vector2 position)
+    public override void Render(MathRenderContext context, System.Numerics.Vector2 position)
     {
         if (context.Renderer == null) return;
         
@@ -149,7 +149,7 @@ public class MathIndex : MathContainer
         return new MathRenderContext
         {
             BaseFontSize = context.BaseFontSize,
-            CurrentFontSize = global::System.Math.Max(context.MinFontSize, context.CurrentFontSize * SubscriptRatio),
+            CurrentFontSize = System.Math.Max(context.MinFontSize, context.CurrentFontSize * SubscriptRatio),
             MinFontSize = context.MinFontSize,
             NestedFontRatio = context.NestedFontRatio,
             Color = context.Color,

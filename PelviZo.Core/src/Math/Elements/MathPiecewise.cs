@@ -126,7 +126,7 @@ public class MathPiecewise : MathContainer
         return (-1, false);
     }
     
-    public override global::System.Numerics.Vector2 Measure(MathRenderContext context)
+    public override System.Numerics.Vector2 Measure(MathRenderContext context)
     {
         // Layout gaps scale with the current font size; at 20 the row gap is 6, the
         // value-condition gap 30, the brace 7 and padding 3.
@@ -143,7 +143,7 @@ public class MathPiecewise : MathContainer
         for (int i = 0; i < CaseCount; i++)
         {
             var valueSize = _values[i].Measure(context);
-            maxValueWidth = global::System.Math.Max(maxValueWidth, valueSize.X);
+            maxValueWidth = System.Math.Max(maxValueWidth, valueSize.X);
             
             float condWidth;
             if (IsOtherwise(i))
@@ -158,11 +158,11 @@ public class MathPiecewise : MathContainer
             {
                 condWidth = _conditions[i].Measure(context).X;
             }
-            maxCondWidth = global::System.Math.Max(maxCondWidth, condWidth);
+            maxCondWidth = System.Math.Max(maxCondWidth, condWidth);
             
             // Row height is the taller of value and condition, and the default label counts as one
             // font size high.
-            var rowHeight = global::System.Math.Max(valueSize.Y, IsOtherwise(i) ? fontSize : _conditions[i].Measure(context).Y);
+            var rowHeight = System.Math.Max(valueSize.Y, IsOtherwise(i) ? fontSize : _conditions[i].Measure(context).Y);
             totalHeight += rowHeight;
             if (i < CaseCount - 1) totalHeight += rowSpacing;
         }
@@ -171,7 +171,7 @@ public class MathPiecewise : MathContainer
         var totalWidth = bracketWidth + padding + maxValueWidth + valueCondGap + maxCondWidth + padding;
         var totalHeightWithPadding = totalHeight + padding * 2;
         
-        return new global::System.Numerics.Vector2(totalWidth, totalHeightWithPadding);
+        return new System.Numerics.Vector2(totalWidth, totalHeightWithPadding);
     }
 
     public override void Render(MathRenderContext context, System.Numerics.Vector2 position)
@@ -194,9 +194,9 @@ public class MathPiecewise : MathContainer
         for (int i = 0; i < CaseCount; i++)
         {
             var valueSize = _values[i].Measure(context);
-            maxValueWidth = global::System.Math.Max(maxValueWidth, valueSize.X);
+            maxValueWidth = System.Math.Max(maxValueWidth, valueSize.X);
             var condHeight = IsOtherwise(i) ? fontSize : _conditions[i].Measure(context).Y;
-            rowHeights[i] = global::System.Math.Max(valueSize.Y, condHeight);
+            rowHeights[i] = System.Math.Max(valueSize.Y, condHeight);
         }
         
         RenderLeftCurlyBracket(context, position, totalSize.Y, bracketWidth);

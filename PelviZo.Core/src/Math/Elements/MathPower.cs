@@ -69,7 +69,7 @@ public class MathPower : MathContainer
         }
     }
 
-    public override global::System.Numerics.Vector2 Measure(MathRenderContext context)
+    public override System.Numerics.Vector2 Measure(MathRenderContext context)
     {
         // Scripts use a smaller font, but never below MinFontSize.
         var scriptContext = CreateScriptContext(context);
@@ -83,23 +83,23 @@ public class MathPower : MathContainer
         // The exponent is raised by half the base height by default; height grows only when the
         // exponent sticks out above the base.
         var superRise = baseSize.Y * SuperscriptRiseRatio;
-        height = global::System.Math.Max(height, superRise + exponentSize.Y);
+        height = System.Math.Max(height, superRise + exponentSize.Y);
         
         if (_subscript != null)
         {
             var subscriptSize = _subscript.Measure(scriptContext);
             // Subscript and exponent share the column after the base, so width uses the wider of
             // the two instead of adding them.
-            width = global::System.Math.Max(width, baseSize.X + subscriptSize.X);
+            width = System.Math.Max(width, baseSize.X + subscriptSize.X);
             var subDrop = baseSize.Y * SubscriptDropRatio;
             // Render centres the base, so the drop is reserved below and above it.
-            height = global::System.Math.Max(height, baseSize.Y + 2 * subDrop);
+            height = System.Math.Max(height, baseSize.Y + 2 * subDrop);
         }
         
-        return new global::System.Numerics.Vector2(width, height);
+        return new System.Numerics.Vector2(width, height);
     }
 
-    public override void Render(MathRenderContext context, global::System.Numerics.Vector2 position)
+    public override void Render(MathRenderContext context, System.Numerics.Vector2 position)
     {
         if (context.Renderer == null) return;
         
@@ -118,7 +118,7 @@ public class MathPower : MathContainer
         var expX = position.X + baseSize.X;
         var expY = baseY - superRise + (baseSize.Y - exponentSize.Y) / 2;
         // Clamped so the exponent never starts above the element's own top edge.
-        expY = global::System.Math.Max(position.Y, expY);
+        expY = System.Math.Max(position.Y, expY);
         _exponent.Render(scriptContext, new System.Numerics.Vector2(expX, expY));
         
         if (_subscript != null)
@@ -138,7 +138,7 @@ public class MathPower : MathContainer
         return new MathRenderContext
         {
             BaseFontSize = context.BaseFontSize,
-            CurrentFontSize = global::System.Math.Max(context.MinFontSize, context.CurrentFontSize * ScriptFontRatio),
+            CurrentFontSize = System.Math.Max(context.MinFontSize, context.CurrentFontSize * ScriptFontRatio),
             MinFontSize = context.MinFontSize,
             NestedFontRatio = context.NestedFontRatio,
             Color = context.Color,

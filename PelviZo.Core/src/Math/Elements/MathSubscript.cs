@@ -47,7 +47,7 @@ public class MathSubscript : MathContainer
         }
     }
 
-    public override global::System.Numerics.Vector2 Measure(MathRenderContext context)
+    public override System.Numerics.Vector2 Measure(MathRenderContext context)
     {
         var scriptContext = CreateScriptContext(context);
         
@@ -58,12 +58,12 @@ public class MathSubscript : MathContainer
         var subDrop = baseSize.Y * SubscriptDropRatio;
         // The drop is not negative for usual ratios, so this is normally base height plus drop: a
         // base 20 high with ratio 0.3 gives 26.
-        var height = global::System.Math.Max(baseSize.Y, baseSize.Y + subDrop);
+        var height = System.Math.Max(baseSize.Y, baseSize.Y + subDrop);
         
-        return new global::System.Numerics.Vector2(width, height);
+        return new System.Numerics.Vector2(width, height);
     }
 
-    public override void Render(MathRenderContext context, global::System.Numerics.Vector2 position)
+    public override void Render(MathRenderContext context, System.Numerics.Vector2 position)
     {
         if (context.Renderer == null) return;
         
@@ -89,7 +89,7 @@ public class MathSubscript : MathContainer
         return new MathRenderContext
         {
             BaseFontSize = context.BaseFontSize,
-            CurrentFontSize = global::System.Math.Max(context.MinFontSize, context.CurrentFontSize * ScriptFontRatio),
+            CurrentFontSize = System.Math.Max(context.MinFontSize, context.CurrentFontSize * ScriptFontRatio),
             MinFontSize = context.MinFontSize,
             NestedFontRatio = context.NestedFontRatio,
             Color = context.Color,
