@@ -938,17 +938,17 @@ namespace PelviZo.Canvas.Rendering
             }
 
             // 폴백: 문자 종류별 폭 추정 (한글은 전각)
-            float estidth = 0;
+            float estWidth = 0;
             foreach (var c in text)
             {
                 // Hangul syllables (U+AC00–U+D7A3) and compatibility jamo (U+3131–U+318E) count as
                 // full width, 1.0 × fontSize. Everything else counts as 0.6. At 10pt, "가a" is 10 +
                 // 6 = 16 wide.
-                if (c >= 0xAC00 && c <= 0xD7A3) estidth += fontSize * 1.0f;
-                else if (c >= 0x3131 && c <= 0x318E) estidth += fontSize * 1.0f;
-                else estidth += fontSize * 0.6f;
+                if (c >= 0xAC00 && c <= 0xD7A3) estWidth += fontSize * 1.0f;
+                else if (c >= 0x3131 && c <= 0x318E) estWidth += fontSize * 1.0f;
+                else estWidth += fontSize * 0.6f;
             }
-            var estRes = new Vector2(estidth, fontSize);
+            var estRes = new Vector2(estWidth, fontSize);
             _measureCache[cacheKey] = estRes;
             return estRes;
         }
