@@ -54,9 +54,9 @@ public class PageRenderer
         _headerFooterGroup = new GroupNode("HeaderFooterGroup");
         _sectionBreakGroup = new GroupNode("SectionBreakGroup");
 
-        ((GroupNode)_sceneView.Scene.RootNode).Add(_pageGroup);
-        ((GroupNode)_sceneView.Scene.RootNode).Add(_headerFooterGroup);
-        ((GroupNode)_sceneView.Scene.RootNode).Add(_sectionBreakGroup);
+        _sceneView.Scene.RootNode.Add(_pageGroup);
+        _sceneView.Scene.RootNode.Add(_headerFooterGroup);
+        _sceneView.Scene.RootNode.Add(_sectionBreakGroup);
     }
 
     public void SetMathRenderer(MathRenderer mathRenderer)
@@ -405,17 +405,17 @@ public class PageRenderer
             float breakZ = (float)yPos - pageGap / 2f;
             float yLevel = -0.01f;
 
-            var line = new LineNode(
+            var leftLine = new LineNode(
                 new Vector3(lineStartX, yLevel, breakZ),
                 new Vector3(lineStartX + 80f, yLevel, breakZ),
                 SectionBreakColor, 2.0f, name: $"SectionBreak_L_{i}");
-            _sectionBreakGroup.Add(line);
+            _sectionBreakGroup.Add(leftLine);
 
-            var line2 = new LineNode(
+            var rightLine = new LineNode(
                 new Vector3(lineEndX - 80f, yLevel, breakZ),
                 new Vector3(lineEndX, yLevel, breakZ),
                 SectionBreakColor, 2.0f, name: $"SectionBreak_R_{i}");
-            _sectionBreakGroup.Add(line2);
+            _sectionBreakGroup.Add(rightLine);
 
             if (_mathRenderer != null)
             {
@@ -550,8 +550,8 @@ public class PageRenderer
         _pageGroup.Clear();
         _headerFooterGroup.Clear();
         _sectionBreakGroup.Clear();
-        ((GroupNode)_sceneView.Scene.RootNode).Remove(_pageGroup);
-        ((GroupNode)_sceneView.Scene.RootNode).Remove(_headerFooterGroup);
-        ((GroupNode)_sceneView.Scene.RootNode).Remove(_sectionBreakGroup);
+        _sceneView.Scene.RootNode.Remove(_pageGroup);
+        _sceneView.Scene.RootNode.Remove(_headerFooterGroup);
+        _sceneView.Scene.RootNode.Remove(_sectionBreakGroup);
     }
 }
