@@ -150,12 +150,12 @@ public class GraphRenderer : IDisposable
         // This is a preliminary scale. Its only use is to turn screen-relative sizes (regionMinDim
         // fractions) into drawing units when growing the viewport for dimensions. Example: region
         // 200x100 and viewport 40x10 give min(5, 10) = 5.
-        double scale1 = Math.Min(rw / pxRange, rh / pyRange);
+        double preliminaryScale = Math.Min(rw / pxRange, rh / pyRange);
 
         // === Viewport expansion for dimension geometry ===
         // Expands viewport to include dim line positions + text labels before computing final scale
         (viewMinX, viewMinY, viewMaxX, viewMaxY) = ExpandViewportForDims(
-            shapes, viewMinX, viewMinY, viewMaxX, viewMaxY, scale1, regionMinDim, dimLevels);
+            shapes, viewMinX, viewMinY, viewMaxX, viewMaxY, preliminaryScale, regionMinDim, dimLevels);
         // The expanded range is guarded again because the expansion only grows the box, but a
         // range that was under 1 before may still be under 1.
         pxRange = viewMaxX - viewMinX;
@@ -284,11 +284,11 @@ public class GraphRenderer : IDisposable
 
             // This mirrors the single-region Render path step by step. Any change to the fitting
             // here should be made there too.
-            double scale1 = Math.Min(rw / pxRange, rh / pyRange);
+            double preliminaryScale = Math.Min(rw / pxRange, rh / pyRange);
 
             // === Viewport expansion for dimension geometry ===
             (viewMinX, viewMinY, viewMaxX, viewMaxY) = ExpandViewportForDims(
-                shapes, viewMinX, viewMinY, viewMaxX, viewMaxY, scale1, regionMinDim, dimLevels);
+                shapes, viewMinX, viewMinY, viewMaxX, viewMaxY, preliminaryScale, regionMinDim, dimLevels);
             pxRange = viewMaxX - viewMinX;
             if (pxRange < 1) pxRange = 100;
             pyRange = viewMaxY - viewMinY;
@@ -788,8 +788,8 @@ public class GraphRenderer : IDisposable
             // the up vector is turned to ±X to match.
             if (Math.Abs(fnx) < 0.01) // 尺寸线竖直 → 文字沿竖直方向
             {
-                textDir0 = new Vector3(0f, 0f, (float)Math.Sign((float)fny));
-                textDir90 = new Vector3((float)Math.Sign(textDir0.Z), 0f, 0f);
+                textDir0 = new Vector3(0f, 0f, Math.Sign(fny));
+                textDir90 = new Vector3(Math.Sign(textDir0.Z), 0f, 0f);
             }
             var textNode = textCreator.CreateTextNode(
                 labelText,
@@ -1072,10 +1072,10 @@ public class GraphRenderer : IDisposable
         // ─── Arrowheads — shorter and thinner than dimension arrowheads ───
         // headLen = min(maxAmp * 0.3, regionMinDim * 0.06)
         // halfWidth = headLen * 0.3
-        double maxHeadMMordinary = regionMinDimOS * 0.06;
+        double maxHeadMM = regionMinDimOS * 0.06;
         // The head is capped at 6% of the shorter side and at 30% of the tallest arrow.
-        double headLenassum = Math.Min(maxAmp * 0.3, maxHeadMMordinary);
-        double halfWidthNature = headLenassum * 0.3;
+        double headLenMM = Math.Min(maxAmp * 0.3, maxHeadMM);
+        double halfWidthMM = headLenMM * 0.3;
 
         Vector3? prevTop = null;
         for (int i = 0; i <= numArrows; i++)
@@ -1099,15 +1099,15 @@ public class GraphRenderer : IDisposable
                 AddLine(tipP, baseP, lineColor, lineThickness, "LineLoad");
 
                 // Arrowhead — only when the head is longer than 0.1
-                if (headLenassum > 0.1)
+                if (headLenMM > 0.1)
                 {
                     // The head sits at the base on the side of the load, so positive and negative
                     // loads point back toward the feature line from opposite sides.
                     double sign = (w > 0) ? 1 : -1;
-                    var arrowhead1 = toWorld(mx + nx * headLenassum * sign + lnx * halfWidthNature,
-                                             my + ny * headLenassum * sign + lny * halfWidthNature);
-                    var arrowhead2 = toWorld(mx + nx * headLenassum * sign - lnx * halfWidthNature,
-                                             my + ny * headLenassum * sign - lny * halfWidthNature);
+                    var arrowhead1 = toWorld(mx + nx * headLenMM * sign + lnx * halfWidthMM,
+                                             my + ny * headLenMM * sign + lny * halfWidthMM);
+                    var arrowhead2 = toWorld(mx + nx * headLenMM * sign - lnx * halfWidthMM,
+                                             my + ny * headLenMM * sign - lny * halfWidthMM);
                     AddLine(baseP, arrowhead1, lineColor, lineThickness, "LineLoadHead");
                     AddLine(baseP, arrowhead2, lineColor, lineThickness, "LineLoadHead");
                 }
@@ -1656,14 +1656,14 @@ public class GraphRenderer : IDisposable
 
         // All vertices share the same +Y normal and a dummy texture coordinate. The colour comes
         // only from the emissive material.
-        var backMesh = new Ab4d.SharpEngine.Meshes.StandardMesh(fillVerts, triIndices.ToArray(), NextName("PolyFillMesh"));
+        var fillMesh = new Ab4d.SharpEngine.Meshes.StandardMesh(fillVerts, triIndices.ToArray(), NextName("PolyFillMesh"));
 
         // ── Shared material (front and back share same material) ──
         var mat = new Ab4d.SharpEngine.Materials.StandardMaterial { EmissiveColor = new Ab4d.SharpEngine.Common.Color3(fillColor.Red, fillColor.Green, fillColor.Blue) };
         mat.Opacity = fillColor.Alpha;
         mat.HasTransparency = fillColor.Alpha < 0.99f;
 
-        var fillNode = new Ab4d.SharpEngine.SceneNodes.MeshModelNode(backMesh, mat, NextName("PolyFill"))
+        var fillNode = new Ab4d.SharpEngine.SceneNodes.MeshModelNode(fillMesh, mat, NextName("PolyFill"))
         {
             BackMaterial = mat,
         };
