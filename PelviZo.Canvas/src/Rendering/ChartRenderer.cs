@@ -406,10 +406,10 @@ public class ChartRenderer : IDisposable
         Vector3? prev = null;
         for (int i = 0; i < count; i++)
         {
-            bool isNaNPoint = double.IsNaN(series.XData[i]) || double.IsInfinity(series.XData[i]) ||
+            bool isNonFinitePoint = double.IsNaN(series.XData[i]) || double.IsInfinity(series.XData[i]) ||
                               double.IsNaN(series.YData[i]) || double.IsInfinity(series.YData[i]);
             // A non-finite point breaks the line, so the segments on each side are not joined.
-            if (isNaNPoint)
+            if (isNonFinitePoint)
             {
                 prev = null;
                 continue;
